@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using TellaLor.Shop;
 using TellaLor.Shop.Models;
-using ElecCloudClient;
+using static TellaLor.Cloud.ElecCloudClient;
 
 namespace TellaLor.Cloud;
 
@@ -51,7 +51,7 @@ internal static partial class CloudBooks
         foreach (var s in Parts(data.PurchaseReturns)) yield return new SyncPayload { PurchaseReturns = s };
 
         // Reversed so adjustments go out oldest first, as the summary states.
-        foreach (var slice in data.Adjustments.Reverse().Chunk(Chunk))
+        foreach (var slice in Enumerable.Reverse(data.Adjustments).Chunk(Chunk))
             yield return new SyncPayload { Adjustments = [.. slice] };
 
         var log = new List<AuditEntry>();

@@ -89,20 +89,24 @@ internal sealed partial class CloudSync
 
 	public bool Running => _running;
 
+	/// <summary>Where this computer stands with the server, as last recorded; asks nothing of it.</summary>
+	public Status Now() => new(_key() is not null, _state.Joined, _state.LastSyncAt, _state.LastError,
+		_state.RestoreUnfinished, _state.DevicePrefix, _state.LiveDevices, _state.Unsure is not null);
+
 	/// <summary>Show a change now and send it in the background.</summary>
 	public IReadOnlyDictionary<string, string> Write(string change)
 	{
 		var held = _key() ?? throw new NotSavedException(
-			"This computer is not connected to the server, so nothing can be saved. Sign in again on the licence window.", connectionProblem: false);
+			"This computer is not connected to the server, so nothing can be saved. Sign in again on the licence window.", offline: false);
 		if (KeyIsForAnotherShop(held))
 			// A save must never reach the server for one shop with another shop's key.
-			throw new NotSavedException(AnotherShops, connectionProblem: false);
+			throw new NotSavedException(AnotherShops, offline: false);
 		// While the books are still being fetched they are a fragment, and a sale saved against that
 		// fragment would be played against the server's books as soon as they arrive.
 		if (!_state.Joined || _state.RestoreUnfinished)
 			throw new NotSavedException(
 				"The shop's books have not finished coming down from the server, so nothing can be saved yet. Check the internet and open the counter again.",
-				connectionProblem: true);
+				offline: true);
 
 		var client = Client(held);
 
@@ -117,7 +121,7 @@ internal sealed partial class CloudSync
 			{
 				// The question cannot be answered, so no new save may go ahead, or two changes
 				// would be in doubt at once.
-				throw new NotSavedException(UnsureStill, connectionProblem: true);
+				throw new NotSavedException(UnsureStill, offline: true);
 			}
 			catch (ElecCloudException denied)
 			{
@@ -134,7 +138,7 @@ internal sealed partial class CloudSync
 				throw new NotSavedException(
 					"The save before this one did reach the server after all, and is being brought onto this computer now. "
 					+ "Check Invoices before saving again - this one was not saved.",
-					connectionProblem: false);
+					offline: false);
 			}
 		}
 
@@ -158,7 +162,7 @@ internal sealed partial class CloudSync
 			catch (ElecCloudException knowsNothing) when (knowsNothing.Offline && !knowsNothing.MaybeArrived && attempt == 1)
 			{
 				_state.LastError = knowsNothing.Message;
-				throw new NotSavedException("Internet not connected - nothing was saved.", connectionProblem: true);
+				throw new NotSavedException("Internet not connected - nothing was saved.", offline: true);
 			}
 			catch (ElecCloudException unreached) when (unreached.Offline && attempt < 3)
 			{
@@ -171,7 +175,7 @@ internal sealed partial class CloudSync
 				// the server can recognise it.
 				_state.Unsure = (id, change);
 				_state.LastError = unsureAnswer.Message;
-				throw new NotSavedException(UnsureNow, connectionProblem: true);
+				throw new NotSavedException(UnsureNow, offline: true);
 			}
 			catch (ElecCloudException denied)
 			{
@@ -179,7 +183,7 @@ internal sealed partial class CloudSync
 				// leave a change behind to be sent again later, where the next save's check would see it.
 				_state.LastError = denied.Message;
 				CopyBehind?.Invoke();
-				throw new NotSavedException(denied.Message, connectionProblem: false);
+				throw new NotSavedException(denied.Message, offline: false);
 			}
 		}
 	}

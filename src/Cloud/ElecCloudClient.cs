@@ -173,20 +173,19 @@ internal sealed class ElecCloudClient
         try
         {
             // Any send failure, including the caller cancelling, comes back as an
-            // ElecCloudException marked not permanent. Callers never see the raw
+            // ElecCloudException marked offline. Callers never see the raw
             // HttpRequestException or cancellation exception.
             response = await _http.SendAsync(request, cancellationToken);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException)
         {
             // Only a refused connection or a failed name lookup counts as "no internet". Timeouts,
-            // cancellation and other send failures mean the link dropped mid-request and are
-            // marked offline instead, so the two flags are set the opposite way round from what
-            // the names suggest.
+            // cancellation and other send failures mean the link dropped mid-request, so the
+            // request may have arrived.
             bool connection = ex is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError };
             throw new ElecCloudException(connection
                 ? NoInternet : "The internet dropped while talking to our server.",
-                externalFault: true, permanent: false, isOffline: !connection);
+                offline: true, refused: false, maybeArrived: !connection);
         }
 
         using (response)
@@ -200,7 +199,7 @@ internal sealed class ElecCloudClient
                 // A body that is the JSON literal null deserializes to null and is reported as an
                 // empty answer rather than returned.
                 return (await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken))
-                    ?? throw new ElecCloudException("The server answered with nothing.", externalFault: false, permanent: false, isOffline: false);
+                    ?? throw new ElecCloudException("The server answered with nothing.", offline: false, refused: false, maybeArrived: false);
             }
 
             string msg;
@@ -216,13 +215,13 @@ internal sealed class ElecCloudClient
             }
             catch (Exception) { msg = ""; }
 
-            // Only 401 and 403 are marked permanent, since the shop key itself was refused and
+            // Only 401 and 403 are marked refused, since the shop key itself was refused and
             // retrying will not help. Every other status, including 4xx validation errors, is
             // marked as retryable.
             throw new ElecCloudException(msg.Length > 0 ? msg : $"The server did not take it ({(int)response.StatusCode}).",
-                externalFault: false,
-                permanent: response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden,
-                isOffline: false);
+                offline: false,
+                refused: response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden,
+                maybeArrived: false);
         }
     }
 

@@ -235,7 +235,7 @@ public sealed class BillingService
             Invoices = Delta<Invoice>.Of(draft),
             StockUnits = new() { Upsert = changedUnits }, StockQty = new() { Upsert = changedQty },
             Parties = new() { Upsert = changedParties }, Accounts = new() { Upsert = changedAccounts },
-            Audit = entry, Seq = seqs.Seq,
+            Audit = [entry], Seq = seqs.Seq,
         });
         return draft;
     }
@@ -423,7 +423,7 @@ public sealed class BillingService
             StockQty = new() { Upsert = changedQty.Values.ToList() },
             Parties = new() { Upsert = changedParties.Values.ToList() },
             Accounts = new() { Upsert = changedAccounts.Values.ToList() },
-            Audit = entry,
+            Audit = [entry],
         });
         return d;
     }
@@ -508,7 +508,7 @@ public sealed class BillingService
             Invoices = Delta<Invoice>.Of(invoice),
             StockUnits = new() { Upsert = changedUnits }, StockQty = new() { Upsert = changedQty },
             Parties = new() { Upsert = changedParties }, Accounts = new() { Upsert = changedAccounts },
-            Audit = entry,
+            Audit = [entry],
         });
         return true;
     }

@@ -126,7 +126,7 @@ public sealed class PurchasingService
         {
             Purchases = Delta<Purchase>.Of(purchase), StockUnits = new Delta<StockUnit> { Upsert = newUnits },
             StockQty = new Delta<StockQtyRow> { Upsert = stockRows }, Parties = new Delta<Party> { Upsert = partyRows },
-            Audit = new One<AuditEntry>(entry), Seq = sequence.Seq
+            Audit = [entry], Seq = sequence.Seq
         });
 
         data.StockUnits.AddRange(newUnits);
@@ -306,7 +306,7 @@ public sealed class PurchasingService
         {
             Purchases = Delta<Purchase>.Of(purchase), StockUnits = new Delta<StockUnit> { Upsert = movedUnits },
             StockQty = new Delta<StockQtyRow> { Upsert = stockRows }, Parties = new Delta<Party> { Upsert = partyRows },
-            Audit = new One<AuditEntry>(entry)
+            Audit = [entry]
         });
         return new Outcome(true, purchase.BillNo + " updated");
     }
@@ -348,7 +348,7 @@ public sealed class PurchasingService
         AuditEntry entry = new() { Date = Engine.Today, User = by, Module = "Opening stock",
             Action = $"Imported {rows.Count} units as opening stock" };
         data.Audit.Insert(0, entry);
-        repository.Sync(new SyncPayload { StockUnits = new Delta<StockUnit> { Upsert = newUnits }, StockQty = new Delta<StockQtyRow> { Upsert = stockRows }, Audit = new One<AuditEntry>(entry), Seq = sequence.Seq });
+        repository.Sync(new SyncPayload { StockUnits = new Delta<StockUnit> { Upsert = newUnits }, StockQty = new Delta<StockQtyRow> { Upsert = stockRows }, Audit = [entry], Seq = sequence.Seq });
         // Returns the number of rows, counted batches included, not the number of pieces.
         return rows.Count;
     }

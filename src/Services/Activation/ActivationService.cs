@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -151,7 +152,7 @@ namespace TellaLor.Services.Activation
                     return OwnerCheck.Refused;
                 }
 
-                return response.IsSuccessStatusCode ? OwnerCheck.Accepted : OwnerCheck.NoLine;
+                return response.IsSuccessStatusCode ? OwnerCheck.Confirmed : OwnerCheck.NoLine;
             }
             catch (Exception)
             {

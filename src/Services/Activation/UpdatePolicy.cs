@@ -66,7 +66,7 @@ public sealed record UpdatePolicy(string LatestVersion, string MinSupportedVersi
 
     /// <summary>The version in hand. Defaults to the assembly; tests may
     /// set it.</summary>
-    internal static Version Running { get; set; } = typeof(LicenseClient).Assembly.GetName().Version!;
+    internal static Version Running { get; set; } = typeof(ActivationService).Assembly.GetName().Version!;
 
     /// <summary>Tolerant on purpose: a malformed number reads as no version
     /// at all.</summary>

@@ -135,8 +135,8 @@ public sealed class AuthService
         // that has an email to ask about.
         var owner = account.User.Role == "SuperAdmin"
                     && !string.IsNullOrWhiteSpace(account.User.Email)
-            ? AskTheServer?.Invoke(account.User.Email!, password) ?? OwnerCheck.Unreachable
-            : OwnerCheck.Unreachable;
+            ? AskTheServer?.Invoke(account.User.Email!, password) ?? OwnerCheck.NoLine
+            : OwnerCheck.NoLine;
 
         // A refusal from the server wins even when the local hash would match, so an old password
         // stops working here once it has been reset elsewhere.

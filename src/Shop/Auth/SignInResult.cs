@@ -1,3 +1,5 @@
+using TellaLor.Shop.Models;
+
 namespace TellaLor.Shop.Auth;
 
 /// <summary>

@@ -120,4 +120,9 @@ public static class Permissions
     /// permissions never means changing the database.</summary>
     public static string Pack(IEnumerable<string> keys)
         => string.Join(",", keys.Where(k => All.Contains(k)).Distinct());
+
+    /// <summary>The inverse of <see cref="Pack"/>: a key no longer known is dropped.</summary>
+    public static List<string> Unpack(string packed)
+        => packed.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+                 .Where(k => All.Contains(k)).Distinct().ToList();
 }
