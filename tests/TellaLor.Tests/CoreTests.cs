@@ -1,0 +1,69 @@
+using TellaLor.Shop;
+using TellaLor.Shop.Models;
+
+namespace TellaLor.Tests;
+
+public class CoreTests
+{
+    [Fact]
+    public void A_new_database_reads_back_an_empty_shop_and_keeps_what_is_saved()
+    {
+        using var books = new Books();
+        var empty = books.Shop.Bootstrap();
+        Assert.Empty(empty.Items);
+        Assert.Empty(empty.Parties);
+        Assert.True(books.Shop.IsEmpty());
+
+        books.Shop.Sync(new SyncPayload
+        {
+            Items = Delta<Item>.Of(new Item { Id = "I1", Name = "Galaxy A15", Brand = "Samsung", Hsn = "8517", TaxRate = 18, SaleRate = 14999 }),
+            Parties = Delta<Party>.Of(new Party { Id = "P1", Type = "customer", Name = "Asha", Mobile = "9876543210", State = "Kerala", StateCode = "32" }),
+        });
+
+        var data = books.Shop.Bootstrap();
+        var item = Assert.Single(data.Items);
+        Assert.Equal(("Galaxy A15", "Samsung", "8517", 18.0, 14999.0), (item.Name, item.Brand, item.Hsn, item.TaxRate, item.SaleRate));
+        var party = Assert.Single(data.Parties);
+        Assert.Equal(("Asha", "9876543210", "32"), (party.Name, party.Mobile, party.StateCode));
+    }
+
+    [Fact]
+    public void The_cloud_tables_stand_beside_the_shop_tables()
+    {
+        using var books = new Books();
+        foreach (var table in new[] { "settings", "items", "stock_units", "godowns", "cloud_state", "transfers", "user_branches" })
+            Assert.Equal(1L, books.Db.Connection.Command("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = $n")
+                .Bind("$n", table).ExecuteScalar());
+        // The main branch is there from the start.
+        Assert.Contains(books.Shop.ReadGodowns(), g => g.Id == "MAIN");
+    }
+
+    [Fact]
+    public void ShopJson_gives_the_fallback_for_blank_or_unreadable_text()
+    {
+        Assert.Equal(["x"], ShopJson.Read("{not json", new List<string> { "x" }));
+        Assert.Null(ShopJson.Read<Company>("  "));
+        Assert.Equal("Asha", ShopJson.Read<Party>(ShopJson.Write(new Party { Name = "Asha" }))!.Name);
+    }
+
+    [Fact]
+    public void A_workbook_is_written_and_read_back_and_a_bad_file_says_so()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"book-{Guid.NewGuid():N}.xlsx");
+        try
+        {
+            Workbook.Write(path, [
+                new Sheet { Name = "Items", Columns = ["Name", "HSN"], Rows = [["Galaxy A15", "08517"]] },
+                new Sheet { Name = "Parties", Columns = ["Name"], Rows = [["Asha"]] },
+            ]);
+            var sheets = Workbook.Read(path);
+            Assert.Equal(["Items", "Parties"], sheets.Select(s => s.Name));
+            Assert.Equal("08517", sheets[0].Rows[0][1]);
+            Assert.Equal("Asha", sheets[1].Rows[0][0]);
+
+            File.WriteAllText(path, "this is not a workbook");
+            Assert.Throws<WorkbookException>(() => Workbook.Read(path));
+        }
+        finally { File.Delete(path); }
+    }
+}
