@@ -105,7 +105,7 @@ public partial class App : System.Windows.Application
         if (NeedsSignIn(Licence))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var signIn = new SignInWindow(accountRequired: false);
+            var signIn = new SignInWindow();
             if (signIn.ShowDialog() != true) { Shutdown(); return; }
             // Once sign-in succeeds, closing the main window is again what ends the application.
             ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -45,7 +45,7 @@ public partial class MainWindow : System.Windows.Window
                     continue;
                 case Left.SignedOutOfAccount:
                     App.Licence!.SignOut();
-                    var signIn = new SignInWindow(accountRequired: false);
+                    var signIn = new SignInWindow();
                     if (signIn.ShowDialog() != true) { Close(); return; }
                     Refresh();
                     continue;
@@ -85,7 +85,7 @@ public partial class MainWindow : System.Windows.Window
 
         if (App.NeedsSignIn(App.Licence!))
         {
-            var signIn = new SignInWindow(accountRequired: false) { Owner = this };
+            var signIn = new SignInWindow { Owner = this };
             if (signIn.ShowDialog() != true)
             {
                 App.OpenBooks(before);
@@ -117,7 +117,7 @@ public partial class MainWindow : System.Windows.Window
 
     private void SignInAgain(object sender, RoutedEventArgs e)
     {
-        var signIn = new SignInWindow(accountRequired: false) { Owner = this };
+        var signIn = new SignInWindow { Owner = this };
         if (signIn.ShowDialog() == true) Refresh();
     }
 
@@ -179,7 +179,7 @@ public partial class MainWindow : System.Windows.Window
 
             if (users.CounterLoginNotSetUpYet())
             {
-                var setup = new SignInWindow(accountRequired: true) { Owner = this };
+                var setup = new SignInWindow(confirmPassword: true) { Owner = this };
                 // Cancelling setup is let through if at least one user already exists.
                 if (setup.ShowDialog() != true && users.Users().Count == 0)
                     return Left.NotOpened;
@@ -252,7 +252,7 @@ public partial class MainWindow : System.Windows.Window
         // instead of leaving a window with no one signed in.
         App.Licence!.SignOut();
         Hide();
-        var signIn = new SignInWindow(accountRequired: false);
+        var signIn = new SignInWindow();
         if (signIn.ShowDialog() != true) { Close(); return; }
         Refresh();
         Show();

@@ -106,8 +106,8 @@ public sealed partial class InvoiceDoc : ObservableObject
                     Number = u.Imei1.Length > 0 ? u.Imei1 : u.Serial,
                     Imei2 = u.Imei2.Length > 0 ? u.Imei2 : "—",
                     CameIn = Engine.Dmy(u.InDate),
-                    Cost = Engine.Fmt(u.Cost, inr: true),
-                    SoldAt = Engine.Fmt(u.SaleRate > 0 ? u.SaleRate : line.Rate, inr: true),
+                    Cost = Engine.Rs(u.Cost),
+                    SoldAt = Engine.Rs(u.SaleRate > 0 ? u.SaleRate : line.Rate),
                 });
             }
             docLines.Add(new DocLine
@@ -116,11 +116,11 @@ public sealed partial class InvoiceDoc : ObservableObject
                 Name = line.Name,
                 Meta = meta,
                 Qty = line.Qty.ToString(),
-                Rate = Engine.Fmt(line.Rate, inr: true),
-                Disc = line.Disc > 0 ? Engine.Fmt(line.Disc, inr: true) : "—",
-                Taxable = Engine.Fmt(line.Taxable, inr: true),
-                Tax = Engine.Fmt(line.Tax, inr: true),
-                LineTotal = Engine.Fmt(line.Total, inr: true),
+                Rate = Engine.Rs(line.Rate),
+                Disc = line.Disc > 0 ? Engine.Rs(line.Disc) : "—",
+                Taxable = Engine.Rs(line.Taxable),
+                Tax = Engine.Rs(line.Tax),
+                LineTotal = Engine.Rs(line.Total),
                 Amount = Engine.Rs(line.Total),
                 Units = onLine,
                 UnitsCaption = onLine.Count + " number" + (onLine.Count == 1 ? "" : "s") + " that went out on this line",
@@ -138,7 +138,7 @@ public sealed partial class InvoiceDoc : ObservableObject
                 Index = (k + 1).ToString(),
                 Mode = (p.Mode.Length > 0 ? p.Mode : "other").ToUpperInvariant(),
                 Reference = care.Length > 0 ? care : "—",
-                Amount = Engine.Fmt(p.Amount, inr: true),
+                Amount = Engine.Rs(p.Amount),
             });
         }
 

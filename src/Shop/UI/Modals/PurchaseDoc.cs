@@ -44,6 +44,21 @@ public sealed partial class PurchaseDoc : ObservableObject
         _say = say;
     }
 
+    /// <summary>Build the page for one purchase, or null when it isn't on file.</summary>
+    public static PurchaseDoc? Build(string? id, ShopData data, PurchasingService purchasing,
+        string by, ShopUser? user, Action close, Action<string, ToastKind> say)
+    {
+        var purchase = data.Purchases.FirstOrDefault(p => p.Id == id);
+        if (purchase is null) return null;
+        var doc = new PurchaseDoc(data, purchasing, purchase, by, user, close, say)
+        {
+            Suppliers = data.Parties.Where(p => p.Type == "supplier").ToList(),
+            TotalNote = "Goods + input GST + freight",
+        };
+        doc.Fill();
+        return doc;
+    }
+
     public string Id => _purchase.Id;
 
     [ObservableProperty]
@@ -209,7 +224,7 @@ public sealed partial class PurchaseDoc : ObservableObject
         // The page stays in edit mode on a failed save, so the user keeps their typed values and
         // sees the service's message.
         var o = _purchasing.Update(_data, _purchase.Id, p, _by);
-        _say(o.Message, o.Ok ? ToastKind.Ok : ToastKind.Bad);
+        _say(o.Message, o.Ok ? ToastKind.Good : ToastKind.Bad);
         if (!o.Ok) return;
 
         Editing = false;

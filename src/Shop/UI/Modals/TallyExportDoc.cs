@@ -1,3 +1,4 @@
+using System.IO;
 using TellaLor.Shop.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

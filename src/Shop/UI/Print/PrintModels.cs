@@ -130,7 +130,7 @@ public sealed class StatementDoc
         var creditSum = Engine.R2(rows.Sum(r => r.Credit));
         // Only affects the customer label: with an invoice or purchase leg present the billed
         // figure is called "billed and charged".
-        var hasBillingLegs = rows.Any(r => r.Kind is Ledger.Kind.Invoice or Ledger.Kind.Purchase);
+        var hasBillingLegs = rows.Any(r => r.Kind is Ledger.Kind.Sale or Ledger.Kind.Purchase);
         // With no rows the closing falls back to the party's stored balance, so a party with an
         // opening balance and no entries still shows it.
         var closing = rows.Count > 0 ? rows[^1].Running : party.Balance;

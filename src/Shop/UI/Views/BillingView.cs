@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TellaLor.Export;
-using TellaLor.Shop.Card;
-using TellaLor.Shop.Catalog;
-using TellaLor.Shop.Data;
-using TellaLor.Shop.Model;
-using TellaLor.Shop.Print;
-using TellaLor.Shop.UI.ViewModels;
 
 namespace TellaLor.Shop.UI.Views;
 

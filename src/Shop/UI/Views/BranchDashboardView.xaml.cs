@@ -1,10 +1,4 @@
 using System.Windows.Controls;
-using TellaLor.Shop.Card;
-using TellaLor.Shop.Catalog;
-using TellaLor.Shop.Data;
-using TellaLor.Shop.Model;
-using TellaLor.Shop.Print;
-using TellaLor.Shop.UI.ViewModels;
 using Microsoft.Data.Sqlite;
 
 namespace TellaLor.Shop.UI.Views;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using TellaLor.Shop.Models;
-using TellaLor.Shop.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using TellaLor.Shop.Models;
-using TellaLor.Shop.Printing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

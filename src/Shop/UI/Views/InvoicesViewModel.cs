@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -158,7 +159,8 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
 
         public string FooterCaption => $"Total of all {_matched.Count} bills shown";
         public string FooterNet => Engine.Rs(Engine.R2(_matched.Sum(i => i.NetPayable)));
-        public string FooterDue => Engine.Fmt(Engine.R2(_matched.Sum(i => i.Due)), blank: true);
+        // Blank when nothing is due, rather than a 0.
+        public string FooterDue => Engine.R2(_matched.Sum(i => i.Due)) is var due && due != 0 ? Engine.Fmt(due) : "";
         public bool HasRows => _matched.Count > 0;
 
         private List<Invoice> Active => _data.Invoices.Where(i => i.Status == "active").ToList();
@@ -409,7 +411,7 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
                 // The amount is rounded to two places before posting, but the range checks above
                 // used the unrounded value.
                 _money.Receive(_data, inv.PartyId, Engine.R2(ReceiveAmount), account, ReceiveMode,
-                    _user?.Name ?? "Owner", ReceiveReference.Trim(), billNo: inv.No);
+                    _user?.Name ?? "Owner", ReceiveReference.Trim(), againstInvoiceNo: inv.No);
             }
             catch (Exception e) when (Refusal(e))
             {
@@ -588,10 +590,15 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
             var text = Uri.EscapeDataString(
                 _data.Company?.Name + " bill " + inv.No + ", amount " + Engine.Rs(inv.NetPayable));
             // The attachment is not part of the link, so only the prefilled text travels with it.
-            if (Urls.Open("https://wa.me/" + number + "?text=" + text))
-            { _say("WhatsApp opening — attach " + Path.GetFileName(path) + " from where it was just saved", ToastKind.Good); return; }
-
-            _say("Could not open WhatsApp. The bill is saved at " + path, ToastKind.Bad);
+            try
+            {
+                Process.Start(new ProcessStartInfo("https://wa.me/" + number + "?text=" + text) { UseShellExecute = true });
+                _say("WhatsApp opening — attach " + Path.GetFileName(path) + " from where it was just saved", ToastKind.Good);
+            }
+            catch (Exception)
+            {
+                _say("Could not open WhatsApp. The bill is saved at " + path, ToastKind.Bad);
+            }
         }
 
         /// <summary>

@@ -70,6 +70,12 @@ namespace TellaLor.Shop.UI.Views
             _contentLoaded = true;
             Uri resourceLocater = new Uri("/SolneTix;component/shop/ui/views/itemsview.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocater);
+            // The markup carries no x:Class, so no connection ids either: its named parts are
+            // handed to Connect here, in the order Connect numbers them.
+            System.Windows.Markup.IComponentConnector connector = this;
+            connector.Connect(1, LogicalTreeHelper.FindLogicalNode(this, "BrandBox"));
+            connector.Connect(2, LogicalTreeHelper.FindLogicalNode(this, "CategoryBox"));
+            connector.Connect(3, LogicalTreeHelper.FindLogicalNode(this, "ChooseItemSheet"));
         }
 
         [DebuggerNonUserCode]

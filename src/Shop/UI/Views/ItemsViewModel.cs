@@ -220,9 +220,9 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
                 Brand = i.Brand,
                 TrackingLabel = i.Tracking.ToUpperInvariant(),
                 Hsn = $"{i.Hsn} · {Engine.Fmt(i.TaxRate)}%",
-                PurchaseRate = Engine.Fmt(i.PurchaseRate, grouped: true),
-                SaleRate = Engine.Fmt(i.SaleRate, grouped: true),
-                Mrp = Engine.Fmt(i.Mrp, grouped: true),
+                PurchaseRate = Engine.Fmt(i.PurchaseRate),
+                SaleRate = Engine.Fmt(i.SaleRate),
+                Mrp = Engine.Fmt(i.Mrp),
             });
         }
 
@@ -523,7 +523,7 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
                 Index = (++n).ToString(),
                 Number = u.NumberOrPending,
                 CameIn = Engine.Dmy(u.InDate),
-                Cost = Engine.Fmt(u.Cost, grouped: true),
+                Cost = Engine.Fmt(u.Cost),
             });
         }
         ItemUnitsCount = onShelf.Count.ToString();

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TellaLor.Shop.Models;
-using TellaLor.Shop.Services;
 using TellaLor.Shop.UI.Print;
 
 namespace TellaLor.Shop.UI.Views;
@@ -42,6 +41,24 @@ public sealed partial class PartiesViewModel : ObservableObject, IHandleShortcut
     List<KhataRow> _khataAll = [];
 
     string _editingId = "";
+
+    public PartiesViewModel(ShopData data, MastersService masters, MoneyService money, ShopUser? user, Action<string, ToastKind> say)
+    {
+        _data = data;
+        _masters = masters;
+        _money = money;
+        _user = user;
+        _say = say;
+        _owed = [];
+        Tabs = [new("customer", "Customers"), new("supplier", "Suppliers")];
+        Rows = [];
+        Khata = [];
+        Cities = [];
+        // Search and City come first: setting Tab refreshes the list, which reads them.
+        Search = "";
+        City = "All cities";
+        Tab = "customer";
+    }
 
     List<Party> OfTab => _data.Parties.Where(p => p.Type == Tab).ToList();
 
@@ -380,7 +397,7 @@ public sealed partial class PartiesViewModel : ObservableObject, IHandleShortcut
             var (word, tone) = Ledger.Meta(r.Kind);
             debits += r.Debit;
             credits += r.Credit;
-            if (r.Kind is Ledger.Kind.Sale or Ledger.Kind.Return) invoiced = true;
+            if (r.Kind is Ledger.Kind.Sale or Ledger.Kind.ReturnIn) invoiced = true;
 
             _khataAll.Add(new KhataRow
             {

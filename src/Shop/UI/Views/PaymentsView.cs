@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using TellaLor.Shop.UI.Infrastructure;
-using TellaLor.Shop.UI.ViewModels;
 
 namespace TellaLor.Shop.UI.Views;
 

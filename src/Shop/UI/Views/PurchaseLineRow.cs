@@ -38,7 +38,7 @@ public sealed partial class PurchaseLineRow : ObservableObject
 
     /// <summary>What the item sells at. The cost defaults to it.</summary>
     public double SaleRate { get; init; }
-    public string SaleRateShown => Engine.Fmt(SaleRate, rupees: true);
+    public string SaleRateShown => Engine.Rs(SaleRate);
 
     /// <summary>The margin left over under sale rate when the bill's cost is typed in.</summary>
     public string MarginNote

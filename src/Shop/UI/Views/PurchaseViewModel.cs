@@ -25,6 +25,30 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
 
     private const int RegisterSize = 10;
 
+    public PurchaseViewModel(ShopData data, PurchasingService buying, ReturnsService returns, MastersService masters,
+        MoneyService money, PurchaseDrafts drafts, ShopUser? user, Action<string, ToastKind> say)
+    {
+        _data    = data;
+        _buying  = buying;
+        _returns = returns;
+        _masters = masters;
+        _money   = money;
+        _drafts  = drafts;
+        _user    = user;
+        _say     = say;
+        // The ids are the modes PayAccount knows; anything else lands on the bank account.
+        PayPills = [new("credit", "Credit"), new("cash", "Cash"), new("bank", "Bank"),
+                    new("upi", "UPI"), new("cheque", "Cheque")];
+        foreach (var pill in PayPills) pill.IsOn = pill.Id == PayMode;
+        // MarkTab labels the last three by position.
+        Tabs = [new("new") { Label = "New Purchase" }, new("drafts"), new("register"), new("debit_notes")];
+        RefreshDrafts();
+        RefreshRegister();
+        RefreshDebitNotes();
+        // A fresh bill, with the supplier's state starting at the shop's own.
+        Clear();
+    }
+
     // ---------------------------------------------------------------- supplier
 
     [ObservableProperty]
@@ -84,7 +108,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
             list.AddRange(_data.Godowns.Where(g => g.Active)
                                .OrderBy(g => g.Name, System.StringComparer.OrdinalIgnoreCase));
 
-            return new ItemsList<Godown>(list);
+            return list;
         }
     }
 

@@ -28,7 +28,7 @@ public sealed partial class ReportsViewModel : ObservableObject
 
     private readonly ShopData _all = null!;
     private readonly PurchasingService _buying;
-    private readonly ShopUser _user;
+    private readonly ShopUser? _user;
     private readonly Action<string, ToastKind> _say;
     private readonly ShopRepository _shop;
     public List<BranchChoice> BranchChoices { get; }
@@ -53,6 +53,36 @@ public sealed partial class ReportsViewModel : ObservableObject
 
     private ShopData _data = null!;
     private Analytics _figures = null!;
+
+    public ReportsViewModel(ShopData all, Analytics figures, PurchasingService buying, ShopUser? user,
+        Action<string, ToastKind> say, ShopRepository shop)
+    {
+        _all = all;
+        _figures = figures;
+        _buying = buying;
+        _user = user;
+        _say = say;
+        _shop = shop;
+        _data = all;
+        Reports =
+        [
+            new("gstr1", "GSTR-1"), new("gstr3b", "GSTR-3B"), new("sales", "Sales Register"),
+            new("purchasereg", "Purchase Register"), new("profit", "Profitability"), new("stock", "Stock Ageing"),
+            new("lowstock", "Low Stock"), new("receivable", "Receivables"), new("audit", "Audit Trail"),
+        ];
+        // This month and the eleven before it, newest first.
+        Months = Enumerable.Range(0, 12).Select(n => DateTime.Today.AddMonths(-n).ToString("yyyy-MM")).ToList();
+        SalesModes = [new("summary", "Summary"), new("detailed", "Detailed")];
+        PurchaseModes = [new("summary", "Summary"), new("detailed", "Detailed")];
+        BranchChoices = Branches.All(all).Select(g => new BranchChoice(g.Id, g.Name)).ToList();
+        // The page opens on the counter's own branch; with no picker it reads the whole book.
+        Branch = BranchChoices.FirstOrDefault(b => b.Id == all.Branch) ?? BranchChoices.FirstOrDefault()!;
+        if (ShowBranchPicker) Scope(Branch.Id);
+        _built = true;
+        MarkReport();
+        MarkModes();
+        Refresh();
+    }
 
     private static string Plural(int count, string one, string many) => $"{count} {(count == 1 ? one : many)}";
     /// <summary>

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using TellaLor.Shop.Commerce;
-using TellaLor.Shop.Craft;
 
 namespace TellaLor.Shop.UI.Views;
 

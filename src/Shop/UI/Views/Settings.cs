@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TellaLor.Shop.Data;
-using TellaLor.Shop.Engine;
 using TellaLor.Shop.UI.Print;
 
 namespace TellaLor.Shop.UI.Views;

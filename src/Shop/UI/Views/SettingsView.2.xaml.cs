@@ -1,7 +1,5 @@
 using TellaLor.Cloud;
-using TellaLor.Cloud.ElecCloudClient;
 using TellaLor.Shop.Models;
-using TellaLor.Shop.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -332,5 +330,5 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
     }
 
     /// <summary>The staff sign-ins kept on the cloud for this shop, made once and kept.</summary>
-    private IStaffLogins StaffServer => _staffLogins ?? (_staffLogins = global::TellaLor.Cloud.StaffLogins.For(_shop));
+    private IStaffLogins StaffServer => _staffLogins ?? (_staffLogins = global::TellaLor.Cloud.CloudSync.For(_shop));
 }

@@ -1,5 +1,4 @@
 using TellaLor.Cloud;
-using TellaLor.Cloud.ElecCloudClient;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TellaLor.Shop.Models;

@@ -1,12 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows.Threading;
-using TellaLor.Shop.Background;
 using TellaLor.Shop.Models;
-using TellaLor.Shop.Printing;
-using TellaLor.Shop.Services;
 using TellaLor.Cloud;
-using TellaLor.Shop.Theme;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

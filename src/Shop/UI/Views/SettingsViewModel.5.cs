@@ -4,10 +4,8 @@ using System.Windows.Media;
 using TellaLor.Cloud;
 using TellaLor.Data;
 using TellaLor.Shop;
-using TellaLor.Shop.Domain;
 using TellaLor.Shop.Models;
 using TellaLor.Shop.UI.Print;
-using TellaLor.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -345,8 +343,8 @@ namespace TellaLor.Shop.UI.Views
             Accent = palette.Accent;
         }
 
-        [ObservableProperty] private string primary;
-        [ObservableProperty] private string accent;
+        [ObservableProperty] private string primary = "";
+        [ObservableProperty] private string accent = "";
 
         public List<Choice> RadiusChoices { get; }
         public List<Choice> FontSizeChoices { get; }

@@ -120,8 +120,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
     public bool StaffIsNew => _editingStaffId.Length == 0;
     public List<Choice> RoleChoices { get; } =
     [
-        new() { Id = "Owner", Name = "Owner · full administration of the shop" },
-        new() { Id = "Cashier", Name = "Cashier · billing, stock and daily work" },
+        new("Owner", "Owner · full administration of the shop"),
+        new("Cashier", "Cashier · billing, stock and daily work"),
     ];
 
     [ObservableProperty] public partial Choice? StaffRole { get; set; }

@@ -328,7 +328,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         // The entry goes in at index 0 so that the local list keeps its newest entry first.
         _data.Audit.Insert(0, audit);
 
-        _shop.Sync(new SyncPayload { Company = c, Settings = s, Audit = new(audit) });
+        _shop.Sync(new SyncPayload { Company = c, Settings = s, Audit = [audit] });
 
         // This counter's own sequence is set to the new number too, so its next bill
         // agrees with the server from the moment the change lands.

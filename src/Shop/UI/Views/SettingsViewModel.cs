@@ -34,6 +34,63 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
     private readonly Action<string, ToastKind> _say; private readonly Action _rebranded, _reloaded; private readonly Action _backupNow;
     private readonly Func<string, bool> _restore;
 
+    // The finance partner and godown open in their drawers.
+    [ObservableProperty] private string financeName = "";
+    [ObservableProperty] private string financeTenures = "";
+    [ObservableProperty] private string financeMdr = "";
+    [ObservableProperty] private string financeSettleDays = "";
+    [ObservableProperty] private string financeLogo = "";
+    [ObservableProperty] private bool financeOpen;
+    [ObservableProperty] private string godownName = "";
+    [ObservableProperty] private string godownAddress = "";
+    [ObservableProperty] private bool godownActive;
+    [ObservableProperty] private bool godownOpen;
+
+    public SettingsViewModel(ShopData data, ShopRepository shop, AccountAdmin accounts, ShopUser? user,
+        Action<string, ToastKind> say, Action rebranded, Action reloaded, Action backupNow, Func<string, bool> restore)
+    {
+        _data = data;
+        _shop = shop;
+        _accounts = accounts;
+        _user = user;
+        _say = say;
+        _rebranded = rebranded;
+        _reloaded = reloaded;
+        _backupNow = backupNow;
+        _restore = restore;
+        _hiddenCan = [];
+        // Blank is "adding", as AddStaff, AddFinance and AddGodown set them.
+        _editingBranchId = _editingStaffId = _editingFinanceId = _editingGodownId = "";
+
+        // MarkTab counts users on the eighth tab.
+        Tabs =
+        [
+            new("shop", "Shop Details"), new("branding", "Branding & Look"), new("tax", "Tax & GST"),
+            new("licence", "Licence"), new("invoice", "Invoice"), new("modules", "Modules"),
+            new("bank", "Bank & UPI"), new("users", "Users & Roles"), new("database", "Database & Backup"),
+            new("version", "Version"),
+        ];
+        // The first is the house colours ThemePainter falls back to.
+        Palettes =
+        [
+            new("Ink & Brass", "#10303C", "#9A7434", "The house colours"),
+            new("Ocean", "#0F4C75", "#3282B8", "Deep and light blue"),
+            new("Forest", "#1E4D2B", "#C7A34B", "Green with gold"),
+            new("Plum", "#4A2545", "#D98E04", "Plum with amber"),
+        ];
+        // Ids are what ThemePainter, the shell and the bill read back; a blank stored value takes
+        // the first choice.
+        RadiusChoices = [new("8px", "Standard"), new("4px", "Sharp", "sharp", "compact"), new("12px", "Rounded", "rounded", "round", "soft")];
+        FontSizeChoices = [new("13px", "13 px"), new("14px", "14 px"), new("16px", "16 px"), new("18px", "18 px")];
+        SidebarChoices = [new("expanded", "Expanded"), new("collapsed", "Collapsed")];
+        SchemeChoices = [new("regular", "Regular"), new("composition", "Composition")];
+        HsnChoices = [new("0", "Not checked"), new("4", "4 digits"), new("6", "6 digits"), new("8", "8 digits")];
+        FilingChoices = [new("QRMP", "Quarterly (QRMP)"), new("Monthly", "Monthly")];
+        TemplateChoices = [new("plain", "A4 Plain"), new("premium", "A4 Premium"), new("80mm", "80mm Thermal")];
+        CopiesChoices = [new("1", "1 copy"), new("2", "2 copies"), new("3", "3 copies")];
+        Load();
+    }
+
     /// <summary>Whose groups can be ticked and which branches they work at. An Owner reaches every part of the till and every branch before this was asked, so a tick beside one would say more access than is given.</summary>
     public bool ShowStaffAccess => StaffLogins && !Roles.HasAtLeast(StaffRole?.Id ?? "Cashier", "Owner");
     public bool StaffIsAnOwner => StaffLogins && Roles.HasAtLeast(StaffRole?.Id ?? "Cashier", "Owner");
