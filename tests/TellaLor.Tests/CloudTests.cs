@@ -1,22 +1,154 @@
+using TellaLor.Cloud;
+using TellaLor.Shop;
 using TellaLor.Shop.Models;
 
 namespace TellaLor.Tests;
 
 public class CloudTests
 {
+    static Item Phone(string id, string name) => new() { Id = id, Name = name, Brand = "Samsung", Model = name };
+
     [Fact]
-    public void A_counter_joins_an_empty_shop_and_a_second_counter_brings_its_books_down()
+    public void A_counter_joins_an_empty_shop_its_bill_takes_the_servers_number_and_a_second_counter_brings_the_books_down()
     {
         using var server = Counter.Server();
         using var first = new Counter(server, "counter-1").Open();
+        var placeholder = BillNumbers.For("INV-", 4);
         first.Shop.Sync(new SyncPayload
         {
-            Items = Delta<Item>.Of(new Item { Id = "I1", Name = "Galaxy A15", Brand = "Samsung" }),
+            Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")),
             Parties = Delta<Party>.Of(new Party { Id = "P1", Type = "customer", Name = "Asha" }),
+            Invoices = Delta<Invoice>.Of(new Invoice { Id = placeholder, No = placeholder, Date = "2026-12-13", PartyId = "P1", GrandTotal = 14999 }),
         });
+        Assert.Equal("INV-0001", Assert.Single(first.Data.Invoices).No);
 
+        // A fresh counter (or this one after a restart) starts from empty in-memory books.
         using var second = new Counter(server, "counter-2").Open();
-        Assert.Equal("Galaxy A15", Assert.Single(second.Data.Items).Name);
-        Assert.Equal("Asha", Assert.Single(second.Data.Parties).Name);
+        var books = second.Data;
+        Assert.Equal("Galaxy A15", Assert.Single(books.Items).Name);
+        Assert.Equal("Asha", Assert.Single(books.Parties).Name);
+        Assert.Equal("INV-0001", Assert.Single(books.Invoices).No);
+    }
+
+    [Fact]
+    public void A_save_while_the_server_is_down_is_refused_and_leaves_the_books_as_they_were()
+    {
+        var server = Counter.Server();
+        using var counter = new Counter(server).Open();
+        server.Dispose();
+
+        var refused = Assert.Throws<NotSavedException>(() => counter.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")) }));
+        Assert.True(refused.Offline);
+        Assert.Empty(counter.Data.Items);
+    }
+
+    /// <summary>Lets every request reach the server, then loses its answers while <see cref="Losing"/> is set.</summary>
+    sealed class LostAnswers() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        public bool Losing { get; set; }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var answer = await base.SendAsync(request, cancellationToken);
+            if (Losing) { answer.Dispose(); throw new TaskCanceledException("The answer never came."); }
+            return answer;
+        }
+    }
+
+    [Fact]
+    public void A_change_whose_answer_never_came_is_sent_again_and_stored_once()
+    {
+        using var server = Counter.Server();
+        var line = new LostAnswers();
+        using var counter = new Counter(server, "counter-1", line: line).Open();
+
+        line.Losing = true;
+        var unsure = Assert.Throws<NotSavedException>(() => counter.Shop.Sync(new SyncPayload
+        {
+            Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")),
+            Audit = [new AuditEntry { Date = "2026-12-13", User = "owner", Module = "Items", Action = "Added Galaxy A15" }],
+        }));
+        Assert.True(unsure.Offline);
+        Assert.True(counter.Sync.Now().Unsure);
+
+        line.Losing = false;
+        Assert.True(counter.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        Assert.False(counter.Sync.Now().Unsure);
+
+        // Sent four times under one id, the change stands once on the server.
+        using var other = new Counter(server, "counter-2").Open();
+        Assert.Single(other.Data.Items);
+        Assert.Single(other.Data.Audit);
+    }
+
+    sealed class Days(DateTimeOffset start) : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; } = start;
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    [Fact]
+    public void A_copy_of_the_books_is_listed_and_put_back_and_every_counter_comes_back_to_it()
+    {
+        var days = new Days(new DateTimeOffset(2026, 12, 12, 9, 0, 0, TimeSpan.Zero));
+        using var server = Counter.Server(days);
+        using var first = new Counter(server, "counter-1").Open();
+        using var second = new Counter(server, "counter-2").Open();
+        first.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")) });
+
+        // The first change of the next day keeps a copy of the books as they stood.
+        days.Now = days.Now.AddDays(1);
+        first.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I2", "Redmi 13")) });
+        var copy = Assert.Single(first.Sync.CopiesAsync().GetAwaiter().GetResult(), c => c.Kind == "daily");
+
+        Assert.True(first.Sync.RestoreCopyAsync(copy.Id).GetAwaiter().GetResult().Ok);
+        Assert.Equal(["I1"], first.Data.Items.Select(i => i.Id));
+
+        Assert.True(second.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        Assert.Equal(["I1"], second.Data.Items.Select(i => i.Id));
+    }
+
+    [Fact]
+    public void A_wrong_shop_key_is_refused()
+    {
+        using var server = Counter.Server();
+        using var counter = new Counter(server, key: "not-the-key");
+        var outcome = counter.Sync.RunAsync().GetAwaiter().GetResult();
+        Assert.False(outcome.Ok);
+        Assert.False(outcome.Offline);
+        Assert.Throws<NotSavedException>(() => counter.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")) }));
+    }
+
+    [Fact]
+    public async Task A_staff_login_waits_on_its_code_until_confirmed_and_the_code_can_be_sent_again()
+    {
+        using var server = Counter.Server();
+        using var counter = new Counter(server).Open();
+        IStaffLogins staff = counter.Sync;
+
+        var invited = await staff.InviteManagerAsync("Ravi", "ravi@shop.example", "Counter@123", "MAIN");
+        Assert.Equal("PendingOtp", invited.Status);
+        await staff.ResendStaffCodeAsync(invited.Id);
+        await Assert.ThrowsAsync<ElecCloudException>(() => staff.ConfirmStaffAsync(invited.Id, "000000"));
+
+        var confirmed = await staff.ConfirmStaffAsync(invited.Id, server.CodeFor(invited.Id)!);
+        Assert.NotEqual("PendingOtp", confirmed.Status);
+        Assert.Equal("Ravi", Assert.Single(await staff.StaffAsync(), s => s.Id == invited.Id).Name);
+    }
+
+    [Fact]
+    public async Task A_model_shared_by_one_counter_is_found_by_another()
+    {
+        using var server = Counter.Server();
+        using var first = new Counter(server, "counter-1").Open();
+        using var second = new Counter(server, "counter-2").Open();
+        IModelMaster shared = first.Sync, searched = second.Sync;
+
+        await shared.ShareAsync(new Item { Name = "Galaxy A15 5G", Brand = "Samsung", Model = "A15 5G", Category = "Mobile", Hsn = "8517", TaxRate = 18 });
+        await shared.ShareAsync(new Item { Name = "Galaxy A15 5G", Brand = "Samsung", Model = "A15 5G", Category = "Mobile" });
+
+        var found = Assert.Single(await searched.SearchAsync("a15"));
+        Assert.Equal(("Samsung", "A15 5G", 18.0), (found.Brand, found.Model, found.TaxRate));
+        Assert.Empty(await searched.SearchAsync("iphone"));
     }
 }

@@ -19,9 +19,9 @@ internal sealed class Counter : IDisposable
     public TellaLor.Data.AppDatabase Db => _books.Db;
     public CloudSync Sync { get; }
 
-    public Counter(ElecCloudServer server, string installId = "counter-1", string? key = null)
+    public Counter(ElecCloudServer server, string installId = "counter-1", string? key = null, HttpMessageHandler? line = null)
     {
-        Sync = new CloudSync(Shop, Http, ElecCloudClient.RootOf(server.Root), installId,
+        Sync = new CloudSync(Shop, line is null ? Http : new HttpClient(line), ElecCloudClient.RootOf(server.Root), installId,
             () => new CloudKeyStore.Held(key ?? server.ShopKey, server.ShopId.ToString()));
         Shop.RequireOnline = true;
         Shop.Online = Sync.Write;
@@ -41,5 +41,6 @@ internal sealed class Counter : IDisposable
     public void Dispose() => _books.Dispose();
 
     /// <summary>The replacement server on a free port of this machine.</summary>
-    public static ElecCloudServer Server() => ElecCloudServer.Start("http://127.0.0.1:0", "shop-key-" + Guid.NewGuid().ToString("N"));
+    public static ElecCloudServer Server(TimeProvider? clock = null) =>
+        ElecCloudServer.Start("http://127.0.0.1:0", "shop-key-" + Guid.NewGuid().ToString("N"), clock);
 }
