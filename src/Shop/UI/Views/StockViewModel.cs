@@ -201,8 +201,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
     public string AdjAfterLabel => AdjEnd.ToString();
     public bool AdjGoesDown => AdjEnd < AdjStart;
     /// <summary>
-    /// Going below zero is shown in the form, but this flag does not block the save. SaveAdjustment
-    /// only checks the quantity and the reason.
+    /// Going below zero is shown in the form, and SaveAdjustment refuses it.
     /// </summary>
     public bool AdjTooMany => AdjEnd < 0;
     public string AdjWhere => AdjItem + ", at " + PlaceName(_data.Branch);
@@ -1111,6 +1110,11 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
         if (AdjQty <= 0)
         {
             _say("How many?", ToastKind.Bad);
+            return;
+        }
+        if (AdjTooMany)
+        {
+            _say(AdjTooManyLine, ToastKind.Bad);
             return;
         }
         if (AdjReason.Trim().Length == 0)
