@@ -174,10 +174,9 @@ public static partial class BulkImport
                 continue;
             }
 
-            // Only digits and dots are accepted, so "1,200" or "1 200" falls back to the item's
-            // purchase rate.
-            var rateOk = c3.Length > 0 && Number().IsMatch(c3);
-            // A value such as "1.2.3" passes the pattern but makes double.Parse throw.
+            // Only digits and dots are accepted, so "1,200", "1 200" or "1.2.3" falls back to the
+            // item's purchase rate.
+            var rateOk = c3.Length > 0 && Number().IsMatch(c3) && double.TryParse(c3, NumberStyles.Float, Inv, out _);
             var rate   = rateOk ? double.Parse(c3, Inv) : double.NaN;
             if (!byItem.TryGetValue(item.Id, out var draft))
             {

@@ -114,7 +114,7 @@ public sealed class PurchasingService
             // The supplier row is a copy carrying the new balance, so the in-memory party stays
             // unchanged until Sync has run; it is updated further down.
             partyRows.Add(new Party { Id = supplier.Id, Type = supplier.Type, Name = supplier.Name, Mobile = supplier.Mobile,
-                Address = supplier.Address, City = supplier.City, Pin = supplier.Pin, State = supplier.State,
+                Email = supplier.Email, Address = supplier.Address, City = supplier.City, Pin = supplier.Pin, State = supplier.State,
                 StateCode = supplier.StateCode, Gstin = supplier.Gstin, Opening = supplier.Opening, Balance = nextBalance,
                 CreditLimit = supplier.CreditLimit, WalkIn = supplier.WalkIn, Draft = supplier.Draft });
         }
@@ -332,6 +332,12 @@ public sealed class PurchasingService
                 level.Qty += row.Qty;
                 // The count re-costs this product: the rate the shop carries it at.
                 level.AvgCost = row.Cost;
+                // The branch's row in the per-place list follows, as StockOpsService.Adjust keeps it,
+                // so the shelf and a transfer read the opening count at once.
+                StockQtyRow? all = data.StockQtyAll.FirstOrDefault(r => r.ItemId == row.ItemId && r.GodownId == data.Branch);
+                if (all is null) data.StockQtyAll.Add(all = new StockQtyRow { ItemId = row.ItemId, GodownId = data.Branch });
+                all.Qty = level.Qty;
+                all.AvgCost = level.AvgCost;
                 stockRows.Add(new StockQtyRow { ItemId = row.ItemId, Qty = level.Qty, AvgCost = level.AvgCost });
                 continue;
             }

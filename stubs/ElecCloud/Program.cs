@@ -160,7 +160,7 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
             }
         }
 
-        public object Push(PushBody body)
+        public IResult Push(PushBody body)
         {
             lock (_lock)
             {
@@ -170,6 +170,9 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
                 {
                     if (!_held.TryGetValue((body.InstallId, change.Id), out var given))
                     {
+                        // A handset number stands on one unit only, as on every counter's books.
+                        if (NumberTaken(change.Payload) is { } taken)
+                            return Results.Conflict(new { error = $"{taken} is already on another handset in the shop's books." });
                         var today = DateOnly.FromDateTime(Now);
                         if (today != _copiedOn && _rows.Values.Any(r => !r.Deleted)) TakeCopy("daily");
                         _copiedOn = today;
@@ -181,8 +184,22 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
                     applied.Add(change.Id);
                     foreach (var (placeholder, number) in given) numbers[placeholder] = number;
                 }
-                return new { applied, version = _version, epoch = _epoch, numbers };
+                return Results.Ok(new { applied, version = _version, epoch = _epoch, numbers });
             }
+        }
+
+        /// <summary>The first IMEI or serial of the change's handsets that another unit already holds.</summary>
+        private string? NumberTaken(JsonObject? payload)
+        {
+            foreach (var unit in payload?["stockUnits"]?["upsert"] as JsonArray ?? [])
+                foreach (var field in new[] { "imei1", "imei2", "serial" })
+                {
+                    var number = Str(unit?[field]);
+                    if (number.Length > 0 && _rows.Values.Any(r => r.Table == "stockUnits" && !r.Deleted
+                            && Str(r.Data?["id"]) != Str(unit?["id"]) && Str(r.Data?[field]) == number))
+                        return number;
+                }
+            return null;
         }
 
         /// <summary>Every placeholder in every string of the change becomes the next number of its lead.</summary>

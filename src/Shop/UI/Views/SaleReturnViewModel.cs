@@ -30,6 +30,7 @@ public sealed partial class SaleReturnViewModel : ObservableObject
         _returns = returns;
         _user = user;
         _say = say;
+        RefreshRecent();
     }
 
     // ---------------- find the bill ----------------
@@ -170,7 +171,11 @@ public sealed partial class SaleReturnViewModel : ObservableObject
         if (Reason.Trim().Length == 0) { _say("A credit note needs a reason", ToastKind.Bad); return; }
 
         // Reason is trimmed both for the check above and for what is stored, so the two agree.
-        var credit = _returns.CreditNote(_data, ChosenNo, indexes, Reason.Trim(), RefundMode, _user?.Name ?? "Cashier");
+        // The counter asks for the money back by the way chosen; the service pays back only what the
+        // bill still holds in cash and puts the rest on the customer's account.
+        var via = RefundMode switch { "UPI" => "upi", "NEFT / IMPS" or "Card" => "bank", _ => "cash" };
+        var credit = _returns.CreditNote(_data, ChosenNo, indexes, Reason.Trim(), ReturnsService.RefundModes.Cash,
+                                         _user?.Name ?? "Cashier", via);
         // A null result means nothing was written; the ticks and reason stay so staff can retry.
         if (credit is null) { _say("That return could not be written", ToastKind.Bad); return; }
 
