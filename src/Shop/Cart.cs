@@ -41,14 +41,19 @@ public sealed class Cart
     public double Exchange { get; set; }
     public string ExchangeNote { get; set; } = "";
 
-    public Dictionary<string, double> Pay { get; } = [];
+    // Every mode has its key from the start: the payment rows, the credit left on the bill and a
+    // corrected bill's legs are all read by mode.
+    public Dictionary<string, double> Pay { get; } = new()
+    {
+        ["cash"] = 0, ["upi"] = 0, ["card"] = 0, ["cheque"] = 0, ["bank"] = 0, ["credit"] = 0, ["finance"] = 0,
+    };
     public PaymentRefs Ref { get; } = new();
     public string? UpiAccountId { get; set; }
     public string? BankAccountId { get; set; }
     public int CreditDays { get; set; }
-    public string Settle { get; set; } = "auto";
+    public string Settle { get; set; } = "full";
 
-    public string Mode { get; set; } = "sale";
+    public string Mode { get; set; } = "cash";
 
     /// <summary>The cash amount actually entered.</summary>
     public double Now { get; set; }

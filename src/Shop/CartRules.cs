@@ -302,7 +302,7 @@ public sealed class CartRules(ShopData data)
             {
                 Mode = mode,
                 Amount = amount,
-                AccountId = mode switch { "cash" => "A1", "upi" => cart.UpiAccountId, "card" => "A4", "cheque" => "A5", "bank" => cart.BankAccountId, _ => "" },
+                AccountId = mode switch { "cash" => "A1", "upi" => cart.UpiAccountId ?? "A3", "card" => "A4", "cheque" => "A5", "bank" => cart.BankAccountId ?? "A2", _ => "" },
             };
             switch (mode)
             {

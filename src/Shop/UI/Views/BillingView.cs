@@ -124,7 +124,11 @@ public sealed partial class BillLine:ObservableObject{
     /// </summary>
     public double Rate{get=>_line.Rate;set{_line.Rate=Math.Max(0,value);_screen.Recalc();}}
 
-    public double Disc{get=>_line.Disc;set{_line.Disc=Math.Max(0,value);_screen.Recalc();}}
+    /// <summary>
+    /// The discount goes through the cart rules, which hold it under the cashier's cap, so the
+    /// box is told to read back what was kept.
+    /// </summary>
+    public double Disc{get=>_line.Disc;set{_screen.SetDiscount(_line,value);OnPropertyChanged();}}
 }
 
 /// <summary>

@@ -636,6 +636,13 @@ namespace TellaLor.Shop.UI.Views
             ? $"Owes {Engine.Rs(Buyer.Balance)} of a {Engine.Rs(Buyer.CreditLimit)} credit limit"
             : $"Owes {Engine.Rs(Buyer.Balance)} · no credit limit set";
 
+        /// <summary>A line's discount as typed, held under the cashier's cap by the cart rules.</summary>
+        internal void SetDiscount(CartLine line, double disc)
+        {
+            Report(_rules.SetLineDiscount(Cart, Cart.Lines.IndexOf(line), disc, _user));
+            Recalc();
+        }
+
         // ---------- Recalculation ----------
         public void Recalc()
         {
