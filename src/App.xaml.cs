@@ -43,6 +43,9 @@ public partial class App : System.Windows.Application
         // open on one App at once.
         Db?.Dispose();
         PortablePaths.UseBooks(folder);
+        // The folder opened becomes the current shop in shops.json, so the next start and the
+        // shop chooser find it.
+        KnownShops.Remember(folder);
         Db = AppDatabase.OpenForEdition();
         Licence = new ActivationService(Db);
         // The device identity is read from the new database before the verdict is applied, because

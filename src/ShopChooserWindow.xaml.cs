@@ -72,7 +72,8 @@ public partial class ShopChooserWindow : System.Windows.Window
 
     private void Cancel(object sender, RoutedEventArgs e) => DialogResult = false;
 
-    private sealed record Row(KnownShop Shop, bool IsHere)
+    // Public, because the list's bindings read its properties.
+    public sealed record Row(KnownShop Shop, bool IsHere)
     {
         public string Name => Shop.Name;
         public string Folder => Shop.Folder;

@@ -61,7 +61,7 @@ public static class PageCatalog
             "Current inventory valuation, ageing and reorder alerts · F3"),
         new ShopPage(Imei, "◫", "IMEI search", "IMEI & serial search",
             "Complete handset lifecycle, warranty and sales trace · F9",
-            Shortcut: "F4"),
+            Shortcut: "F9"),
         new ShopPage(Items, "▧", "Item Master", "Item Master",
             "Add, edit, import and export your items · models from the Valvidor master · duplicates merged"),
         new ShopPage(Payments, "▨", "Payments", "Payments",

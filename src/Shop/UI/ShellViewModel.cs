@@ -158,6 +158,9 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     private void StartBackups()
     {
+        // Once a minute is close enough to the set time; BackupIfDue takes at most one a day.
+        _backupClock = new DispatcherTimer(TimeSpan.FromMinutes(1), DispatcherPriority.Background, BackupClockTicked, Dispatcher.CurrentDispatcher);
+        _backupClock.Start();
     }
 
     private void BackupClockTicked(object? sender, EventArgs e)
@@ -336,8 +339,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     public void Open(string pageId)
     {
         var page = PageCatalog.Find(pageId);
-        // A staff login sees only what its role is owed.
-        if (CurrentUser != null && !PageCatalog.IsAllowed(CurrentUser.Role, page.Id))
+        // A staff login opens only what it was given - the same check the rail is built by.
+        if (CurrentUser != null && !PageCatalog.IsAllowed(CurrentUser, page.Id))
         {
             Toast($"A {CurrentUser.Role.ToLowerInvariant()} login cannot open that screen", ToastKind.Bad);
             return;
@@ -441,7 +444,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     /// Unhooks the static Access and Updates events. Without that, those static events would keep
     /// this shell alive after its window closes.
     /// </summary>
-    public void Dispose() { Access.Changed -= AccessChanged; Updates.Changed -= AccessChanged; _cloudClock?.Stop(); GC.SuppressFinalize(this); }
+    public void Dispose() { Access.Changed -= AccessChanged; Updates.Changed -= AccessChanged; _cloudClock?.Stop(); _backupClock?.Stop(); GC.SuppressFinalize(this); }
 
     public void Toast(string message, ToastKind kind = ToastKind.Good)
     {
@@ -475,6 +478,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         catch (Exception ex) { Toast("Saved, but could not print: " + ex.Message, ToastKind.Bad); }
     }
 
+    [RelayCommand]
     public void Dismiss(Toast toast) => Toasts.Remove(toast);
 
     /// <summary>Set when the server could not be reached; OfflineLine says since when.</summary>
