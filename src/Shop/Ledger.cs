@@ -68,11 +68,11 @@ public static class Ledger
 
         string NameOf(string id) => items.GetValueOrDefault(id)?.Name ?? id;
 
-        // A positive opening goes in as a debit and a negative one as a credit of its size, so an
-        // opening of -250 shows 0 debit and 250 credit. The running sum only reads it the right
-        // way for a customer; on the supplier side a positive opening lowers the balance.
+        // A positive opening is owed on the account: a debit for a customer (owes the shop), a
+        // credit for a supplier (the shop owes it); a negative one goes on the other side.
+        var owedSide = party.Type == "customer" ? party.Opening : -party.Opening;
         if (party.Opening != 0) raw.Add((party.Date(data), "OPENING", "Opening balance brought forward", Kind.Opening,
-            party.Opening > 0 ? party.Opening : 0, party.Opening < 0 ? Math.Abs(party.Opening) : 0, new List<Line>()));
+            owedSide > 0 ? owedSide : 0, owedSide < 0 ? Math.Abs(owedSide) : 0, new List<Line>()));
 
         if (party.Type == "customer")
         {

@@ -33,9 +33,9 @@ public sealed class MoneyService
         var owed = amount;
         var clears = new System.Collections.Generic.List<PaymentAllocation>();
         var cleared = new System.Collections.Generic.List<Invoice>();
-        // Bills are taken in list order, and only those still due. With no bill named, 700 against
-        // bills due 500 and 400 clears 500 and 200 and leaves 200 due on the second.
-        foreach (var invoice in data.Invoices.Where(i => i.PartyId == partyId && i.Due > 0 && (againstInvoiceNo == null || i.No == againstInvoiceNo)))
+        // Bills are taken in list order, and only active ones still due. With no bill named, 700
+        // against bills due 500 and 400 clears 500 and 200 and leaves 200 due on the second.
+        foreach (var invoice in data.Invoices.Where(i => i.PartyId == partyId && i.Status == "active" && i.Due > 0 && (againstInvoiceNo == null || i.No == againstInvoiceNo)))
         {
             // Money left after every due bill is cleared stays unallocated, but the full amount
             // still lowers the tab and fills the account.
@@ -72,14 +72,14 @@ public sealed class MoneyService
         // bouncing the same cheque twice returns false and changes nothing.
         var parcel = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
         if (invoice == null || parcel == null) return false;
+        // The cheque leaves the account it was held in (cheques in hand) for the account given here.
+        var held = Move(data, parcel.AccountId, -parcel.Amount);
         parcel.Status = "cleared";
         parcel.AccountId = accountId;
         parcel.ClearedOn = on;
-        // The cheque amount is added to the account given here. This method does not take it out
-        // of the cheques-in-hand account.
         var places = Move(data, accountId, parcel.Amount);
         Write(data, null, by, "Cheque " + reference + " cleared for " + invoiceNo, "", 
-              new System.Collections.Generic.List<Models.Invoice> { invoice }, null, places);
+              new System.Collections.Generic.List<Models.Invoice> { invoice }, null, places, held);
         return true;
     }
 
@@ -168,7 +168,7 @@ public sealed class MoneyService
         return place;
     }
 
-    private PaymentTransaction Write(ShopData data, PaymentTransaction? transaction, string by, string action, string reason, System.Collections.Generic.List<Models.Invoice> invoices, Models.Party? party, Models.PaymentAccount? account)
+    private PaymentTransaction Write(ShopData data, PaymentTransaction? transaction, string by, string action, string reason, System.Collections.Generic.List<Models.Invoice> invoices, Models.Party? party, Models.PaymentAccount? account, Models.PaymentAccount? from = null)
     {
         if (transaction != null) data.Payments.Insert(0, transaction);
         var entry = new Models.AuditEntry { Date = Engine.Today, User = by, Module = "Payment", Action = action, Reason = reason };
@@ -177,7 +177,7 @@ public sealed class MoneyService
         {
             Invoices = new Delta<Invoice> { Upsert = invoices },
             Parties = new Delta<Party> { Upsert = party != null ? [party] : [] },
-            Accounts = new Delta<PaymentAccount> { Upsert = account != null ? [account] : [] },
+            Accounts = new Delta<PaymentAccount> { Upsert = [.. new[] { from, account }.OfType<PaymentAccount>().Distinct()] },
             Payments = new Delta<PaymentTransaction> { Upsert = transaction != null ? [transaction] : [] },
             Audit = [entry],
         });

@@ -277,8 +277,8 @@ public sealed partial class PartiesViewModel : ObservableObject, IHandleShortcut
     {
         if (ReceiptAmount <= 0) { _say("How much came in?", ToastKind.Bad); return; }
 
-        // Cash into the till; anything else into the named account.
-        var account = ReceiptMode == "cash" ? "A1" : "A3";
+        // Cash into the till, a card into the card account, the UPI apps into the UPI account.
+        var account = ReceiptMode == "cash" ? "A1" : ReceiptMode == "card" ? "A4" : "A3";
         _money.Receive(_data, _khataPartyId, ReceiptAmount, account, ReceiptMode,
             _user?.Name ?? "Counter");
         ReceiptAmount = 0;
