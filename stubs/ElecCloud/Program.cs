@@ -219,7 +219,7 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
             }
         }
 
-        /// <summary>One past the last number given under the lead, and past any bill the books already hold under it.</summary>
+        /// <summary>One past the last number given under the lead, and past any bill the books already hold under it, from the shop's opening number on.</summary>
         private string NextNumber(string lead, int pad)
         {
             var inBooks = _rows.Values
@@ -231,6 +231,10 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
                 .DefaultIfEmpty(0)
                 .Max();
             var next = Math.Max(_lastNumber.GetValueOrDefault(lead), inBooks) + 1;
+            // An opening number the shop set for the lead (settings.invoice.startAt) only lifts the series.
+            if (_rows.GetValueOrDefault(("settings", "settings"))?.Data?["invoice"]?["startAt"]?[lead] is JsonValue start
+                && start.TryGetValue(out int opening))
+                next = Math.Max(next, opening);
             _lastNumber[lead] = next;
             return lead + next.ToString().PadLeft(pad, '0');
         }

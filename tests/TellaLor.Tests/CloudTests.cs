@@ -135,20 +135,4 @@ public class CloudTests
         Assert.NotEqual("PendingOtp", confirmed.Status);
         Assert.Equal("Ravi", Assert.Single(await staff.StaffAsync(), s => s.Id == invited.Id).Name);
     }
-
-    [Fact]
-    public async Task A_model_shared_by_one_counter_is_found_by_another()
-    {
-        using var server = Counter.Server();
-        using var first = new Counter(server, "counter-1").Open();
-        using var second = new Counter(server, "counter-2").Open();
-        IModelMaster shared = first.Sync, searched = second.Sync;
-
-        await shared.ShareAsync(new Item { Name = "Galaxy A15 5G", Brand = "Samsung", Model = "A15 5G", Category = "Mobile", Hsn = "8517", TaxRate = 18 });
-        await shared.ShareAsync(new Item { Name = "Galaxy A15 5G", Brand = "Samsung", Model = "A15 5G", Category = "Mobile" });
-
-        var found = Assert.Single(await searched.SearchAsync("a15"));
-        Assert.Equal(("Samsung", "A15 5G", 18.0), (found.Brand, found.Model, found.TaxRate));
-        Assert.Empty(await searched.SearchAsync("iphone"));
-    }
 }

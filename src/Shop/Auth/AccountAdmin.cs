@@ -52,6 +52,13 @@ public sealed class AccountAdmin
         {
             users.Add(RowMapper.ToUserDetail(reader));
         }
+        reader.Close();
+
+        // The branches each works at, which the staff drawer ticks and SetAccess writes.
+        using var branches = Sql.Command(_connection, "SELECT user_id, godown_id FROM user_branches ORDER BY godown_id");
+        using var rows = branches.ExecuteReader();
+        while (rows.Read())
+            users.FirstOrDefault(u => u.Id == Sql.Str(rows, "user_id"))?.Branches.Add(Sql.Str(rows, "godown_id"));
 
         return users;
     }

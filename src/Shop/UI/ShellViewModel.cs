@@ -271,11 +271,11 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         return page.Id switch
         {
             "dashboard"   => BranchDashboard(),
-            "branches"    => new BranchesView { DataContext = new SettingsViewModel(Data, _shop, _accounts, CurrentUser, Toast, Rebrand, ReloadBooks, () => TakeBackup(), RestoreBackup) },
+            "branches"    => new BranchesView { DataContext = SettingsModel() },
             "staff"       => SettingsOn("users"),
             "salereturn"  => new SaleReturnView { DataContext = new SaleReturnViewModel(Data, new ReturnsService(_shop), CurrentUser, Toast) },
             "reports"     => new ReportsView { DataContext = new ReportsViewModel(Data, Figures, new PurchasingService(_shop), CurrentUser, Toast, _shop) },
-            "settings"    => new SettingsView { DataContext = new SettingsViewModel(Data, _shop, _accounts, CurrentUser, Toast, Rebrand, ReloadBooks, () => TakeBackup(), RestoreBackup) },
+            "settings"    => new SettingsView { DataContext = SettingsModel() },
             "purchase"    => new PurchaseView { DataContext = new PurchaseViewModel(Data, new PurchasingService(_shop), new ReturnsService(_shop), new MastersService(_shop), new MoneyService(_shop), _drafts, CurrentUser, Toast) },
             "payments"    => new PaymentsView { DataContext = new PaymentsViewModel(Data, new MoneyService(_shop), CurrentUser, Today, Toast) },
             "parties"     => new PartiesView  { DataContext = new PartiesViewModel (Data, new MastersService(_shop), new MoneyService(_shop), CurrentUser, Toast) },
@@ -304,6 +304,17 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // dashboard, not in the workspace header, so nothing else would say which shop every number now reads.
         dash.Changed += () => { OnPropertyChanged(nameof(Sub)); OnPropertyChanged(nameof(ShopWhere)); };
         return new BranchDashboardView { DataContext = dash };
+    }
+
+    /// <summary>
+    /// The settings model, on the shell's own server link when there is one, so a restore of a
+    /// server copy and the 45-second refresh never run at once.
+    /// </summary>
+    private SettingsViewModel SettingsModel()
+    {
+        var settings = new SettingsViewModel(Data, _shop, _accounts, CurrentUser, Toast, Rebrand, ReloadBooks, () => TakeBackup(), RestoreBackup);
+        if (_sync != null) settings.UseCloudSync(_sync);
+        return settings;
     }
 
     private object SettingsOn(string tab)

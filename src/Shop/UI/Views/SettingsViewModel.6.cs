@@ -98,6 +98,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         _data.Users.AddRange(users.Select(a => new ShopUser
         {
             Id = a.Id, Name = a.Name, Username = a.Username, Email = a.Email, Role = a.Role, Active = a.Active, Last = a.Last,
+            Can = a.Can, Branches = a.Branches,
         }));
         foreach (ShopUserDetail a in users)
             Staff.Add(new StaffRow
