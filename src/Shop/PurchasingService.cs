@@ -332,12 +332,7 @@ public sealed class PurchasingService
                 level.Qty += row.Qty;
                 // The count re-costs this product: the rate the shop carries it at.
                 level.AvgCost = row.Cost;
-                // The branch's row in the per-place list follows, as StockOpsService.Adjust keeps it,
-                // so the shelf and a transfer read the opening count at once.
-                StockQtyRow? all = data.StockQtyAll.FirstOrDefault(r => r.ItemId == row.ItemId && r.GodownId == data.Branch);
-                if (all is null) data.StockQtyAll.Add(all = new StockQtyRow { ItemId = row.ItemId, GodownId = data.Branch });
-                all.Qty = level.Qty;
-                all.AvgCost = level.AvgCost;
+                data.KeepBranchRow(row.ItemId, level);
                 stockRows.Add(new StockQtyRow { ItemId = row.ItemId, Qty = level.Qty, AvgCost = level.AvgCost });
                 continue;
             }

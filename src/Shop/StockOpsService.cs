@@ -39,12 +39,8 @@ public sealed class StockOpsService
         // A reduction larger than the stock stops at zero, while the adjustment line still records
         // the quantity asked for, so the line and the change can differ.
         level.Qty = Math.Max(0, level.Qty + (type == "add" ? qty : -qty));
-        // The branch's own row in the per-place list is kept equal to the level, as a transfer
-        // keeps it, so the shelf and the next transfer read the corrected count.
-        StockQtyRow? row = data.StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == data.Branch);
-        if (row is null) data.StockQtyAll.Add(row = new StockQtyRow { ItemId = itemId, GodownId = data.Branch });
-        row.Qty = level.Qty;
-        row.AvgCost = level.AvgCost;
+        // The branch's own row in the per-place list follows, as a transfer keeps it.
+        data.KeepBranchRow(itemId, level);
 
         StockAdjustment entry = new()
         {

@@ -60,6 +60,17 @@ public sealed class ShopData
     public string DevicePrefix { get; set; } = null!;
     public bool JoinedToServer { get; set; }
 
+    /// <summary>Keeps this branch's row in <see cref="StockQtyAll"/> equal to its level in
+    /// <see cref="StockQty"/> once that has changed, so the per-place screens and a transfer read
+    /// the new count at once.</summary>
+    public void KeepBranchRow(string itemId, StockLevel level)
+    {
+        StockQtyRow? row = StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == Branch);
+        if (row is null) StockQtyAll.Add(row = new StockQtyRow { ItemId = itemId, GodownId = Branch });
+        row.Qty = level.Qty;
+        row.AvgCost = level.AvgCost;
+    }
+
     /// <summary>Takes over every value of <paramref name="fresh"/>, so that
     /// whoever holds this instance sees the new data. Only references are
     /// copied, never the rows themselves.</summary>
