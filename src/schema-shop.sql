@@ -86,6 +86,11 @@ CREATE TABLE payment_accounts (
     balance REAL NOT NULL DEFAULT 0
 );
 
+-- The tills the code names by id: A1 cash, A2 bank, A3 UPI, A4 card, A5 cheques in hand.
+INSERT INTO payment_accounts (id, name, type) VALUES
+    ('A1', 'Cash in till', 'cash'), ('A2', 'Bank current account', 'bank'), ('A3', 'UPI', 'upi'),
+    ('A4', 'Card machine', 'card'), ('A5', 'Cheques in hand', 'cheque');
+
 CREATE TABLE items (
     id            TEXT    NOT NULL PRIMARY KEY,
     name          TEXT    NOT NULL DEFAULT '',
@@ -125,6 +130,9 @@ CREATE TABLE parties (
     draft        INTEGER NOT NULL DEFAULT 0,
     email        TEXT    NOT NULL DEFAULT ''
 );
+
+-- The counter's default buyer for a bill with no name typed (BillingViewModel.FreshCart).
+INSERT INTO parties (id, type, name, walk_in) VALUES ('P1', 'customer', 'Walk-in customer', 1);
 
 -- Counted stock, one row per item; CloudSchema rebuilds it keyed per godown.
 CREATE TABLE stock_qty (

@@ -188,15 +188,17 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
             }
         }
 
-        /// <summary>The first IMEI or serial of the change's handsets that another unit already holds.</summary>
+        /// <summary>The first IMEI or serial of the change's handsets that another unit already holds, or that stands twice in the change.</summary>
         private string? NumberTaken(JsonObject? payload)
         {
-            foreach (var unit in payload?["stockUnits"]?["upsert"] as JsonArray ?? [])
+            var units = payload?["stockUnits"]?["upsert"] as JsonArray ?? [];
+            foreach (var unit in units)
                 foreach (var field in new[] { "imei1", "imei2", "serial" })
                 {
                     var number = Str(unit?[field]);
-                    if (number.Length > 0 && _rows.Values.Any(r => r.Table == "stockUnits" && !r.Deleted
-                            && Str(r.Data?["id"]) != Str(unit?["id"]) && Str(r.Data?[field]) == number))
+                    if (number.Length > 0 && (_rows.Values.Any(r => r.Table == "stockUnits" && !r.Deleted
+                            && Str(r.Data?["id"]) != Str(unit?["id"]) && Str(r.Data?[field]) == number)
+                        || units.Any(other => other != unit && Str(other?[field]) == number)))
                         return number;
                 }
             return null;
@@ -242,6 +244,7 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
         /// <summary>Files each section of the change (CloudChanges.ForServer's shape) under the table names CloudBooks.Apply reads.</summary>
         private void Apply(string install, long changeId, JsonObject payload)
         {
+            var newAccounts = new HashSet<string>();
             foreach (var (name, node) in payload.ToList())
             {
                 switch (name)
@@ -272,9 +275,13 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
                                 _ => Str(row?["id"]),
                             };
                             // The balance held here stands; the change moves it through accountMoves.
-                            if (name == "accounts" && row is JsonObject account
-                                && _rows.TryGetValue(("accounts", key), out var held) && !held.Deleted)
-                                account["balance"] = held.Data?["balance"]?.DeepClone();
+                            // An account new here comes with its balance, the change's move in it.
+                            if (name == "accounts" && row is JsonObject account)
+                            {
+                                if (_rows.TryGetValue(("accounts", key), out var held) && !held.Deleted)
+                                    account["balance"] = held.Data?["balance"]?.DeepClone();
+                                else newAccounts.Add(key);
+                            }
                             Put(name, key, Str(row?["godownId"]), row);
                         }
                         foreach (var key in section["delete"] as JsonArray ?? [])
@@ -299,7 +306,7 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
             foreach (var move in payload["accountMoves"] as JsonArray ?? [])
             {
                 var id = Str(move?["accountId"]);
-                if (_rows.GetValueOrDefault(("accounts", id)) is not { Deleted: false, Data: { } data }) continue;
+                if (newAccounts.Contains(id) || _rows.GetValueOrDefault(("accounts", id)) is not { Deleted: false, Data: { } data }) continue;
                 var moved = data.DeepClone();
                 moved["balance"] = Math.Round((double)(data["balance"] ?? 0) + (double)(move?["delta"] ?? 0), 2);
                 Put("accounts", id, _rows[("accounts", id)].GodownId, moved);
@@ -327,9 +334,10 @@ public sealed partial class ElecCloudServer : IDisposable, IAsyncDisposable
         {
             lock (_lock)
             {
-                if (!_devices.TryGetValue(body.InstallId, out var device))
-                    _devices[body.InstallId] = device = new Device(
-                        "D" + (_devices.Count + 1), string.IsNullOrEmpty(body.GodownId) ? "MAIN" : body.GodownId);
+                // A device keeps its prefix; the godown it registers with again is the one it was moved to.
+                var prefix = _devices.TryGetValue(body.InstallId, out var known) ? known.Prefix : "D" + (_devices.Count + 1);
+                var godown = string.IsNullOrEmpty(body.GodownId) ? known?.GodownId ?? "MAIN" : body.GodownId;
+                var device = _devices[body.InstallId] = new Device(prefix, godown);
                 return new { prefix = device.Prefix, godownId = device.GodownId, liveDevices = _devices.Count };
             }
         }

@@ -12,12 +12,10 @@ public class BillingTests
     static readonly ShopUser Cashier = new() { Id = "U-CSH", Name = "Meena", Role = Roles.Cashier, Active = true };
 
     /// <summary>A phone shop in Maharashtra: two handsets of one model, a laptop by serial, chargers by count, a sold
-    /// handset, a customer and a walk-in, and the five tills the bill's money goes to.</summary>
+    /// handset, a customer and a walk-in. The bill's money goes to the shop's own five tills.</summary>
     static SyncPayload Shop() => new()
     {
         Company = new Company { Name = "Galaxy Mobiles", State = "Maharashtra", StateCode = "27" },
-        Accounts = Delta<PaymentAccount>.Of(new() { Id = "A1", Name = "Cash", Type = "cash" }, new() { Id = "A2", Name = "Bank", Type = "bank" },
-            new() { Id = "A3", Name = "UPI", Type = "upi" }, new() { Id = "A4", Name = "Card", Type = "card" }, new() { Id = "A5", Name = "Cheques", Type = "cheque" }),
         Items = Delta<Item>.Of(
             new() { Id = "I1", Name = "Galaxy A15", Brand = "Samsung", Tracking = "imei", TaxRate = 18, SaleRate = 11800, MinRate = 11000 },
             new() { Id = "I2", Name = "25W charger", Brand = "Samsung", Tracking = "qty", TaxRate = 18, SaleRate = 590, Barcode = Charger },
@@ -39,7 +37,7 @@ public class BillingTests
         var s = Shop();
         return new ShopData
         {
-            Company = s.Company, Settings = new AppSettings(), Accounts = s.Accounts.Upsert, Items = s.Items.Upsert,
+            Company = s.Company, Settings = new AppSettings(), Items = s.Items.Upsert,
             StockUnits = s.StockUnits.Upsert, Parties = s.Parties.Upsert,
             StockQty = s.StockQty.Upsert.ToDictionary(r => r.ItemId, r => new StockLevel { Qty = r.Qty, AvgCost = r.AvgCost }),
         };
@@ -212,6 +210,26 @@ public class BillingTests
         Assert.Equal(7390, books.Parties.Single(p => p.Id == "P1").Balance);
         Assert.Equal(5000, books.Accounts.Single(a => a.Id == "A1").Balance);
         Assert.Contains(books.Audit, a => a.Action == "Saved " + saved.No + " · " + Engine.Rs(12390));
+    }
+
+    [Fact]
+    public void A_new_shop_bills_a_nameless_buyer_to_its_own_walk_in_and_takes_the_cash_into_its_own_till()
+    {
+        using var server = Counter.Server();
+        using var counter = new Counter(server).Open();
+        counter.Shop.Sync(new SyncPayload { Items = Shop().Items, StockQty = Shop().StockQty });
+        var data = counter.Data;
+        var walkIn = data.Parties.Single(p => p.WalkIn).Id;
+        var billing = new BillingService(counter.Shop);
+
+        billing.Save(data, Bill(data, walkIn, "full", 0, Charger, Charger), "Meena");
+        Assert.Equal(1180, data.Accounts.Single(a => a.Id == "A1").Balance);
+        billing.Save(data, Bill(data, walkIn, "full", 0, Charger), "Meena");
+
+        using var other = new Counter(server, "counter-2").Open();
+        var books = other.Data;
+        Assert.Equal(1770, books.Accounts.Single(a => a.Id == "A1").Balance);
+        Assert.Equal([walkIn], books.Parties.Select(p => p.Id));
     }
 
     [Fact]

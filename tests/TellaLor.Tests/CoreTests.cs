@@ -11,19 +11,21 @@ public class CoreTests
         using var books = new Books();
         var empty = books.Shop.Bootstrap();
         Assert.Empty(empty.Items);
-        Assert.Empty(empty.Parties);
+        // A new shop holds the tills the code names by id, and the walk-in the counter bills by default.
+        Assert.Equal([("A1", "cash"), ("A2", "bank"), ("A3", "upi"), ("A4", "card"), ("A5", "cheque")], empty.Accounts.Select(a => (a.Id, a.Type)));
+        Assert.True(Assert.Single(empty.Parties).WalkIn);
         Assert.True(books.Shop.IsEmpty());
 
         books.Shop.Sync(new SyncPayload
         {
             Items = Delta<Item>.Of(new Item { Id = "I1", Name = "Galaxy A15", Brand = "Samsung", Hsn = "8517", TaxRate = 18, SaleRate = 14999 }),
-            Parties = Delta<Party>.Of(new Party { Id = "P1", Type = "customer", Name = "Asha", Mobile = "9876543210", State = "Kerala", StateCode = "32" }),
+            Parties = Delta<Party>.Of(new Party { Id = "C1", Type = "customer", Name = "Asha", Mobile = "9876543210", State = "Kerala", StateCode = "32" }),
         });
 
         var data = books.Shop.Bootstrap();
         var item = Assert.Single(data.Items);
         Assert.Equal(("Galaxy A15", "Samsung", "8517", 18.0, 14999.0), (item.Name, item.Brand, item.Hsn, item.TaxRate, item.SaleRate));
-        var party = Assert.Single(data.Parties);
+        var party = data.Parties.Single(p => p.Id == "C1");
         Assert.Equal(("Asha", "9876543210", "32"), (party.Name, party.Mobile, party.StateCode));
     }
 

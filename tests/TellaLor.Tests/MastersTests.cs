@@ -99,7 +99,7 @@ public class MastersTests
 
         Assert.StartsWith("C", asha.Id);
         Assert.StartsWith("P", supplier.Id);
-        Assert.Equal(2, data.Parties.Count);
+        Assert.Equal(2, data.Parties.Count(p => !p.WalkIn));
         using var second = new Counter(server, "counter-2").Open();
         var books = second.Data;
         Assert.Equal(("Pune", 500.0), books.Parties.Where(p => p.Id == asha.Id).Select(p => (p.City, p.Balance)).Single());

@@ -5,13 +5,11 @@ namespace TellaLor.Tests;
 
 public class MoneyTests
 {
-    /// <summary>Five tills, a customer and a supplier who each start with an opening balance, and two counted items.</summary>
+    /// <summary>A new shop's own five tills, a customer and a supplier who each start with an opening balance, and two counted items.</summary>
     static ShopData Open(Counter counter)
     {
         counter.Shop.Sync(new SyncPayload
         {
-            Accounts = Delta<PaymentAccount>.Of(new() { Id = "A1", Name = "Cash", Type = "cash" }, new() { Id = "A2", Name = "Bank", Type = "bank" },
-                new() { Id = "A3", Name = "UPI", Type = "upi" }, new() { Id = "A4", Name = "Card", Type = "card" }, new() { Id = "A5", Name = "Cheques", Type = "cheque" }),
             Items = Delta<Item>.Of(new() { Id = "I1", Name = "25W charger", Tracking = "qty", TaxRate = 18 },
                                    new() { Id = "I2", Name = "Back cover", Tracking = "qty", TaxRate = 18 }),
             Parties = Delta<Party>.Of(new() { Id = "C1", Type = "customer", Name = "Asha", Opening = 1000, Balance = 1000 },
@@ -65,9 +63,12 @@ public class MoneyTests
             new[] { (Ledger.Kind.Opening, 0.0, 2000.0, 2000.0), (Ledger.Kind.Purchase, 0, 50000, 52000), (Ledger.Kind.Paid, 30000, 0, 22000) },
             Ledger.For(data, metro).Select(r => (r.Kind, r.Debit, r.Credit, r.Running)));
         Assert.Equal((22000.0, 22000.0, -30000.0), (Ledger.Balance(data, metro), metro.Balance, Balance(data, "A2")));
+        Assert.Equal(9000, Balance(data, "A1"));
 
         using var second = new Counter(server, "counter-2").Open();
         var books = second.Data;
+        // The shop's own tills, which the server first hears of in these saves, stand the same there.
+        Assert.Equal(data.Accounts.Select(a => (a.Id, a.Balance)), books.Accounts.Select(a => (a.Id, a.Balance)));
         Assert.Equal(new[] { 10000.0, 22000.0 }, new[] { "C1", "P1" }.Select(id => books.Parties.Single(p => p.Id == id)).Select(p => Ledger.Balance(books, p)));
         Assert.Equal(new[] { 10000.0, 22000.0 }, new[] { "C1", "P1" }.Select(id => books.Parties.Single(p => p.Id == id).Balance));
     }

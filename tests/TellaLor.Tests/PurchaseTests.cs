@@ -3,7 +3,7 @@ using TellaLor.Shop.Models;
 
 namespace TellaLor.Tests;
 
-/// <summary>A shop in Kerala with a till, a bank and a UPI account, a handset and a counted case in its catalogue, and one supplier.</summary>
+/// <summary>A new shop in Kerala (its own tills), a handset and a counted case in its catalogue, and one supplier.</summary>
 internal static class Shopfront
 {
     public static ShopData Open(Counter counter)
@@ -11,8 +11,6 @@ internal static class Shopfront
         counter.Shop.Sync(new SyncPayload
         {
             Company = new Company { Name = "Asha Mobiles", State = "Kerala", StateCode = "32" },
-            Accounts = new Delta<PaymentAccount> { Upsert = [new() { Id = "A1", Name = "Cash", Type = "cash" },
-                new() { Id = "A2", Name = "Bank", Type = "bank" }, new() { Id = "A3", Name = "UPI", Type = "upi" }] },
         });
         var data = counter.Data;
         var masters = new MastersService(counter.Shop);
@@ -67,7 +65,7 @@ public class PurchaseTests
         Assert.Equal("MD/771", Assert.Single(books.Purchases).BillNo);
         Assert.Equal(["356789012345671", "356789012345689"], books.StockUnits.Select(u => u.Imei1).Order());
         Assert.Equal(10, books.StockQty["I2"].Qty);
-        var supplier = Assert.Single(books.Parties);
+        var supplier = books.Parties.Single(p => p.Type == "supplier");
         // The purchase raises the supplier's balance and leaves the rest of the supplier as it was.
         Assert.Equal((24780.0, "orders@metro.example"), (supplier.Balance, supplier.Email));
     }
@@ -80,12 +78,18 @@ public class PurchaseTests
         var data = Shopfront.Open(counter);
         Shopfront.Buy(counter, data, "MD/771", ["356789012345671"], cases: 0);
 
-        Assert.ThrowsAny<Exception>(() => Shopfront.Buy(counter, data, "MD/772", ["356789012345671"], cases: 0));
+        var held = Assert.Throws<NotSavedException>(() => Shopfront.Buy(counter, data, "MD/772", ["356789012345671"], cases: 0));
+        // A number beeped twice onto one bill is refused the same way.
+        var twice = Assert.Throws<NotSavedException>(() => Shopfront.Buy(counter, data, "MD/773", ["356789012345689", "356789012345689"], cases: 0));
 
+        Assert.Equal("356789012345689 is already on another handset in the shop's books.", twice.Message);
         Assert.Single(data.Purchases);
         Assert.Single(data.StockUnits);
-        Assert.Equal(11800, data.Parties.Single().Balance);
-        var books = counter.Data;
+        Assert.Equal(11800, data.Parties.Single(p => p.Type == "supplier").Balance);
+        Assert.True(counter.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        Assert.Single(counter.Data.StockUnits);
+        using var other = new Counter(server, "counter-2").Open();
+        var books = other.Data;
         Assert.Single(books.Purchases);
         Assert.Single(books.StockUnits);
     }
@@ -111,7 +115,7 @@ public class PurchaseTests
         Assert.True(done.Ok, done.Message);
         // 2 × 11,210 + 8 × 118 = 23,364: the supplier is owed 1,416 less than the 24,780 recorded.
         Assert.Equal(23364, saved.Total);
-        Assert.Equal(23364, data.Parties.Single().Balance);
+        Assert.Equal(23364, data.Parties.Single(p => p.Type == "supplier").Balance);
         var onShelf = data.StockUnits.Single(u => u.Id == first);
         Assert.Equal(("356789012345697", 9500.0), (onShelf.Imei1, onShelf.Cost));
         Assert.Equal(10000, data.StockUnits.Single(u => u.Id == second).Cost);
@@ -148,7 +152,7 @@ public class PurchaseTests
         Assert.Equal("md/770 is already on file for this supplier", repeated.Message);
         Assert.Equal("356789012345689 is already on another unit", clash.Message);
         Assert.Equal(24780, saved.Total);
-        Assert.Equal(earlier.Total + saved.Total, data.Parties.Single().Balance);
+        Assert.Equal(earlier.Total + saved.Total, data.Parties.Single(p => p.Type == "supplier").Balance);
         Assert.Equal("356789012345671", data.StockUnits.Single(u => u.Id == saved.Items[0].Units[0]).Imei1);
     }
 

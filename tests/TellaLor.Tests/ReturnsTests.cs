@@ -104,12 +104,12 @@ public class ReturnsTests
         Assert.Equal(10000, note.Taxable);
         var gone = data.StockUnits.Single(u => u.Id == bought.Items[0].Units[0]);
         Assert.Equal(("returned", "Returned to supplier"), (gone.Status, gone.Note));
-        Assert.Equal(14780, data.Parties.Single().Balance);
+        Assert.Equal(14780, data.Parties.Single(p => p.Type == "supplier").Balance);
 
         using var other = new Counter(server, "counter-2").Open();
         var books = other.Data;
         Assert.Equal([bought.Items[0].Units[0]], Assert.Single(books.PurchaseReturns).Units);
         Assert.Equal(["returned", "in_stock"], bought.Items[0].Units.Select(id => books.StockUnits.Single(u => u.Id == id).Status));
-        Assert.Equal(14780, books.Parties.Single().Balance);
+        Assert.Equal(14780, books.Parties.Single(p => p.Type == "supplier").Balance);
     }
 }

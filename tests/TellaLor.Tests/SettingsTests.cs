@@ -75,6 +75,12 @@ public class SettingsTests
         Assert.Equal([("MAIN", "Asha Mobiles", "Mysuru"), ("G1", "Asha Mobiles Hebbal", "")], branches.OrderBy(b => b.Id != "MAIN").Select(b => (b.Id, b.Name, b.City)));
         Assert.Equal("HBL", Branches.CodeOf(second.Data, "G1"));
 
+        // A counter bound to G1 stays there through its next sync, and so bills in G1's series once it opens again.
+        counter.Shop.BindCounterTo("G1");
+        Assert.True(counter.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        counter.Shop.Branch = CounterBranch.Load(counter.Db, counter.Shop.ReadGodowns());
+        Assert.Equal("HBL-", BillingService.SeriesLead(counter.Data));
+
         // SaveBranch asks the plan before a new branch is made.
         try
         {
