@@ -77,7 +77,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
                 Name = f.Name,
                 Logo = f.Logo,
                 Tenures = f.Tenures.Count > 0 ? string.Join(", ", f.Tenures.Select(t => t + "m")) : "—",
-                Mdr = f.Mdr > 0 ? Engine.Fmt(f.Mdr) + "%" : "—",
+                Mdr = f.Mdr > 0 ? Engine.Fmt(f.Mdr, true) + "%" : "—",
                 Settles = f.SettleDays == 1 ? "1 day" : f.SettleDays + " days",
             });
         // NoFinanciers is computed from Financiers, so it must be raised after every rebuild.
@@ -141,7 +141,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         _editingFinanceId = f.Id;
         FinanceName = f.Name;
         FinanceTenures = string.Join(", ", f.Tenures);
-        FinanceMdr = f.Mdr > 0 ? Engine.Fmt(f.Mdr) : "";
+        FinanceMdr = f.Mdr > 0 ? Engine.Fmt(f.Mdr, true) : "";
         FinanceSettleDays = f.SettleDays.ToString();
         FinanceLogo = f.Logo;
         OnPropertyChanged(nameof(FinanceTitle)); OnPropertyChanged(nameof(FinanceIsNew));
