@@ -150,8 +150,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         if (user is null) return;
         _editingStaffId = user.Id;
         StaffName = user.Name; StaffUsername = user.Username;
-        // A role outside the two choices falls back to Cashier in the drawer.
-        StaffRole = RoleChoices.FirstOrDefault(r => r.Id == user.Role) ?? RoleChoices[1];
+        // A role outside the two choices, such as Super Admin, is kept as the person holds it.
+        StaffRole = RoleChoices.FirstOrDefault(r => r.Id == user.Role) ?? new Choice(user.Role, user.Role);
         // The password box always starts empty. An existing password is never shown.
         StaffActive = user.Active; StaffPassword = "";
         LoadAccess(user);
