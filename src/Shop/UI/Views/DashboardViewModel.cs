@@ -325,7 +325,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void BuildGst()
     {
         // The month before today, since nothing being reported yet
-        var month = Engine.AddDays(_a.Today, -30);
+        var month = Engine.AddMonths(_a.Today, -1);
         // The first seven characters of the date string are used as the month key.
         var g = _a.Gst(month.Substring(0, 7));
 
