@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -590,15 +589,10 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
             var text = Uri.EscapeDataString(
                 _data.Company?.Name + " bill " + inv.No + ", amount " + Engine.Rs(inv.NetPayable));
             // The attachment is not part of the link, so only the prefilled text travels with it.
-            try
-            {
-                Process.Start(new ProcessStartInfo("https://wa.me/" + number + "?text=" + text) { UseShellExecute = true });
-                _say("WhatsApp opening — attach " + Path.GetFileName(path) + " from where it was just saved", ToastKind.Good);
-            }
-            catch (Exception)
-            {
-                _say("Could not open WhatsApp. The bill is saved at " + path, ToastKind.Bad);
-            }
+            if (Urls.Open("https://wa.me/" + number + "?text=" + text))
+            { _say("WhatsApp opening — attach " + Path.GetFileName(path) + " from where it was just saved", ToastKind.Good); return; }
+
+            _say("Could not open WhatsApp. The bill is saved at " + path, ToastKind.Bad);
         }
 
         /// <summary>
