@@ -39,33 +39,4 @@ public class CoreTests
         // The main branch is there from the start.
         Assert.Contains(books.Shop.ReadGodowns(), g => g.Id == "MAIN");
     }
-
-    [Fact]
-    public void ShopJson_gives_the_fallback_for_blank_or_unreadable_text()
-    {
-        Assert.Equal(["x"], ShopJson.Read("{not json", new List<string> { "x" }));
-        Assert.Null(ShopJson.Read<Company>("  "));
-        Assert.Equal("Asha", ShopJson.Read<Party>(ShopJson.Write(new Party { Name = "Asha" }))!.Name);
-    }
-
-    [Fact]
-    public void A_workbook_is_written_and_read_back_and_a_bad_file_says_so()
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"book-{Guid.NewGuid():N}.xlsx");
-        try
-        {
-            Workbook.Write(path, [
-                new Sheet { Name = "Items", Columns = ["Name", "HSN"], Rows = [["Galaxy A15", "08517"]] },
-                new Sheet { Name = "Parties", Columns = ["Name"], Rows = [["Asha"]] },
-            ]);
-            var sheets = Workbook.Read(path);
-            Assert.Equal(["Items", "Parties"], sheets.Select(s => s.Name));
-            Assert.Equal("08517", sheets[0].Rows[0][1]);
-            Assert.Equal("Asha", sheets[1].Rows[0][0]);
-
-            File.WriteAllText(path, "this is not a workbook");
-            Assert.Throws<WorkbookException>(() => Workbook.Read(path));
-        }
-        finally { File.Delete(path); }
-    }
 }

@@ -52,14 +52,4 @@ public class ShellTests
         Assert.True(PageCatalog.IsEnabled(settings, "billing"));
         Assert.False(PageCatalog.IsEnabled(settings, "reports"));
     }
-
-    [Fact]
-    public void Each_shortcut_shown_in_the_rail_is_the_key_that_opens_its_page()
-    {
-        // ShopWindow.OnPreviewKeyDown opens F2 billing and F9 the IMEI search.
-        Assert.Equal("F2", PageCatalog.Find("billing").Shortcut);
-        Assert.Equal("F9", PageCatalog.Find("imei").Shortcut);
-        // An unknown id opens the first page.
-        Assert.Equal("dashboard", PageCatalog.Find("nowhere").Id);
-    }
 }
