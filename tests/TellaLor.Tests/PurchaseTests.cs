@@ -92,6 +92,10 @@ public class PurchaseTests
         var books = other.Data;
         Assert.Single(books.Purchases);
         Assert.Single(books.StockUnits);
+
+        // Taken once, the number is saved.
+        Shopfront.Buy(counter, data, "MD/773", ["356789012345689"], cases: 0);
+        Assert.Equal(2, counter.Data.StockUnits.Count);
     }
 
     [Fact]
