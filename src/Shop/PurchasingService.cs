@@ -333,6 +333,8 @@ public sealed class PurchasingService
                 // The count re-costs this product: the rate the shop carries it at.
                 level.AvgCost = row.Cost;
                 data.KeepBranchRow(row.ItemId, level);
+                // One row per model, carrying its final level: the server moves stock by each row.
+                stockRows.RemoveAll(r => r.ItemId == row.ItemId);
                 stockRows.Add(new StockQtyRow { ItemId = row.ItemId, Qty = level.Qty, AvgCost = level.AvgCost });
                 continue;
             }

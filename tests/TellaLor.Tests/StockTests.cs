@@ -44,6 +44,16 @@ public class StockTests
         Assert.Equal(3, books.StockUnits.Count(u => u.ItemId == Phone && u.Status == "in_stock" && u.Source == "opening" && u.GodownId == "MAIN"));
         Assert.Equal(3, books.StockUnits.Select(u => u.Id).Distinct().Count());
         Assert.Equal(10, books.StockQtyAll.Single(r => r.ItemId == Case && r.GodownId == "MAIN").Qty);
+
+        // A model on several lines of the paste: 10 and 2 make 12, and 5, 5 and 5 make 15, here and on the server.
+        var masters = new MastersService(counter.Shop);
+        masters.SaveItem(data, new Item { Id = "I3", Name = "Charger", Tracking = "qty" }, "Owner");
+        masters.SaveItem(data, new Item { Id = "I4", Name = "Cable", Tracking = "qty" }, "Owner");
+        new PurchasingService(counter.Shop).ImportOpening(data, [.. new[] { ("I3", 10), ("I3", 2), ("I4", 5), ("I4", 5), ("I4", 5) }
+            .Select(c => new PurchasingService.OpeningRow(c.Item1, "", "", "", 50, true, c.Item2))], Engine.Today, "Owner");
+        using var other = new Counter(server, "counter-2").Open();
+        foreach (var seen in new[] { data, counter.Open().Data, other.Data })
+            Assert.Equal((12, 15), (seen.StockQty["I3"].Qty, seen.StockQty["I4"].Qty));
     }
 
     [Fact]
