@@ -199,6 +199,7 @@ public sealed class BillingService
             // sale failing.
             var lvl = data.StockQty.TryGetValue(l.ItemId, out var x) ? x : data.StockQty[l.ItemId] = new StockLevel();
             lvl.Qty -= l.Qty;
+            data.KeepBranchRow(l.ItemId, lvl);
             changedQty.Add(new StockQtyRow { ItemId = l.ItemId, Qty = lvl.Qty, AvgCost = lvl.AvgCost });
         }
         var changedParties = new List<Party>();
@@ -338,6 +339,7 @@ public sealed class BillingService
         {
             var lvl = data.StockQty.TryGetValue(itemId, out var x) ? x : data.StockQty[itemId] = new StockLevel();
             lvl.Qty += by_;
+            data.KeepBranchRow(itemId, lvl);
             changedQty[itemId] = new StockQtyRow { ItemId = itemId, Qty = lvl.Qty, AvgCost = lvl.AvgCost };
         }
         void AccountChanged(string accountId, double amount)
@@ -475,6 +477,7 @@ public sealed class BillingService
             if (data.StockQty.TryGetValue(l.ItemId, out var lvl))
             {
                 lvl.Qty += l.Qty;
+                data.KeepBranchRow(l.ItemId, lvl);
                 changedQty.Add(new StockQtyRow { ItemId = l.ItemId, Qty = lvl.Qty, AvgCost = lvl.AvgCost });
             }
         }

@@ -137,6 +137,7 @@ public sealed class PurchasingService
             // the old values rather than adding to them, since they were already combined above.
             StockLevel level = data.StockQty.TryGetValue(row.ItemId, out StockLevel? existing) ? existing : data.StockQty[row.ItemId] = new StockLevel();
             level.Qty = row.Qty; level.AvgCost = row.AvgCost;
+            data.KeepBranchRow(row.ItemId, level);
         }
         if (supplier != null) supplier.Balance = nextBalance;
         // Audit entries are kept newest first.
@@ -295,6 +296,7 @@ public sealed class PurchasingService
             int qty = Math.Max(0, level.Qty + (row.Qty - was));
             level.Qty = qty;
             if (qty > 0) level.AvgCost = costs.GetValueOrDefault(row.ItemId, level.AvgCost);
+            data.KeepBranchRow(row.ItemId, level);
             stockRows.Add(new StockQtyRow { ItemId = row.ItemId, Qty = qty, AvgCost = level.AvgCost });
         }
 

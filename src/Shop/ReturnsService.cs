@@ -81,6 +81,7 @@ public sealed class ReturnsService
                 // somewhere to go.
                 var s = data.StockQty.TryGetValue(line.ItemId, out var x) ? x : data.StockQty[line.ItemId] = new StockLevel();
                 s.Qty += line.Qty;
+                data.KeepBranchRow(line.ItemId, s);
                 qty.Add(new StockQtyRow { ItemId = line.ItemId, Qty = s.Qty, AvgCost = s.AvgCost });
             }
 

@@ -260,6 +260,7 @@ public class BillingTests
         var corrected = billing.Correct(data, no, rules.ToInvoice(cart, asha, totals, false), "Ravi", Owner);
 
         Assert.Equal(no, corrected.No);
+        Assert.Equal(5, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty);
         using var other = new Counter(server, "counter-2").Open();
         var books = other.Data;
         var bill = Assert.Single(books.Invoices);
@@ -283,6 +284,7 @@ public class BillingTests
 
         Assert.True(billing.Cancel(data, no, "Customer changed her mind", "Ravi"));
         Assert.False(billing.Cancel(data, no, "again", "Ravi"));
+        Assert.Equal(5, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty);
         Assert.Equal(no + " is cancelled, so there is nothing to change.", BillingService.WhyItCannotBeCorrected(data, no, Owner));
 
         using var other = new Counter(server, "counter-2").Open();

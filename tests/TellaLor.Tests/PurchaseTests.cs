@@ -48,6 +48,7 @@ public class PurchaseTests
     {
         using var server = Counter.Server();
         using var counter = new Counter(server).Open();
+        counter.Shop.Sync(new SyncPayload { Godowns = Delta<Godown>.Of(new Godown { Id = "B2", Name = "Kochi", IsBranch = true }) });
         var data = Shopfront.Open(counter);
 
         var saved = Shopfront.Buy(counter, data, "MD/771", ["356789012345671", "356789012345689"], cases: 10);
@@ -68,6 +69,8 @@ public class PurchaseTests
         var supplier = books.Parties.Single(p => p.Type == "supplier");
         // The purchase raises the supplier's balance and leaves the rest of the supplier as it was.
         Assert.Equal((24780.0, "orders@metro.example"), (supplier.Balance, supplier.Email));
+        // The cases bought can be sent on to a branch at once.
+        Assert.Equal("B2", new StockOpsService(counter.Shop).TransferToBranch(data, "B2", [], [("I2", 4)], "", "Owner").ToGodownId);
     }
 
     [Fact]
@@ -123,7 +126,7 @@ public class PurchaseTests
         var onShelf = data.StockUnits.Single(u => u.Id == first);
         Assert.Equal(("356789012345697", 9500.0), (onShelf.Imei1, onShelf.Cost));
         Assert.Equal(10000, data.StockUnits.Single(u => u.Id == second).Cost);
-        Assert.Equal(8, data.StockQty["I2"].Qty);
+        Assert.Equal((8, 8), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
 
         var books = counter.Data;
         Assert.Equal(23364, books.Purchases.Single().Total);

@@ -38,7 +38,7 @@ public class ReturnsTests
         Assert.Equal(15597, ReturnsService.RefundOf(data, note));
         var back = data.StockUnits.Single(u => u.Id == unit);
         Assert.Equal(("returned", "", "Returned on " + note.No), (back.Status, back.InvoiceNo, back.Note));
-        Assert.Equal(10, data.StockQty["I2"].Qty);
+        Assert.Equal((10, 10), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
         Assert.Equal(0, data.Accounts.Single(a => a.Id == "A1").Balance);
         Assert.Equal(0, data.Parties.Single(p => p.Id == "C01").Balance);
 

@@ -168,5 +168,10 @@ public class StockTests
         Assert.True(ops.Transfer(data, unit.Id, "B2", "Owner"));
         Assert.False(ops.Transfer(data, unit.Id, "B2", "Owner"));
         Assert.Equal("B2", counter.Data.StockUnits.Single(u => u.Id == unit.Id).GodownId);
+
+        // A purchase and a bill move the count a transfer reads at once: 3 cases bought make 13, 5 sold leave 8.
+        Shopfront.Buy(counter, data, "MD/771", [], cases: 3);
+        new BillingService(counter.Shop).Save(data, new Invoice { Lines = [new() { ItemId = Case, Qty = 5 }] }, "Owner");
+        Assert.Equal("Main has 8 of Back case, not 10.", Assert.Throws<InvalidOperationException>(() => ops.TransferToBranch(data, "B2", [], [(Case, 10)], "", "Owner")).Message);
     }
 }
