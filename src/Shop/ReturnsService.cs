@@ -67,7 +67,7 @@ public sealed class ReturnsService
         var returning = unitIds.ToHashSet();
         foreach (var u in data.StockUnits.Where(u => returning.Contains(u.Id)))
         {
-            u.Status = "returned";
+            u.Status = "in_stock";
             u.InvoiceNo = ""; u.SoldDate = "";
             u.Note = $"Returned on {note.No}";
             units.Add(u);

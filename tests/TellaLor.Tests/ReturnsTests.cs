@@ -37,7 +37,7 @@ public class ReturnsTests
         Assert.Equal((15597.0, ReturnsService.RefundModes.Cash), (note.Total, note.RefundMode));
         Assert.Equal(15597, ReturnsService.RefundOf(data, note));
         var back = data.StockUnits.Single(u => u.Id == unit);
-        Assert.Equal(("returned", "", "Returned on " + note.No), (back.Status, back.InvoiceNo, back.Note));
+        Assert.Equal(("in_stock", "", "Returned on " + note.No), (back.Status, back.InvoiceNo, back.Note));
         Assert.Equal((10, 10), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
         Assert.Equal(0, data.Accounts.Single(a => a.Id == "A1").Balance);
         Assert.Equal(0, data.Parties.Single(p => p.Id == "C01").Balance);
@@ -47,7 +47,7 @@ public class ReturnsTests
         Assert.Equal(note.No, Assert.Single(books.SaleReturns).No);
         Assert.Equal((-15597.0, "A1"), books.Payments.Where(p => p.Ref == note.No).Select(p => (p.Amount, p.AccountId)).Single());
         Assert.Equal(0, books.Accounts.Single(a => a.Id == "A1").Balance);
-        Assert.Equal("returned", books.StockUnits.Single(u => u.Id == unit).Status);
+        Assert.Equal("in_stock", books.StockUnits.Single(u => u.Id == unit).Status);
         Assert.Equal(10, books.StockQty["I2"].Qty);
     }
 
