@@ -40,10 +40,11 @@ public sealed class ReturnsService
         // gap in note numbers.
         if (lines.Count == 0) return null;
 
-        // The tax split of the note assumes the 18% rate, halved into CGST and SGST.
-        var taxable = Engine.R2(subtotal / 1.18);
+        // The note's taxable is its bill lines' own, and the rest of the total is tax: IGST on an
+        // inter-state bill, else halved into CGST and SGST.
+        var taxable = Engine.R2(lines.Sum(l => l.Taxable));
         var tax = Engine.R2(subtotal - taxable);
-        var cgst = Engine.R2(tax / 2);
+        var cgst = invoice.InterState ? 0 : Engine.R2(tax / 2);
 
         var note = new SaleReturn
         {
@@ -54,8 +55,8 @@ public sealed class ReturnsService
             Lines = lines,
             Taxable = taxable,
             Cgst = cgst,
-            Sgst = Engine.R2(tax - cgst),
-            Igst = 0,
+            Sgst = invoice.InterState ? 0 : Engine.R2(tax - cgst),
+            Igst = invoice.InterState ? tax : 0,
             Total = subtotal,
             RefundMode = refundMode,
             Reason = reason,

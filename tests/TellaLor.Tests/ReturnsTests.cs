@@ -6,12 +6,12 @@ namespace TellaLor.Tests;
 public class ReturnsTests
 {
     /// <summary>The shop's handset and two cases sold to one customer for 15,597, <paramref name="cash"/> of it paid in cash and the rest on credit.</summary>
-    static Invoice Sell(Counter counter, ShopData data, string unitId, double cash)
+    static Invoice Sell(Counter counter, ShopData data, string unitId, double cash, bool interState = false)
     {
         new MastersService(counter.Shop).SaveParty(data, new Party { Id = "C01", Type = "customer", Name = "Ravi", Mobile = "9847111111" }, "Owner");
         var bill = new Invoice
         {
-            Date = Engine.Today, PartyId = "C01", GrandTotal = 15597, NetPayable = 15597, Due = 15597 - cash,
+            Date = Engine.Today, PartyId = "C01", GrandTotal = 15597, NetPayable = 15597, Due = 15597 - cash, InterState = interState,
             Lines = [new() { ItemId = "I1", Name = "Galaxy A15", TaxRate = 18, Qty = 1, Rate = 14999, UnitIds = [unitId], Taxable = 12711.02, Total = 14999 },
                      new() { ItemId = "I2", Name = "Clear case", TaxRate = 18, Qty = 2, Rate = 299, Taxable = 506.78, Total = 598 }],
             Payments = [new() { Mode = "cash", AccountId = "A1", Amount = cash }],
@@ -58,7 +58,7 @@ public class ReturnsTests
         using var counter = new Counter(server).Open();
         var data = Shopfront.Open(counter);
         var unit = Shopfront.Buy(counter, data, "MD/771", ["356789012345671"], cases: 10).Items[0].Units[0];
-        var bill = Sell(counter, data, unit, cash: 500);
+        var bill = Sell(counter, data, unit, cash: 500, interState: true);
         var returns = new ReturnsService(counter.Shop);
 
         // An unknown bill, or no line of this one, raises no note.
@@ -69,6 +69,8 @@ public class ReturnsTests
         // The cases are worth less than the 15,097 still due: it all comes off the due, nothing is paid back.
         var cases = returns.CreditNote(data, bill.No, [1], "Wrong colour", ReturnsService.RefundModes.Cash, "Owner", "upi")!;
         Assert.Equal(ReturnsService.RefundModes.Ledger, cases.RefundMode);
+        // The bill went across the state line: the cases' own taxable, and the rest of their 598 all IGST.
+        Assert.Equal((506.78, 0.0, 0.0, 91.22), (cases.Taxable, cases.Cgst, cases.Sgst, cases.Igst));
         Assert.Equal(0, ReturnsService.RefundOf(data, cases));
         Assert.Equal(14499, bill.Due);
 
