@@ -1012,6 +1012,8 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
         PayMode = "credit";
 
         ItemQuery = "";
+        // A cleared form is a new bill: keeping it as a draft makes a new draft, not over the last one.
+        _openDraftId = "";
 
         Recalc();
     }
