@@ -244,7 +244,7 @@ public sealed partial class PurchaseDoc : ObservableObject
         BillNo = _purchase.BillNo;
         Date = _purchase.Date;
         Notes = _purchase.Notes;
-        FreightText = Engine.Fmt(_purchase.Freight);
+        FreightText = Engine.Fmt(_purchase.Freight, true);
         // Supplier stays null when the saved id is not in Suppliers, and SupplierId then falls
         // back to the saved id.
         Supplier = Suppliers.FirstOrDefault(p => p.Id == _purchase.SupplierId);
@@ -311,7 +311,7 @@ public sealed partial class PurchaseDoc : ObservableObject
             row.UnitsCaption = $"{row.Units.Count} {(serialised ? "serial" : "IMEI")} "
                 + $"number{(row.Units.Count == 1 ? "" : "s")} received on this line";
             row.QtyText = pl.Qty.ToString();
-            row.RateText = Engine.Fmt(pl.Rate);
+            row.RateText = Engine.Fmt(pl.Rate, true);
             Rows.Add(row);
         }
 
