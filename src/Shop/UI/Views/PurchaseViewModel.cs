@@ -424,6 +424,8 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
     {
         var typed = ItemQuery.Trim();
 
+        // Open first: the name hook searches the model master only while the panel is open.
+        NewItemOpen = true;
         NewItemName     = typed;
         NewItemBrand    = _data.Brands.FirstOrDefault(b => b.Trim().Length > 0
                                                          && typed.StartsWith(b.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "";
@@ -435,8 +437,6 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
         NewItemPurchaseRate = 0;
         NewItemSaleRate     = 0;
         NewItemWarranty     = 12;
-
-        NewItemOpen = true;
     }
 
     [RelayCommand]
