@@ -54,6 +54,11 @@ public class StockTests
         using var other = new Counter(server, "counter-2").Open();
         foreach (var seen in new[] { data, counter.Open().Data, other.Data })
             Assert.Equal((12, 15), (seen.StockQty["I3"].Qty, seen.StockQty["I4"].Qty));
+
+        // One number pasted on two lines is refused by the server, and both counters still open.
+        var twice = new PurchasingService.OpeningRow(Phone, "356789012345699", "", "", 14000, false);
+        Assert.Throws<NotSavedException>(() => new PurchasingService(counter.Shop).ImportOpening(data, [twice, twice], Engine.Today, "Owner"));
+        Assert.All(new[] { counter, other }, c => Assert.Equal(3, c.Open().Data.StockUnits.Count));
     }
 
     [Fact]
