@@ -279,7 +279,8 @@ public sealed class ShopRepository
     public SyncCounts Sync(SyncPayload payload)
     {
         ArgumentNullException.ThrowIfNull(payload);
-        Access.RequireWritable();
+        // View-only holds back this counter's own saves, not the server's rows being applied.
+        if (!CloudChanges.Applying_) Access.RequireWritable();
         // Stamping runs before the permission check and before the server sees the payload. Blank
         // branch ids are already filled in by then, so the server gets the same rows that are
         // written here.

@@ -4,30 +4,35 @@ using TellaLor.Shop.Models;
 
 namespace TellaLor.Tests;
 
-public class CloudTests
+public class CloudTests : IDisposable
 {
+    public void Dispose() => Access.CanWrite = true;
+
     static Item Phone(string id, string name) => new() { Id = id, Name = name, Brand = "Samsung", Model = name };
 
     [Fact]
-    public void A_counter_joins_an_empty_shop_its_bill_takes_the_servers_number_and_a_second_counter_brings_the_books_down()
+    public void A_counter_joins_an_empty_shop_its_bill_takes_the_servers_number_and_a_second_counter_brings_the_books_down_even_view_only()
     {
         using var server = Counter.Server();
         using var first = new Counter(server, "counter-1").Open();
         var placeholder = BillNumbers.For("INV-", 4);
         first.Shop.Sync(new SyncPayload
         {
-            Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")),
+            Items = Delta<Item>.Of(Phone("I1", "Galaxy A15"), Phone("I2", "Redmi 13")),
             Parties = Delta<Party>.Of(new Party { Id = "P1", Type = "customer", Name = "Asha" }),
             Invoices = Delta<Invoice>.Of(new Invoice { Id = placeholder, No = placeholder, Date = "2026-12-13", PartyId = "P1", GrandTotal = 14999 }),
         });
         Assert.Equal("INV-0001", Assert.Single(first.Data.Invoices).No);
 
-        // A fresh counter (or this one after a restart) starts from empty in-memory books.
+        // A fresh counter (or this one after a restart) starts from empty in-memory books; view-only
+        // holds back its own saves, not the server's rows.
+        Access.CanWrite = false;
         using var second = new Counter(server, "counter-2").Open();
         var books = second.Data;
-        Assert.Equal("Galaxy A15", Assert.Single(books.Items).Name);
+        Assert.Equal(["Galaxy A15", "Redmi 13"], books.Items.Select(i => i.Name));
         Assert.Equal("Asha", Assert.Single(books.Parties).Name);
         Assert.Equal("INV-0001", Assert.Single(books.Invoices).No);
+        Assert.Throws<ViewOnlyException>(() => second.Shop.Sync(new SyncPayload { Invoices = Delta<Invoice>.Of(new Invoice { Id = placeholder, No = placeholder, Date = "2026-12-13", PartyId = "P1", GrandTotal = 14999 }) }));
     }
 
     [Fact]
