@@ -140,7 +140,7 @@ public sealed class MoneyService
         {
             Id = DeviceIds.Mark(data, "PAY-" + (100 + serialized)), Type = "payment", Date = Engine.Today,
             PartyId = supplierId, AccountId = accountId, Amount = amount, Ref = reference,
-            Mode = "bank", Status = "cleared", Note = "Payment to supplier",
+            Mode = data.Accounts.FirstOrDefault(a => a.Id == accountId)?.Type ?? "bank", Status = "cleared", Note = "Payment to supplier",
         };
         var party = Owe(data, supplierId, -amount);
         // A supplier payment takes money out of the account and lowers the supplier balance by the

@@ -48,7 +48,7 @@ public class MoneyTests
         var purchase = new Purchase { BillNo = "MD-7", Date = "2026-01-03", SupplierId = "P1", Total = 50000,
                                       Items = [new() { ItemId = "I1", Qty = 100, Rate = 500, Total = 50000 }] };
         new PurchasingService(counter.Shop).Save(data, purchase, [new() { ItemId = "I1", Qty = 100, Rate = 500 }], "Ravi");
-        money.PaySupplier(data, "P1", 30000, "A2", "Ravi", "UTR-1");
+        money.PaySupplier(data, "P1", 30000, "A3", "Ravi", "UTR-1");
 
         var asha = data.Parties.Single(p => p.Id == "C1");
         Assert.Equal(
@@ -62,7 +62,8 @@ public class MoneyTests
         Assert.Equal(
             new[] { (Ledger.Kind.Opening, 0.0, 2000.0, 2000.0), (Ledger.Kind.Purchase, 0, 50000, 52000), (Ledger.Kind.Paid, 30000, 0, 22000) },
             Ledger.For(data, metro).Select(r => (r.Kind, r.Debit, r.Credit, r.Running)));
-        Assert.Equal((22000.0, 22000.0, -30000.0), (Ledger.Balance(data, metro), metro.Balance, Balance(data, "A2")));
+        Assert.Equal((22000.0, 22000.0, -30000.0), (Ledger.Balance(data, metro), metro.Balance, Balance(data, "A3")));
+        Assert.Equal("Paid to supplier via upi", Ledger.For(data, metro)[^1].Description);
         Assert.Equal(9000, Balance(data, "A1"));
 
         using var second = new Counter(server, "counter-2").Open();
