@@ -92,7 +92,11 @@ public sealed class MoneyService
         var invoice = data.Invoices.FirstOrDefault(i => i.No == invoiceNo);
         var parcel = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
         if (invoice == null || parcel == null) return false;
+        // The cheque leaves the account it was held in (cheques in hand), as a cleared one does, and
+        // the leg then names no account, so a cancel does not take it out a second time.
+        var held = Move(data, parcel.AccountId, -parcel.Amount);
         parcel.Status = "bounced";
+        parcel.AccountId = "";
         parcel.BounceReason = reason;
         parcel.BouncedOn = Engine.Today;
         parcel.BounceCharges = charges;
@@ -102,7 +106,7 @@ public sealed class MoneyService
         invoice.Due = Engine.R2(invoice.Due + returned);
         var party = Owe(data, invoice.PartyId, returned);
         Write(data, null, by, "Cheque " + reference + " bounced for " + invoiceNo, reason,
-              new System.Collections.Generic.List<Models.Invoice> { invoice }, party, null);
+              new System.Collections.Generic.List<Models.Invoice> { invoice }, party, held);
         return true;
     }
 

@@ -130,7 +130,7 @@ public class MoneyTests
 
         using var other = new Counter(server, "counter-2").Open();
         var books = other.Data;
-        Assert.Equal((1000.0, 10000.0), (Balance(books, "A5"), Balance(books, "A2")));
+        Assert.Equal((0.0, 10000.0), (Balance(books, "A5"), Balance(books, "A2")));
         Assert.Equal("bounced", books.Invoices.Single(i => i.No == second.No).Payments[0].Status);
     }
 
