@@ -1209,6 +1209,8 @@ namespace TellaLor.Shop.UI.Views
             try
             {
                 var agreement = _rules.ToInvoice(Cart, buyer, _totals, InterState);
+                // The place of supply is the buyer's on screen, the one the tax was worked out for.
+                agreement.PlaceOfSupply = Buyer.State + " (" + Buyer.StateCode + ")";
                 // A bill being corrected goes through Correct with its own number, so it keeps
                 // that number and its date. A new bill goes through Save. Both get the same
                 // agreement, built from the totals worked out by the last Recalc.
