@@ -353,25 +353,26 @@ public sealed class HeldBills
 
     public IReadOnlyList<HeldBill> All => _held;
 
-    public HeldBill Hold(Cart cart)
+    public HeldBill Hold(Cart cart, Models.Party buyer)
     {
         var bill = new HeldBill
         {
             Id = "H" + ++_taken,
             At = DateTime.Now.ToString("HH:mm"),
             Cart = cart.Copy(),
+            Buyer = buyer,
         };
         _held.Add(bill);
         return bill;
     }
 
-    public Cart? Recall(string id)
+    public HeldBill? Recall(string id)
     {
         var bill = _held.FirstOrDefault(h => h.Id == id);
         if (bill == null) return null;
         // A recalled bill is taken off hold; recalling the same id again returns null.
         _held.Remove(bill);
-        return bill.Cart;
+        return bill;
     }
 }
 
@@ -380,6 +381,8 @@ public sealed class HeldBill
     public string Id { get; init; } = "";
     public string At { get; init; } = "";
     public Cart Cart { get; init; } = new();
+    // The buyer as typed on the bill, whether or not they are on file yet.
+    public Models.Party Buyer { get; init; } = new();
     public string Label => Id + " · " + At;
 }
 

@@ -1283,7 +1283,7 @@ namespace TellaLor.Shop.UI.Views
                 _say("Nothing on the bill to hold", ToastKind.Warn);
                 return;
             }
-            _held.Hold(Cart);
+            _held.Hold(Cart, Buyer);
             Cart = FreshCart();
             Recalc();
             MarkPills();
@@ -1297,24 +1297,25 @@ namespace TellaLor.Shop.UI.Views
         [RelayCommand]
         public void Recall(string id)
         {
-            var cart = _held.Recall(id);
-            if (cart == null) return;
+            var bill = _held.Recall(id);
+            if (bill == null) return;
             // Recall removes the bill from the held list before it is adopted here.
-            Adopt(cart);
+            Adopt(bill.Cart, bill.Buyer);
             RefreshHeld();
         }
 
-        private void Adopt(Cart cart)
+        private void Adopt(Cart cart, Party buyer)
         {
             Cart = cart;
             // A recalled bill is redated to today.
             cart.Date = Engine.Today;
-            Party? party = _data.Parties.FirstOrDefault(p => p.Id == cart.PartyId);
-            // A party no longer on file leaves the current buyer in place.
-            Buyer = party == null ? Buyer : CopyOf(party);
+            // The buyer comes back as typed when the bill was held, on file or not.
+            Buyer = buyer;
             RebuildLines();
             MarkPills();
             OnPropertyChanged(nameof(Buyer));
+            OnPropertyChanged(nameof(BuyerMobile));
+            OnPropertyChanged(nameof(BuyerName));
             OnPropertyChanged(nameof(OnFinance));
             OnPropertyChanged(nameof(LinesOnBill));
         }
