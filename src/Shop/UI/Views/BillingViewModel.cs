@@ -1675,9 +1675,12 @@ namespace TellaLor.Shop.UI.Views
             // The back camera, where there is one — that is the one aimed at a barcode.
             var pick = Cameras.FirstOrDefault(c => c.Name.Contains("back", StringComparison.OrdinalIgnoreCase)
                                                || c.Name.Contains("rear", StringComparison.OrdinalIgnoreCase));
-            // Back or rear in the name wins. Otherwise the first camera found is used.
-            SelectedCamera = pick ?? Cameras[0];
-            await StartCameraAsync(SelectedCamera.Id);
+            // Back or rear in the name wins. Otherwise the first camera found is used. A changed
+            // choice is started by OnSelectedCameraChanged, so only the same camera again is started
+            // here: one reader either way.
+            var chosen = pick ?? Cameras[0];
+            if (chosen == SelectedCamera) await StartCameraAsync(chosen.Id);
+            else SelectedCamera = chosen;
         }
 
         private async Task StartCameraAsync(string deviceId)
