@@ -324,15 +324,30 @@ public sealed class AppDatabase : IDisposable
 
     private void Apply(string logicalName)
     {
+        using var command = _connection.CreateCommand();
+        command.CommandText = Script(logicalName);
+        // One ExecuteNonQuery runs every statement in the script in turn.
+        command.ExecuteNonQuery();
+    }
+
+    private static string Script(string logicalName)
+    {
         // The name is the embedded resource's logical name, so renaming the .sql file or its
         // LogicalName breaks every new database.
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(logicalName)
             ?? throw new InvalidOperationException(logicalName + " is missing from the build. It is embedded by TellaLor.csproj; a build without it cannot make a database.");
         using var reader = new StreamReader(stream);
-        using var command = _connection.CreateCommand();
-        command.CommandText = reader.ReadToEnd();
-        // One ExecuteNonQuery runs every statement in the script in turn.
-        command.ExecuteNonQuery();
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>
+    /// Put back the rows schema-shop.sql seeds into those of these tables it seeds, so emptied
+    /// books are a new shop's again (its tills and walk-in), not a shop with none.
+    /// </summary>
+    internal void SeedShopRows(IReadOnlyCollection<string> tables)
+    {
+        foreach (System.Text.RegularExpressions.Match insert in System.Text.RegularExpressions.Regex.Matches(Script("TellaLor.schema-shop.sql"), @"INSERT INTO (\w+)[^;]*;"))
+            if (tables.Contains(insert.Groups[1].Value)) Run(insert.Value);
     }
 
     public string? GetSetting(string key)

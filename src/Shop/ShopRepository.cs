@@ -669,8 +669,8 @@ public sealed class ShopRepository
     }
 
     /// <summary>
-    /// Empty every domain table of this database, in one transaction, and reset
-    /// their row numbering.
+    /// Empty every domain table of this database, in one transaction, reset
+    /// their row numbering, and put back the rows a new shop starts with.
     /// </summary>
     public void WipeDomainTables()
     {
@@ -683,6 +683,9 @@ public sealed class ShopRepository
         // Removing these tables' rows from sqlite_sequence starts their AUTOINCREMENT ids again
         // from 1.
         Sql.Execute(_connection, "DELETE FROM sqlite_sequence WHERE name IN (" + named + ")");
+        // The emptied books are a new shop's: a bring-down then replaces these rows wherever the
+        // server holds them.
+        _database.SeedShopRows(DomainTables);
         transaction.Commit();
     }
 

@@ -6,14 +6,14 @@ namespace TellaLor.Tests;
 
 public class BillingTests
 {
-    const string Imei1 = "356000000000011", Imei1b = "356000000000029", Imei2 = "356000000000037", Charger = "8901000000017";
+    internal const string Imei1 = "356000000000011", Imei1b = "356000000000029", Imei2 = "356000000000037", Charger = "8901000000017";
 
     static readonly ShopUser Owner = new() { Id = "U-OWN", Name = "Ravi", Role = Roles.Owner, Active = true };
     static readonly ShopUser Cashier = new() { Id = "U-CSH", Name = "Meena", Role = Roles.Cashier, Active = true };
 
     /// <summary>A phone shop in Maharashtra: two handsets of one model, a laptop by serial, chargers by count, a sold
     /// handset, a customer and a walk-in. The bill's money goes to the shop's own five tills.</summary>
-    static SyncPayload Shop() => new()
+    internal static SyncPayload Shop() => new()
     {
         Company = new Company { Name = "Galaxy Mobiles", State = "Maharashtra", StateCode = "27" },
         Items = Delta<Item>.Of(
@@ -47,7 +47,7 @@ public class BillingTests
     static Cart Fresh(string? partyId = null, string mode = "cash") => new() { PartyId = partyId, Mode = mode, Salesperson = "Meena", FinanceId = "", FinanceCo = "" };
 
     /// <summary>Scans the codes, settles the bill as the till's pills do, and makes the invoice the save gets.</summary>
-    static Invoice Bill(ShopData data, string partyId, string settle, double now, params string[] codes)
+    internal static Invoice Bill(ShopData data, string partyId, string settle, double now, params string[] codes)
     {
         var rules = new CartRules(data);
         var cart = Fresh(partyId);

@@ -93,24 +93,38 @@ public class CloudTests : IDisposable
     }
 
     [Fact]
-    public void A_copy_of_the_books_is_listed_and_put_back_and_every_counter_comes_back_to_it()
+    public void A_copy_of_the_books_is_listed_and_put_back_and_every_counter_comes_back_to_it_with_a_new_shops_tills_and_walk_in()
     {
         var days = new Days(new DateTimeOffset(2026, 12, 12, 9, 0, 0, TimeSpan.Zero));
         using var server = Counter.Server(days);
         using var first = new Counter(server, "counter-1").Open();
         using var second = new Counter(server, "counter-2").Open();
-        first.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I1", "Galaxy A15")) });
+        first.Shop.Sync(new SyncPayload { Items = BillingTests.Shop().Items, StockQty = BillingTests.Shop().StockQty });
+        string CashBill(Counter at)
+        {
+            var data = at.Data;
+            return new BillingService(at.Shop).Save(data, BillingTests.Bill(data, data.Parties.Single(p => p.WalkIn).Id, "full", 0, BillingTests.Charger, BillingTests.Charger), "Meena").No;
+        }
 
         // The first change of the next day keeps a copy of the books as they stood.
         days.Now = days.Now.AddDays(1);
-        first.Shop.Sync(new SyncPayload { Items = Delta<Item>.Of(Phone("I2", "Redmi 13")) });
+        CashBill(first);
+        Assert.Equal(1180, first.Data.Accounts.Single(a => a.Id == "A1").Balance);
         var copy = Assert.Single(first.Sync.CopiesAsync().GetAwaiter().GetResult(), c => c.Kind == "daily");
 
         Assert.True(first.Sync.RestoreCopyAsync(copy.Id).GetAwaiter().GetResult().Ok);
-        Assert.Equal(["I1"], first.Data.Items.Select(i => i.Id));
-
         Assert.True(second.Sync.RunAsync().GetAwaiter().GetResult().Ok);
-        Assert.Equal(["I1"], second.Data.Items.Select(i => i.Id));
+        foreach (var books in new[] { first.Data, second.Data })
+        {
+            Assert.Empty(books.Invoices);
+            Assert.Equal(["A1", "A2", "A3", "A4", "A5"], books.Accounts.Where(a => a.Balance == 0).Select(a => a.Id));
+            Assert.Single(books.Parties, p => p.WalkIn);
+        }
+
+        var no = CashBill(second);
+        Assert.True(first.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        Assert.Equal(no, Assert.Single(first.Data.Invoices).No);
+        Assert.Equal(1180, first.Data.Accounts.Single(a => a.Id == "A1").Balance);
     }
 
     [Fact]
