@@ -76,11 +76,16 @@ public sealed class PurchasingService
             double cost = CostOf(purchase, line.Rate, item);
             if (!IsIntegerUnit(items, line.ItemId))
             {
-                StockLevel existing = data.StockQty.GetValueOrDefault(line.ItemId) ?? new StockLevel();
+                // A later line of the same item starts from the row the earlier line made, and
+                // replaces it, so one row per item carries its final level.
+                StockQtyRow? earlier = stockRows.Find(r => r.ItemId == line.ItemId);
+                StockLevel existing = earlier != null ? new StockLevel { Qty = earlier.Qty, AvgCost = earlier.AvgCost }
+                    : data.StockQty.GetValueOrDefault(line.ItemId) ?? new StockLevel();
                 int qty = existing.Qty + line.Qty;
                 // Weighted average: 10 on hand at 100 plus 5 bought at 130 gives (1000 + 650) / 15
                 // = 110. When the new quantity is zero the division is skipped and the incoming
                 // cost is used.
+                if (earlier != null) stockRows.Remove(earlier);
                 stockRows.Add(new StockQtyRow { ItemId = line.ItemId, Qty = qty,
                     AvgCost = qty == 0 ? cost : Engine.R2((existing.AvgCost * existing.Qty + cost * line.Qty) / qty) });
                 continue;
@@ -297,6 +302,8 @@ public sealed class PurchasingService
             level.Qty = qty;
             if (qty > 0) level.AvgCost = costs.GetValueOrDefault(row.ItemId, level.AvgCost);
             data.KeepBranchRow(row.ItemId, level);
+            // One row per item, carrying its final level: the server moves stock by each row.
+            stockRows.RemoveAll(r => r.ItemId == row.ItemId);
             stockRows.Add(new StockQtyRow { ItemId = row.ItemId, Qty = qty, AvgCost = level.AvgCost });
         }
 

@@ -21,13 +21,15 @@ internal static class Shopfront
         return data;
     }
 
-    /// <summary>Handsets at 11,800 and cases at 118 (tax included), handed over as the purchase screen hands them.</summary>
-    public static Purchase Buy(Counter counter, ShopData data, string billNo, string[] imeis, int cases)
+    /// <summary>Handsets at 11,800 and cases at 118 (tax included), and more cases on lines of their own, handed over as
+    /// the purchase screen hands them.</summary>
+    public static Purchase Buy(Counter counter, ShopData data, string billNo, string[] imeis, int cases, params (int Qty, double Rate)[] moreCases)
     {
         var lines = new List<PurchasingService.IncomingLine>();
         if (imeis.Length > 0)
             lines.Add(new() { ItemId = "I1", Qty = imeis.Length, Rate = 11800, Units = [.. imeis.Select(i => new PurchasingService.IncomingUnit(i))] });
         if (cases > 0) lines.Add(new() { ItemId = "I2", Qty = cases, Rate = 118 });
+        lines.AddRange(moreCases.Select(c => new PurchasingService.IncomingLine { ItemId = "I2", Qty = c.Qty, Rate = c.Rate }));
         var bill = new Purchase
         {
             BillNo = billNo, Date = Engine.Today, SupplierId = "P01", Gst = true,
@@ -60,15 +62,18 @@ public class PurchaseTests
         Assert.Empty(saved.Items[1].Units);
         Assert.All(units, u => Assert.Equal(("in_stock", 10000.0, "MAIN"), (u.Status, u.Cost, u.GodownId)));
         Assert.Equal((10, 100.0), (data.StockQty["I2"].Qty, data.StockQty["I2"].AvgCost));
+        // One counted item on two lines at two costs (100 and 110): the second line starts from the first.
+        Shopfront.Buy(counter, data, "MD/772", [], cases: 5, (5, 129.8));
+        Assert.Equal((20, 102.5), (data.StockQty["I2"].Qty, data.StockQty["I2"].AvgCost));
 
         using var other = new Counter(server, "counter-2").Open();
         var books = other.Data;
-        Assert.Equal("MD/771", Assert.Single(books.Purchases).BillNo);
+        Assert.Equal(["MD/771", "MD/772"], books.Purchases.Select(p => p.BillNo).Order());
         Assert.Equal(["356789012345671", "356789012345689"], books.StockUnits.Select(u => u.Imei1).Order());
-        Assert.Equal(10, books.StockQty["I2"].Qty);
+        Assert.Equal((20, 102.5), (books.StockQty["I2"].Qty, books.StockQty["I2"].AvgCost));
         var supplier = books.Parties.Single(p => p.Type == "supplier");
         // The purchase raises the supplier's balance and leaves the rest of the supplier as it was.
-        Assert.Equal((24780.0, "orders@metro.example"), (supplier.Balance, supplier.Email));
+        Assert.Equal((26019.0, "orders@metro.example"), (supplier.Balance, supplier.Email));
         // The cases bought can be sent on to a branch at once.
         Assert.Equal("B2", new StockOpsService(counter.Shop).TransferToBranch(data, "B2", [], [("I2", 4)], "", "Owner").ToGodownId);
     }
@@ -107,7 +112,7 @@ public class PurchaseTests
         using var server = Counter.Server();
         using var counter = new Counter(server).Open();
         var data = Shopfront.Open(counter);
-        var saved = Shopfront.Buy(counter, data, "MD/771", ["356789012345671", "356789012345689"], cases: 10);
+        var saved = Shopfront.Buy(counter, data, "MD/771", ["356789012345671", "356789012345689"], cases: 10, (5, 118));
         var (first, second) = (saved.Items[0].Units[0], saved.Items[0].Units[1]);
         data.StockUnits.Single(u => u.Id == second).Status = "sold";
 
@@ -115,23 +120,28 @@ public class PurchaseTests
         {
             BillNo = "MD/771", Date = saved.Date, SupplierId = "P01",
             Rates = { [0] = 11210 },
-            Qtys = { [1] = 8 },
+            Qtys = { [1] = 8, [2] = 4 },
             Units = { [first] = new() { Imei1 = "356789012345697" } },
         }, "Owner");
 
         Assert.True(done.Ok, done.Message);
-        // 2 × 11,210 + 8 × 118 = 23,364: the supplier is owed 1,416 less than the 24,780 recorded.
-        Assert.Equal(23364, saved.Total);
-        Assert.Equal(23364, data.Parties.Single(p => p.Type == "supplier").Balance);
+        // 2 × 11,210 + 12 × 118 = 23,836: the supplier is owed 1,534 less than the 25,370 recorded.
+        Assert.Equal(23836, saved.Total);
+        Assert.Equal(23836, data.Parties.Single(p => p.Type == "supplier").Balance);
         var onShelf = data.StockUnits.Single(u => u.Id == first);
         Assert.Equal(("356789012345697", 9500.0), (onShelf.Imei1, onShelf.Cost));
         Assert.Equal(10000, data.StockUnits.Single(u => u.Id == second).Cost);
-        Assert.Equal((8, 8), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
+        Assert.Equal((12, 12), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
 
-        var books = counter.Data;
-        Assert.Equal(23364, books.Purchases.Single().Total);
-        Assert.Equal(9500, books.StockUnits.Single(u => u.Id == first).Cost);
-        Assert.Equal(8, books.StockQty["I2"].Qty);
+        // This counter after a refresh, and a second counter, read the same from the server.
+        Assert.True(counter.Sync.RunAsync().GetAwaiter().GetResult().Ok);
+        using var other = new Counter(server, "counter-2").Open();
+        foreach (var books in new[] { counter.Data, other.Data })
+        {
+            Assert.Equal(23836, books.Purchases.Single().Total);
+            Assert.Equal(9500, books.StockUnits.Single(u => u.Id == first).Cost);
+            Assert.Equal(12, books.StockQty["I2"].Qty);
+        }
     }
 
     [Fact]
