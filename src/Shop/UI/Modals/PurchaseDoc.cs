@@ -209,7 +209,9 @@ public sealed partial class PurchaseDoc : ObservableObject
         for (var i = 0; i < Rows.Count; i++)
         {
             var row = Rows[i];
-            p.Rates[i] = row.RateValue;
+            // Only a rate changed from the recorded one as shown is sent, so a rate kept with more
+            // than two decimals is not moved by an unchanged save.
+            if (row.RateText != Engine.Fmt(_purchase.Items[i].Rate, true)) p.Rates[i] = row.RateValue;
             // Tracked rows send no quantity; their count is the units received, so only
             // quantity-tracked items get a typed quantity.
             if (!row.Tracked) p.Qtys[i] = row.QtyValue;
