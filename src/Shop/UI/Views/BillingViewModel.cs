@@ -120,7 +120,12 @@ namespace TellaLor.Shop.UI.Views
                     // banner read true for the bill being loaded.
                     Correcting = had.No;
                     Cart = _rules.CartFor(had);
-                    Buyer = CopyOf(_data.Parties.FirstOrDefault(p => p.Id == had.PartyId) ?? new Party());
+                    var buyer = CopyOf(_data.Parties.FirstOrDefault(p => p.Id == had.PartyId) ?? new Party());
+                    // The bill starts from the state of its own place of supply, the one its tax
+                    // was worked out for, not the party's state on file.
+                    if (States.All.FirstOrDefault(s => had.PlaceOfSupply.EndsWith("(" + s.Code + ")")) is { } supplied)
+                        (buyer.State, buyer.StateCode) = (supplied.Name, supplied.Code);
+                    Buyer = WithShopState(buyer);
                     RebuildLines();
                 }
             }
@@ -138,8 +143,8 @@ namespace TellaLor.Shop.UI.Views
             Cart = FreshCart();
             Recalc();
             MarkPills();
-            // FreshCart replaced Buyer, but the mobile and name boxes are wrapped properties, so
-            // the screen is told to read them again.
+            // FreshCart replaced Buyer, and OnBuyerChanged told the wrapped name, mobile and state
+            // boxes to read it again.
             OnPropertyChanged(nameof(Buyer));
             OnPropertyChanged(nameof(LinesOnBill));
             RefChanged();
@@ -233,7 +238,7 @@ namespace TellaLor.Shop.UI.Views
             _fillingBuyer = true;
             try
             {
-                Buyer = CopyOf(found);
+                Buyer = WithShopState(CopyOf(found));
                 // The cart's party follows the pick straight away, so a bill held or saved from
                 // here carries this customer.
                 Cart.PartyId = found.Id;
@@ -361,6 +366,9 @@ namespace TellaLor.Shop.UI.Views
 
         partial void OnBuyerChanged(Party value)
         {
+            // The name and mobile boxes are bound to wrapped properties of the buyer.
+            OnPropertyChanged(nameof(BuyerName));
+            OnPropertyChanged(nameof(BuyerMobile));
             OnPropertyChanged(nameof(BuyerState));
             OnPropertyChanged(nameof(InterState));
             OnPropertyChanged(nameof(TaxApplied));
@@ -451,27 +459,19 @@ namespace TellaLor.Shop.UI.Views
                       ?? _data.Parties.FirstOrDefault(p => p.WalkIn)
                       ?? new Party();
             // A copy is taken so that edits on the screen do not touch the stored party until the
-            // save.
-            Buyer = CopyOf(def);
+            // save. It is filled in before it becomes Buyer, so the boxes read it whole.
+            var buyer = CopyOf(def);
             // A walk-in is a nameless bill.
-            if (Buyer.WalkIn)
+            if (buyer.WalkIn)
             {
-                Buyer.Name = "";
-                Buyer.Mobile = "";
-                Buyer.Address = "";
-                Buyer.City = "";
-                Buyer.Pin = "";
-                Buyer.Gstin = "";
+                buyer.Name = "";
+                buyer.Mobile = "";
+                buyer.Address = "";
+                buyer.City = "";
+                buyer.Pin = "";
+                buyer.Gstin = "";
             }
-
-            // A customer who never had a state of their own gets the shop's own state by default. One
-            // already on file, even for a customer who is physically in a different state, is left exactly as
-            // typed on the customer.
-            if (Buyer.StateCode.Trim().Length == 0 && Company.StateCode.Trim().Length > 0)
-            {
-                Buyer.State = Company.State;
-                Buyer.StateCode = Company.StateCode;
-            }
+            Buyer = WithShopState(buyer);
 
             var c = new Cart { PartyId = Buyer.Id, Date = Engine.Today };
             // Only the first word of the signed-in user's name goes on the bill. With no user, it
@@ -485,6 +485,19 @@ namespace TellaLor.Shop.UI.Views
             // shown bill.
             Lines.Clear();
             return c;
+        }
+
+        private Party WithShopState(Party buyer)
+        {
+            // A customer who never had a state of their own gets the shop's own state by default. One
+            // already on file, even for a customer who is physically in a different state, is left exactly as
+            // typed on the customer.
+            if (buyer.StateCode.Trim().Length == 0 && Company.StateCode.Trim().Length > 0)
+            {
+                buyer.State = Company.State;
+                buyer.StateCode = Company.StateCode;
+            }
+            return buyer;
         }
 
         private static Party CopyOf(Party p) => new()
