@@ -52,7 +52,7 @@ public sealed record UpdatePolicy(string LatestVersion, string MinSupportedVersi
     /// sent one, otherwise the version numbers.</summary>
     public string Line => string.IsNullOrWhiteSpace(Message)
         ? Read(LatestVersion) is { } latest
-            ? $"Version {latest.ToString(3)} is out. Yours is {Running.ToString(3)}."
+            ? $"Version {latest.ToString(latest.Build < 0 ? 2 : 3)} is out. Yours is {Running.ToString(3)}."
             : "A newer version of SolneTix is available."
         : Message.Trim();
 
@@ -60,7 +60,7 @@ public sealed record UpdatePolicy(string LatestVersion, string MinSupportedVersi
     /// naming the latest version when the server sent one.</summary>
     public string Refusal => (Read(LatestVersion) is { } latest
             ? "This version of SolneTix is too old to keep using"
-                + $" - version {latest.ToString(3)} is out."
+                + $" - version {latest.ToString(latest.Build < 0 ? 2 : 3)} is out."
             : "This version of SolneTix is too old to keep using.")
         + " Download it from our website and your books open again exactly as they are; nothing on this computer is touched by updating.";
 
