@@ -209,15 +209,20 @@ public sealed class BackupService
 		// Check the file before the safety copy, so a bad pick leaves the live shop and the backup
 		// folder untouched.
 		if (Describe(path) is null) throw new InvalidOperationException("That file could not be read as a Valvidor shop.");
+		var opts = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly };
+		using var held = new SqliteConnection("Data Source=:memory:");
+		held.Open();
+		using (var source = new SqliteConnection(opts.ToString()))
+		{
+			source.Open();
+			source.BackupDatabase(held);
+		}
 		// The safety copy is taken from the live connection before anything is overwritten.
 		string safety = TakeNow(safetyFolder, now);
 
-		var opts = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly };
-		using var source = new SqliteConnection(opts.ToString());
-		source.Open();
 		// Overwrites the live database's pages in place, so the open connection keeps working on
 		// the restored data.
-		source.BackupDatabase(rd);
+		held.BackupDatabase(rd);
 		return safety;
 	}
 	/// <summary>When a backup file was taken, from its own name.</summary>
