@@ -436,8 +436,8 @@ public sealed class CartRules(ShopData data)
         }
         else if (had.Due > 0)
         {
-            // A credit bill with nothing tendered comes back as "full", with cash as the mode.
-            cart.Settle = tenders.Count > 0 ? "partial" : "full";
+            // A credit bill with nothing tendered still comes back as "partial", with cash as the mode.
+            cart.Settle = "partial";
             cart.Mode = tenders.Count > 0 ? tenders[0].Mode : "cash";
             cart.Now = Engine.R2(tenders.Sum(p => p.Amount));
         }

@@ -250,6 +250,9 @@ public class BillingTests
         var rules = new CartRules(data);
         var cart = rules.CartFor(data.Invoices.Single());
         Assert.Equal(("partial", 5000.0, 7390.0), (cart.Settle, cart.Pay["cash"], cart.Pay["credit"]));
+        var onCredit = rules.CartFor(Bill(data, "P1", "partial", 0, Charger));
+        rules.SyncPayments(onCredit, 590);
+        Assert.Equal(("partial", 0.0, 590.0), (onCredit.Settle, onCredit.Pay["cash"], onCredit.Pay["credit"]));
         cart.Lines.RemoveAt(1);
         cart.Lines[0].UnitIds = ["U2"];
         var asha = data.Parties.Single(p => p.Id == "P1");
