@@ -384,7 +384,9 @@ public static class ItemSheet
     {
         // Everything but digits, dots and minus signs is dropped, so "₹1,299.00" reads as 1299 and
         // "18%" as 18. A comma used as a decimal mark is dropped as well, so "12,5" reads as 125.
-        var cleaned = new string(raw.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
+        // A dot straight after a letter ends an abbreviation such as "Rs." and is dropped too.
+        var cleaned = new string(raw.Where((c, i) => char.IsDigit(c) || c == '-' ||
+            (c == '.' && (i == 0 || !char.IsLetter(raw[i - 1])))).ToArray());
         // A dash on its own means none.
         if (cleaned is "" or "-") return raw is "-" or "—" or "–" ? 0 : null;
         // Leftovers such as "1-2" or "1.2.3" fail to parse and the cell is reported as not a

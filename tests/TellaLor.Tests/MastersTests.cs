@@ -153,6 +153,7 @@ public class MastersTests
             new[] { (2, false, "already tracked"), (3, false, "No item has code X99"), (3, false, "usual GST"), (4, true, "Sale rate is not a number"), (6, true, "line 3") },
             sheet.Issues.Select(i => (i.Line, i.Fatal, Key(i.Problem))));
         Assert.Equal("1 new · 1 changed · 2 rejected · 3 to check", ItemSheet.Summarise(sheet));
+        Assert.Equal(1299, ItemSheet.Parse("Sale price,Product\nRs. 1299,Cable", catalogue).Rows.Single().Item.SaleRate);
 
         static string Key(string problem) => new[] { "already tracked", "No item has code X99", "usual GST", "Sale rate is not a number", "line 3" }
             .FirstOrDefault(problem.Contains) ?? problem;
