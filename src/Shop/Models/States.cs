@@ -31,6 +31,7 @@ public static class States
         new IndianState("Bihar", "10"),
         new IndianState("Odisha", "21"),
         new IndianState("Andhra Pradesh", "37"),
+        new IndianState("Arunachal Pradesh", "12"),
         new IndianState("Assam", "18"),
         new IndianState("Chhattisgarh", "22"),
         new IndianState("Delhi", "07"),
