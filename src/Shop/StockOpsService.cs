@@ -265,7 +265,21 @@ public sealed class StockOpsService
         var countedTotals = counted
             .Where(c => c.qty > 0)
             .GroupBy(c => c.itemId)
-            .Select(g => (itemId: g.Key, qty: g.Sum(c => c.qty)));
+            .Select(g => (itemId: g.Key, qty: g.Sum(c => c.qty)))
+            .ToList();
+
+        // Every counted item is checked before any row is changed, so a refused item leaves the
+        // rows of the others as they were.
+        foreach (var (itemId, qty) in countedTotals)
+        {
+            Item checkedItem = data.Items.FirstOrDefault(i => i.Id == itemId)
+                               ?? throw new InvalidOperationException("One of the items is not in the books.");
+            StockQtyRow? available = data.StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == from);
+            if (available is null || available.Qty < qty)
+            {
+                throw new InvalidOperationException($"{fromName} has {available?.Qty ?? 0} of {checkedItem.Name}, not {qty}.");
+            }
+        }
 
         foreach (var (itemId, qty) in countedTotals)
         {
@@ -318,8 +332,8 @@ public sealed class StockOpsService
         }
 
         // Units move only after every check and the empty-shipment test have passed, so a refused
-        // transfer leaves no handset relocated. The quantity rows above are already changed by
-        // then if a later check throws.
+        // transfer leaves no handset relocated. The quantity rows above are changed only after
+        // every counted item has passed its check.
         foreach (StockUnit unit in units)
         {
             unit.GodownId = to.Id;

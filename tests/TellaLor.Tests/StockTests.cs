@@ -160,6 +160,8 @@ public class StockTests
 
         var tooMany = Assert.Throws<InvalidOperationException>(() => ops.TransferToBranch(data, "B2", [], [(Case, 11)], "", "Owner"));
         Assert.Equal("Main has 10 of Back case, not 11.", tooMany.Message);
+        var unknown = Assert.Throws<InvalidOperationException>(() => ops.TransferToBranch(data, "B2", [], [(Case, 4), ("I9", 1)], "", "Owner"));
+        Assert.Equal(("One of the items is not in the books.", 10), (unknown.Message, data.StockQty[Case].Qty));
 
         Unit(data, ImeiB).Status = "sold";
         var sold = Assert.Throws<InvalidOperationException>(() => ops.TransferToBranch(data, "B2", [ImeiB], [], "", "Owner"));
