@@ -173,9 +173,9 @@ public sealed class CameraReader : IAsyncDisposable
                 if (text.Length < 15) return;
             }
 
-            // The same text within 2.5 seconds of the last accepted read is treated as the same
+            // The same text within 2.5 seconds of the last time it was read is treated as the same
             // scan; a different text is reported at once.
-            if (text == _lastText && (now - _lastAt).TotalMilliseconds < 2500) return;
+            if (text == _lastText && (now - _lastAt).TotalMilliseconds < 2500) { _lastAt = now; return; }
             _lastText = text;
             _lastAt = now;
 
