@@ -50,6 +50,7 @@ public static class Images
         }
         catch (NotSupportedException) { return null; }   // not an image at all
         catch (ArgumentException) { return null; }       // isn't decodable image data
+        catch (FileFormatException) { return null; }     // corrupt or truncated image data
     }
 }
 
