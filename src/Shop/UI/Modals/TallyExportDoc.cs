@@ -208,7 +208,7 @@ public sealed partial class TallyExportDoc : ObservableObject
             // No byte order mark: Tally's reader takes one, other importers of the same file do not.
             File.WriteAllText(path, xml, new System.Text.UTF8Encoding(false));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             _say("Could not write the Tally file — " + ex.Message, ToastKind.Bad);
             return;
