@@ -142,10 +142,10 @@ public sealed class PrintDoc
     public static PrintDoc Build(Invoice invoice, ShopData data, string copy = "Original for buyer")
     {
         Company shop = Branches.BillFrom(data, invoice.GodownId);
-        // Falls back to the first party, then to an empty one, so a missing or deleted party never
-        // leaves the buyer block null.
+        // Falls back to an empty party, so a missing or deleted party never leaves the buyer
+        // block null.
         Party p = data.Parties.FirstOrDefault(x => x.Id == invoice.PartyId)
-                  ?? data.Parties.FirstOrDefault() ?? new Party();
+                  ?? new Party();
         // Grouping by id before building the dictionary keeps duplicate ids from throwing; the
         // first record for an id wins.
         var unit = data.StockUnits.GroupBy(u => u.Id).ToDictionary(g => g.Key, g => g.First());
@@ -194,7 +194,7 @@ public sealed class PrintDoc
                 Cgst = Engine.Fmt(line.Cgst, true),
                 Sgst = Engine.Fmt(line.Sgst, true),
                 Igst = Engine.Fmt(line.Igst, true),
-                HalfRate = Engine.Fmt(line.TaxRate / 2, false) + "%",
+                HalfRate = Engine.Fmt(line.TaxRate / 2, Paise(line.TaxRate / 2)) + "%",
                 FullRate = Engine.Fmt(line.TaxRate, false) + "%",
                 Total = Engine.Fmt(line.Total, true)
             });
