@@ -462,7 +462,9 @@ public sealed partial class PaymentsViewModel : ObservableObject, IHandleShortcu
             $"payments-{Tab}-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
         // The file name goes down to the minute, so two exports of the same tab within one minute
         // write to the same file and the first is replaced.
-        File.WriteAllText(file, csv.ToString(), Encoding.UTF8);
+        try { File.WriteAllText(file, csv.ToString(), Encoding.UTF8); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        { _say("Could not write " + file + " — " + e.Message, ToastKind.Bad); return; }
         _say(Plural(Rows.Count, "row", "rows") + " exported — " + file, ToastKind.Good);
     }
 
