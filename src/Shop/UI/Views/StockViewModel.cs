@@ -1059,7 +1059,15 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
             $"stock-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
         // The file goes to Documents with a name stamped to the minute, so two exports in the same
         // minute write to the same file.
-        File.WriteAllText(path, csv.ToString(), System.Text.Encoding.UTF8);
+        try
+        {
+            File.WriteAllText(path, csv.ToString(), System.Text.Encoding.UTF8);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _say("Could not export: " + ex.Message, ToastKind.Bad);
+            return;
+        }
         _say($"{_matched.Count} items exported — {path}", ToastKind.Good);
     }
 
