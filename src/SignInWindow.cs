@@ -24,9 +24,9 @@ public partial class SignInWindow
         InitializeComponent();
         Loaded += (_, _) => EmailBox.Focus();
         Title = "SolneTix";
-        // Collapsed from the start here, so the fromTheCounter branch setting it again changes
-        // nothing. ChooseShop can only be reached if something else shows this button.
-        OtherShopButton.Visibility = Visibility.Collapsed;
+        // Shown from the start here, so ChooseShop can be reached; the fromTheCounter branch
+        // hides it again.
+        OtherShopButton.Visibility = Visibility.Visible;
         EditionMark.Text = "ELECTRONICS CLOUD";
         EditionWhat.Text = "Billing and stock for mobile and electronics shops. IMEI and serial numbers, warranty and repairs - on every counter in the shop.";
         PromiseHead.Text = "WORKS OFFLINE, CATCHES UP AFTER";
