@@ -1446,8 +1446,10 @@ public static class ShopBook
         private static double? Read(string raw)
         {
             // Every minus sign is kept wherever it stands. "10-12" becomes "10-12", which fails to
-            // parse and so reads as null, with a warning.
-            var cleaned = new string(raw.Where(c => char.IsDigit(c) || c is '.' or '-').ToArray());
+            // parse and so reads as null, with a warning. A dot straight after a letter ends an
+            // abbreviation such as "Rs." and is dropped too.
+            var cleaned = new string(raw.Where((c, i) => char.IsDigit(c) || c == '-' ||
+                (c == '.' && (i == 0 || !char.IsLetter(raw[i - 1])))).ToArray());
             if (cleaned is "" or "-")
                 return raw is "-" or "—" or "–" ? 0 : null;
             return double.TryParse(cleaned, NumberStyles.Float, Inv, out var n) ? n : null;
