@@ -710,7 +710,9 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
                 $"invoices-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
             // Encoding.UTF8 writes a byte-order mark, which lets spreadsheet programs read
             // non-ASCII names correctly.
-            File.WriteAllText(file, csv.ToString(), Encoding.UTF8);
+            try { File.WriteAllText(file, csv.ToString(), Encoding.UTF8); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            { _say("Could not write " + file + " — " + e.Message, ToastKind.Bad); return; }
             _say($"{_matched.Count} invoices exported to {file}", ToastKind.Good);
         }
 

@@ -637,7 +637,9 @@ public sealed partial class PartiesViewModel : ObservableObject, IHandleShortcut
         var path = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             $"parties-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
-        System.IO.File.WriteAllText(path, sb.ToString(), System.Text.Encoding.UTF8);
+        try { System.IO.File.WriteAllText(path, sb.ToString(), System.Text.Encoding.UTF8); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        { _say("Could not write " + path + " — " + e.Message, ToastKind.Bad); return; }
         _say($"{_matched.Count} parties exported — {path}", ToastKind.Good);
     }
 

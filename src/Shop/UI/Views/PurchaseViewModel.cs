@@ -1414,7 +1414,9 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             $"purchase-register-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
 
-        System.IO.File.WriteAllText(path, csv.ToString(), System.Text.Encoding.UTF8);
+        try { System.IO.File.WriteAllText(path, csv.ToString(), System.Text.Encoding.UTF8); }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        { _say("Could not write " + path + " — " + e.Message, ToastKind.Bad); return; }
 
         _say($"{_registerMatched.Count} purchase bills exported — {path}", ToastKind.Good);
     }

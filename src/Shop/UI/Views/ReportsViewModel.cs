@@ -358,7 +358,9 @@ public sealed partial class ReportsViewModel : ObservableObject
             $"{name}-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
         // Encoding.UTF8 writes a byte-order mark, so spreadsheet programs read the ₹ sign and
         // other non-ASCII names correctly.
-        File.WriteAllText(path, csv.ToString(), Encoding.UTF8);
+        try { File.WriteAllText(path, csv.ToString(), Encoding.UTF8); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        { _say("Could not write " + path + " — " + e.Message, ToastKind.Bad); return; }
         _say(message + " — " + path, ToastKind.Good);
     }
 

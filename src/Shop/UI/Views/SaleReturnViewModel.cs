@@ -307,7 +307,9 @@ public sealed partial class SaleReturnViewModel : ObservableObject
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                                 $"credit-notes-{DateTime.Now:yyyy-MM-dd-HHmm}.csv");
         // Encoding.UTF8 writes a byte-order mark ahead of the text.
-        File.WriteAllText(path, csv.ToString(), Encoding.UTF8);
+        try { File.WriteAllText(path, csv.ToString(), Encoding.UTF8); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        { _say("Could not write " + path + " — " + e.Message, ToastKind.Bad); return; }
         _say($"{list.Count} credit notes exported — {path}", ToastKind.Good);
     }
 
