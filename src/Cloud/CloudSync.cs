@@ -162,7 +162,7 @@ internal sealed partial class CloudSync
 			catch (ElecCloudException knowsNothing) when (knowsNothing.Offline && !knowsNothing.MaybeArrived && attempt == 1)
 			{
 				_state.LastError = knowsNothing.Message;
-				throw new NotSavedException("Internet not connected - nothing was saved.", offline: true);
+				throw new NotSavedException(ElecCloudClient.NoInternet, offline: true);
 			}
 			catch (ElecCloudException unreached) when (unreached.Offline && attempt < 3)
 			{
