@@ -18,7 +18,7 @@ internal static class CloudKeyStore
 
 	// Extra entropy for the protection, so bytes protected for some other purpose
 	// do not read back as this record.
-	private static readonly byte[] Scope = Encoding.UTF8.GetBytes("SolneTix.SyncKey.v1");
+	private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("SolneTix.SyncKey.v1");
 
 	// Beside the token, with the same suffix-only naming. A property rather than a
 	// constant so a test can put its own file somewhere else. Set it once, before
@@ -39,7 +39,7 @@ internal static class CloudKeyStore
 			// A file protected under another Windows user or with another entropy fails to
 			// unprotect and lands in the catch as no key.
 			return JsonSerializer.Deserialize<Held>(
-				ProtectedData.Unprotect(File.ReadAllBytes(Path), Scope, DataProtectionScope.CurrentUser));
+				ProtectedData.Unprotect(File.ReadAllBytes(Path), Entropy, DataProtectionScope.CurrentUser));
 		}
 		catch (Exception ex) when (ex is CryptographicException or IOException or JsonException)
 		{
@@ -57,7 +57,7 @@ internal static class CloudKeyStore
 
 		byte[] protectedBytes = ProtectedData.Protect(
 			JsonSerializer.SerializeToUtf8Bytes(held),
-			Scope,
+			Entropy,
 			DataProtectionScope.CurrentUser);
 
 		// The whole file is replaced in one call; a previous record is not kept.
