@@ -182,10 +182,10 @@ internal sealed class ElecCloudClient
             // Only a refused connection or a failed name lookup counts as "no internet". Timeouts,
             // cancellation and other send failures mean the link dropped mid-request, so the
             // request may have arrived.
-            bool connection = ex is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError };
-            throw new ElecCloudException(connection
+            bool connectionFailed = ex is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError };
+            throw new ElecCloudException(connectionFailed
                 ? NoInternet : "The internet dropped while talking to our server.",
-                offline: true, refused: false, maybeArrived: !connection);
+                offline: true, refused: false, maybeArrived: !connectionFailed);
         }
 
         using (response)
