@@ -213,16 +213,16 @@ public partial class MainWindow : System.Windows.Window
             var vm = new ShellViewModel(shop, auth, users);
             // What happened cannot be read off the window afterwards: leaving a
             // shop means wanting another, not going away.
-            var asked = false;
+            var signOutRequested = false;
             // The event sets a flag, because once the dialog closes, a sign-out and an ordinary
             // close leave the window in the same state.
-            vm.SignOutRequested += () => asked = true;
+            vm.SignOutRequested += () => signOutRequested = true;
             var win = new ShopWindow(vm) { Owner = this, WindowState = WindowState.Maximized };
 
             // This window is hidden, not closed, so RunCloudAsync can show it again.
             Hide();
             win.ShowDialog();
-            return asked ? (vm.LeftTheAccount ? Left.SignedOutOfAccount : Left.HandedOver) : Left.Closed;
+            return signOutRequested ? (vm.LeftTheAccount ? Left.SignedOutOfAccount : Left.HandedOver) : Left.Closed;
         }
         catch (Exception ex)
         {
