@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 namespace TellaLor.Cloud;
 
 // This service's own tables, in the same database TellaLor.Shop keeps its own
-// migrations in (LocalDb.Migrate). Never there: that table is what TellaLor.Shop
+// migrations in (AppDatabase.Migrate). Never there: that table is what TellaLor.Shop
 // has to stay identical to the browser app's, and a local outbox or a held sync code is not.
 internal static class CloudSchema
 {
