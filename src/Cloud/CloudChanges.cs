@@ -56,7 +56,7 @@ internal static class CloudChanges
 		{
 			// Each move becomes its own object, so two moves of the same item and godown stay two
 			// deltas rather than being merged.
-			root["stockMoves"] = new JsonArray([.. moves.Select(m => (JsonNode?)new JsonObject
+			root["stockMoves"] = new JsonArray([.. moves.Select(m => new JsonObject
 			{
 				["itemId"] = m.ItemId,
 				["godownId"] = m.GodownId,
@@ -67,7 +67,7 @@ internal static class CloudChanges
 
 		if (money.Count > 0)
 		{
-			root["accountMoves"] = new JsonArray([.. money.Select(m => (JsonNode?)new JsonObject
+			root["accountMoves"] = new JsonArray([.. money.Select(m => new JsonObject
 			{
 				["accountId"] = m.AccountId,
 				["delta"] = m.Delta,

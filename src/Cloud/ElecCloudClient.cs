@@ -60,7 +60,7 @@ internal sealed class ElecCloudClient
         JsonObject body = new()
         {
             ["installId"] = installId,
-            ["changes"] = new JsonArray([.. changes.Select(c => (JsonNode)new JsonObject
+            ["changes"] = new JsonArray([.. changes.Select(c => new JsonObject
             {
                 ["id"] = c.Id,
                 ["payload"] = JsonNode.Parse(c.PayloadJson),
