@@ -18,10 +18,10 @@ public sealed class BackupService
 	/// <summary>Where a backup goes when nobody has said.</summary>
 	public static string DefaultFolder => Path.Combine(PortablePaths.RootFolder, "Backups");
 
-	Microsoft.Data.Sqlite.SqliteConnection rd;
+	Microsoft.Data.Sqlite.SqliteConnection live;
 
 	/// <param name="connection">The live shop database.</param>
-	public BackupService(SqliteConnection connection) { rd = connection; }
+	public BackupService(SqliteConnection connection) { live = connection; }
 
 	/// <summary>Write the shop to a new file in <paramref name="folder"/>.</summary>
 	/// <remarks><c>VACUUM INTO</c> writes a consistent copy while the shop stays open. The path is
@@ -34,7 +34,7 @@ public sealed class BackupService
 		// the later replaces the earlier.
 		string path = Path.Combine(dir, $"{Prefix}{now:yyyy-MM-dd-HHmm}.sqlite");
 		if (File.Exists(path)) File.Delete(path); // VACUUM INTO refuses to write over an existing file
-		using (SqliteCommand cmd = rd.CreateCommand())
+		using (SqliteCommand cmd = live.CreateCommand())
 		{
 			cmd.CommandText = "VACUUM INTO '" + path.Replace("'", "''") + "'";
 			cmd.ExecuteNonQuery();
@@ -222,7 +222,7 @@ public sealed class BackupService
 
 		// Overwrites the live database's pages in place, so the open connection keeps working on
 		// the restored data.
-		held.BackupDatabase(rd);
+		held.BackupDatabase(live);
 		return safety;
 	}
 	/// <summary>When a backup file was taken, from its own name.</summary>
