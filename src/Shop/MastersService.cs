@@ -132,7 +132,7 @@ public sealed class MastersService
         var key = Key(name, variant);
         // Id "I16" is always left out of the match. Ordering by Active, descending, puts an active
         // product ahead of an inactive one.
-        return items.Where(i => i.Id != exceptId && i.Id != "I16" && Key(i.Name, i.Variant) == key)
+        return items.Where(i => i.Id != exceptId && i.Id != BillingService.ExchangeItemId && Key(i.Name, i.Variant) == key)
                     .OrderByDescending(i => i.Active)
                     .FirstOrDefault();
     }

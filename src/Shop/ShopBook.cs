@@ -132,7 +132,7 @@ public static class ShopBook
         var s = new Sheet { Name = "Items", Columns = [.. ItemSheet.Columns] };
         // The phantom item that bills an unlinked line is infrastructure, not stock: a re-import
         // must not be able to turn it into a sellable item or a second phantom.
-        foreach (var item in data.Items.Where(i => i.Id != "I16"))
+        foreach (var item in data.Items.Where(i => i.Id != BillingService.ExchangeItemId))
             s.Rows.Add(ItemSheet.Cells(item).ToList());
         return s;
     }
