@@ -121,7 +121,7 @@ public sealed class CartRules(ShopData data)
             if (cart.UnitsOnBill.Contains(unit.Id)) return new Outcome(false, code + " is already on this bill", ToastLevel.Warn);
             return AddUnit(cart, unit);
         }
-        // A barcode only matches an active item, and item I16 is never matched by barcode.
+        // A barcode only matches an active item, and the exchange item is never matched by barcode.
         var item = d.Items.FirstOrDefault(i => i.Active && i.Id != BillingService.ExchangeItemId && i.Barcode == code);
         if (item is not null) return AddItem(cart, item.Id);
         // A code that matches no unit and no item is reported in the same words as an out-of-stock

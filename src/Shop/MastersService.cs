@@ -130,8 +130,8 @@ public sealed class MastersService
         // A name made only of spaces or punctuation matches nothing at all.
         if (Flatten(name).Length == 0) return null;
         var key = Key(name, variant);
-        // Id "I16" is always left out of the match. Ordering by Active, descending, puts an active
-        // product ahead of an inactive one.
+        // The exchange item is always left out of the match. Ordering by Active, descending, puts an
+        // active product ahead of an inactive one.
         return items.Where(i => i.Id != exceptId && i.Id != BillingService.ExchangeItemId && Key(i.Name, i.Variant) == key)
                     .OrderByDescending(i => i.Active)
                     .FirstOrDefault();

@@ -130,8 +130,8 @@ public static class ShopBook
     private static Sheet ItemsSheet(ShopData data)
     {
         var s = new Sheet { Name = "Items", Columns = [.. ItemSheet.Columns] };
-        // The phantom item that bills an unlinked line is infrastructure, not stock: a re-import
-        // must not be able to turn it into a sellable item or a second phantom.
+        // The part-exchange item is infrastructure, not stock for sale: a re-import must not be
+        // able to turn it into a sellable item or a second exchange item.
         foreach (var item in data.Items.Where(i => i.Id != BillingService.ExchangeItemId))
             s.Rows.Add(ItemSheet.Cells(item).ToList());
         return s;
