@@ -9,8 +9,8 @@ using TellaLor.Shop.Models;
 /// </summary>
 public sealed class BillingService
 {
-    private readonly ShopRepository re;
-    public BillingService(ShopRepository shop) { re = shop; }
+    private readonly ShopRepository _shop;
+    public BillingService(ShopRepository shop) { _shop = shop; }
 
     /// <summary>The part exchange stock item.</summary>
     public const string ExchangeItemId = "I16";
@@ -143,11 +143,11 @@ public sealed class BillingService
 
         // Where the bill number and the part-exchange handset ID come from. The server
         // mints the bill number; otherwise the local sequence on the shop file is used.
-        bool fromServer = re.NumbersFromServer;
+        bool fromServer = _shop.NumbersFromServer;
         // The inv figure is taken from the local sequence only when the server does not number
         // bills, so local figures are not spent while the server hands them out. A unit figure is
         // taken only when a handset comes in part-exchange.
-        var seqs = re.AllocateSeq(new Dictionary<string, int>
+        var seqs = _shop.AllocateSeq(new Dictionary<string, int>
         {
             ["inv"] = fromServer ? 0 : 1,
             ["unit"] = needsUnit ? 1 : 0,
@@ -231,7 +231,7 @@ public sealed class BillingService
             Action = "Saved " + draft.No + " · " + Engine.Rs(draft.NetPayable), Reason = reason,
         };
         data.Audit.Insert(0, entry);
-        re.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Invoices = Delta<Invoice>.Of(draft),
             StockUnits = new() { Upsert = changedUnits }, StockQty = new() { Upsert = changedQty },
@@ -418,7 +418,7 @@ public sealed class BillingService
         };
         data.Audit.Insert(0, entry);
         // No Seq is sent, since a correction uses no new figure.
-        re.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Invoices = Delta<Invoice>.Of(d),
             StockUnits = new() { Upsert = changedUnits.Values.ToList() },
@@ -506,7 +506,7 @@ public sealed class BillingService
             Action = "Cancelled " + invoice.No, Reason = reason,
         };
         data.Audit.Insert(0, entry);
-        re.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Invoices = Delta<Invoice>.Of(invoice),
             StockUnits = new() { Upsert = changedUnits }, StockQty = new() { Upsert = changedQty },

@@ -10,11 +10,11 @@ namespace TellaLor.Shop;
 /// </summary>
 public sealed class MastersService 
 {
-    private ShopRepository rh;
+    private ShopRepository _shop;
 
     public MastersService(ShopRepository shop)
     {
-        rh = shop;
+        _shop = shop;
     }
 
     /// <summary>Records one product saved by hand, remembering its brand/category too.</summary>
@@ -32,7 +32,7 @@ public sealed class MastersService
         var brand = Remembered(data.Brands, item.Brand);
         var category = Remembered(data.Categories, item.Category);
         var entry = Trail(data, by, "Item", "Saved item " + item.Name);
-        rh.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Items = Delta<Item>.Of(item), Brands = brand, Categories = category,
             Audit = [entry],
@@ -69,14 +69,14 @@ public sealed class MastersService
         if (made.Count == 0) return made;
         // One audit line covers the whole batch, e.g. "Imported 3 items from a sheet".
         var entry = Trail(data, by, "Item", $"Imported {made.Count} {(made.Count == 1 ? "item" : "items")} from a sheet");
-        rh.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Items = new Delta<Item> { Upsert = made }, Brands = brands, Categories = categories,
             Audit = [entry],
         });
         return made;
     }
-    internal ShopRepository Shop => rh;
+    internal ShopRepository Shop => _shop;
 
     /// <summary>
     /// Lends a new product to the shared model directory, so the next shop with the
@@ -93,7 +93,7 @@ public sealed class MastersService
             Category = item.Category, Hsn = item.Hsn, TaxRate = item.TaxRate,
             Tracking = item.Tracking, Warranty = item.Warranty, Unit = item.Unit,
         };
-        var master = ModelMasters.For(rh);
+        var master = ModelMasters.For(_shop);
         // The task is not awaited: the save never waits on it, and a failure there does not reach
         // the caller.
         Task.Run(() => master.ShareAsync(copy));
@@ -195,7 +195,7 @@ public sealed class MastersService
         // Any type other than "customer" is written to the trail as a supplier.
         var what = party.Type == "customer" ? "customer" : "supplier";
         var entry = Trail(data, by, "Party", "Saved " + what + " " + party.Name);
-        rh.Sync(new SyncPayload { Parties = Delta<Party>.Of(party), Audit = [entry] });
+        _shop.Sync(new SyncPayload { Parties = Delta<Party>.Of(party), Audit = [entry] });
     }
 
 

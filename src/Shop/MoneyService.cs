@@ -9,11 +9,11 @@ namespace TellaLor.Shop;
 /// </summary>
 public sealed class MoneyService 
 {
-    private ShopRepository ri;
+    private ShopRepository _shop;
 
     public MoneyService(ShopRepository shop)
     {
-        ri = shop;
+        _shop = shop;
     }
     /// <summary>
     /// A receipt of money, applied — the bills it clears, the tab that falls, the
@@ -24,7 +24,7 @@ public sealed class MoneyService
     {
         // A serial is taken even when the receipt clears no bill, so receipt numbers follow the
         // shared "pay" sequence.
-        var serialized = ri.AllocateSeq("pay", 1);
+        var serialized = _shop.AllocateSeq("pay", 1);
         var cheque = mode == "cheque";
         // A cheque always goes to the cheques-in-hand account, whatever account is passed in.
         var account = cheque ? ChequeAccount : accountId;
@@ -121,7 +121,7 @@ public sealed class MoneyService
         if (invoice == null || parcel == null) return null;
         // The serial is taken only after a matching payout is found, so a failed lookup takes no
         // serial.
-        var serial = ri.AllocateSeq("pay", 1);
+        var serial = _shop.AllocateSeq("pay", 1);
         parcel.SettleStatus = "settled";
         parcel.SettledOn = Engine.Today;
         parcel.SettledAmount = amount;
@@ -139,7 +139,7 @@ public sealed class MoneyService
 
     public PaymentTransaction PaySupplier(ShopData data, string supplierId, double amount, string accountId, string by, string reference = "")
     {
-        var serialized = ri.AllocateSeq("pay", 1);
+        var serialized = _shop.AllocateSeq("pay", 1);
         var transaction = new PaymentTransaction
         {
             Id = DeviceIds.Mark(data, "PAY-" + (100 + serialized)), Type = "payment", Date = Engine.Today,
@@ -177,7 +177,7 @@ public sealed class MoneyService
         if (transaction != null) data.Payments.Insert(0, transaction);
         var entry = new Models.AuditEntry { Date = Engine.Today, User = by, Module = "Payment", Action = action, Reason = reason };
         data.Audit.Insert(0, entry);
-        ri.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Invoices = new Delta<Invoice> { Upsert = invoices },
             Parties = new Delta<Party> { Upsert = party != null ? [party] : [] },

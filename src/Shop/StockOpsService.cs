@@ -12,11 +12,11 @@ namespace TellaLor.Shop;
 /// </summary>
 public sealed class StockOpsService
 {
-    private ShopRepository ro;
+    private ShopRepository _shop;
 
     public StockOpsService(ShopRepository shop)
     {
-        ro = shop;
+        _shop = shop;
     }
 
     /// <summary>Add or reduce stock without a bill. Useful, but never silent - it leaves a line in the audit log.</summary>
@@ -66,7 +66,7 @@ public sealed class StockOpsService
         data.Audit.Insert(0, audit);
 
         // The level is sent without a godown id, unlike the per-godown rows a transfer sends.
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             StockQty = new Delta<StockQtyRow> { Upsert = [new StockQtyRow { ItemId = itemId, Qty = level.Qty, AvgCost = level.AvgCost }] },
             Adjustments = [entry],
@@ -117,7 +117,7 @@ public sealed class StockOpsService
         };
         data.Audit.Insert(0, audit);
 
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             StockUnits = Delta<StockUnit>.Of(unit),
             Adjustments = [entry],
@@ -161,7 +161,7 @@ public sealed class StockOpsService
         };
         data.Audit.Insert(0, audit);
 
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             StockUnits = Delta<StockUnit>.Of(unit),
             Audit = [audit]
@@ -362,7 +362,7 @@ public sealed class StockOpsService
         data.Transfers.Insert(0, transfer);
         data.Audit.Insert(0, audit);
 
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             Transfers = Delta<StockTransfer>.Of(transfer),
             StockUnits = new Delta<StockUnit> { Upsert = units },
@@ -409,7 +409,7 @@ public sealed class StockOpsService
         };
         data.Audit.Insert(0, audit);
 
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             StockUnits = Delta<StockUnit>.Of(unit),
             Adjustments = [entry],
@@ -494,7 +494,7 @@ public sealed class StockOpsService
         };
         data.Audit.Insert(0, audit);
 
-        ro.Sync(new SyncPayload
+        _shop.Sync(new SyncPayload
         {
             StockUnits = Delta<StockUnit>.Of(unit),
             Audit = [audit]
