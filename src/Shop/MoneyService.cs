@@ -70,14 +70,14 @@ public sealed class MoneyService
         var invoice = data.Invoices.FirstOrDefault(i => i.No == invoiceNo);
         // Only a pending cheque that matches both mode and reference qualifies, so clearing or
         // bouncing the same cheque twice returns false and changes nothing.
-        var parcel = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
-        if (invoice == null || parcel == null) return false;
+        var leg = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
+        if (invoice == null || leg == null) return false;
         // The cheque leaves the account it was held in (cheques in hand) for the account given here.
-        var held = Move(data, parcel.AccountId, -parcel.Amount);
-        parcel.Status = "cleared";
-        parcel.AccountId = accountId;
-        parcel.ClearedOn = on;
-        var places = Move(data, accountId, parcel.Amount);
+        var held = Move(data, leg.AccountId, -leg.Amount);
+        leg.Status = "cleared";
+        leg.AccountId = accountId;
+        leg.ClearedOn = on;
+        var places = Move(data, accountId, leg.Amount);
         Write(data, null, by, "Cheque " + reference + " cleared for " + invoiceNo, "", 
               new System.Collections.Generic.List<Models.Invoice> { invoice }, null, places, held);
         return true;
@@ -90,19 +90,19 @@ public sealed class MoneyService
     public bool BounceCheque(ShopData data, string invoiceNo, string reference, string reason, double charges, string by)
     {
         var invoice = data.Invoices.FirstOrDefault(i => i.No == invoiceNo);
-        var parcel = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
-        if (invoice == null || parcel == null) return false;
+        var leg = invoice?.Payments.FirstOrDefault(p => p.Mode == "cheque" && p.Ref == reference && p.Status == "pending");
+        if (invoice == null || leg == null) return false;
         // The cheque leaves the account it was held in (cheques in hand), as a cleared one does, and
         // the leg then names no account, so a cancel does not take it out a second time.
-        var held = Move(data, parcel.AccountId, -parcel.Amount);
-        parcel.Status = "bounced";
-        parcel.AccountId = "";
-        parcel.BounceReason = reason;
-        parcel.BouncedOn = Engine.Today;
-        parcel.BounceCharges = charges;
+        var held = Move(data, leg.AccountId, -leg.Amount);
+        leg.Status = "bounced";
+        leg.AccountId = "";
+        leg.BounceReason = reason;
+        leg.BouncedOn = Engine.Today;
+        leg.BounceCharges = charges;
         // Bill and tab both rise by the cheque plus the charges: a 1000 cheque with 150 charges
         // puts 1150 back.
-        var returned = Engine.R2(parcel.Amount + charges);
+        var returned = Engine.R2(leg.Amount + charges);
         invoice.Due = Engine.R2(invoice.Due + returned);
         var party = Owe(data, invoice.PartyId, returned);
         Write(data, null, by, "Cheque " + reference + " bounced for " + invoiceNo, reason,
@@ -117,15 +117,15 @@ public sealed class MoneyService
     public PaymentTransaction? SettleFinance(ShopData data, string invoiceNo, string company, double amount, string accountId, string by)
     {
         var invoice = data.Invoices.FirstOrDefault(i => i.No == invoiceNo);
-        var parcel = invoice?.Payments.FirstOrDefault(p => p.Mode == "finance" && p.Finance == company && p.SettleStatus == "pending");
-        if (invoice == null || parcel == null) return null;
+        var leg = invoice?.Payments.FirstOrDefault(p => p.Mode == "finance" && p.Finance == company && p.SettleStatus == "pending");
+        if (invoice == null || leg == null) return null;
         // The serial is taken only after a matching payout is found, so a failed lookup takes no
         // serial.
         var serial = _shop.AllocateSeq("pay", 1);
-        parcel.SettleStatus = "settled";
-        parcel.SettledOn = Engine.Today;
-        parcel.SettledAmount = amount;
-        parcel.AccountId = accountId;
+        leg.SettleStatus = "settled";
+        leg.SettledOn = Engine.Today;
+        leg.SettledAmount = amount;
+        leg.AccountId = accountId;
         var transaction = new PaymentTransaction
         {
             Id = DeviceIds.Mark(data, "FIN-" + (100 + serial)), Type = "receipt", Date = Engine.Today,
