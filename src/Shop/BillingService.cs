@@ -335,10 +335,10 @@ public sealed class BillingService
         var changedQty = new Dictionary<string, StockQtyRow>();
         var changedParties = new Dictionary<string, Party>();
         var changedAccounts = new Dictionary<string, PaymentAccount>();
-        void QtyChanged(string itemId, int by_)
+        void QtyChanged(string itemId, int change)
         {
             var lvl = data.StockQty.TryGetValue(itemId, out var x) ? x : data.StockQty[itemId] = new StockLevel();
-            lvl.Qty += by_;
+            lvl.Qty += change;
             data.KeepBranchRow(itemId, lvl);
             changedQty[itemId] = new StockQtyRow { ItemId = itemId, Qty = lvl.Qty, AvgCost = lvl.AvgCost };
         }
