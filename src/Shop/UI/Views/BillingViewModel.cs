@@ -732,7 +732,7 @@ namespace TellaLor.Shop.UI.Views
                 .OrderByDescending(u => u.Status == "in_stock"))
                 if (!list.Any(f => f.UnitId == u.Id)) list.Add(Describe(u));
 
-            foreach (var i in _data.Items.Where(i => i.Active && i.Id != "I16" &&
+            foreach (var i in _data.Items.Where(i => i.Active && i.Id != BillingService.ExchangeItemId &&
                 $"{i.Name} {i.Brand} {i.Variant} {i.Model} {i.Barcode}".Contains(q, StringComparison.OrdinalIgnoreCase)))
                 list.Add(new Suggestion(i.Name, i.Brand + " · " + i.Variant,
                                         Engine.Rs(i.SaleRate), null, i.Id));
@@ -1406,7 +1406,7 @@ namespace TellaLor.Shop.UI.Views
 
             var brands = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int shown = 0;
-            foreach (var item in _data.Items.Where(i => i.Active && i.Id != "I16"))
+            foreach (var item in _data.Items.Where(i => i.Active && i.Id != BillingService.ExchangeItemId))
             {
                 if (q.Length > 0 &&
                     !$"{item.Name} {item.Brand} {item.Model} {item.Variant} {item.Hsn}".Contains(q, StringComparison.OrdinalIgnoreCase))

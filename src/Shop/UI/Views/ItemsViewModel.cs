@@ -85,7 +85,7 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
                 .Select(i => MastersService.Key(i.Name, i.Variant))
                 .ToHashSet();
             return _data.Items
-                .Where(i => i.Id != "I16" &&
+                .Where(i => i.Id != BillingService.ExchangeItemId &&
                             (i.Active || !sold.Contains(MastersService.Key(i.Name, i.Variant))))
                 .ToList();
         }

@@ -293,7 +293,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
 
         var match = _data.Items.FirstOrDefault(i =>
         {
-            return i.Id != "I16" &&
+            return i.Id != BillingService.ExchangeItemId &&
                    string.Equals(i.Name, typed, StringComparison.OrdinalIgnoreCase);
         });
         // When no name matches exactly, the first suggestion is taken, in catalogue order as
@@ -364,7 +364,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
             var typed = ItemQuery.Trim();
 
             return typed.Length > 0
-                && !_data.Items.Any(i => i.Id != "I16"
+                && !_data.Items.Any(i => i.Id != BillingService.ExchangeItemId
                                       && string.Equals(i.Name.Trim(), typed, StringComparison.OrdinalIgnoreCase));
         }
     }
@@ -462,7 +462,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
         // resolves to one that IS in the catalogue comes back unchanged too.
         var existing = MastersService.SameModel(_data, name, NewItemVariant)
                     ?? (MastersService.Flatten(NewItemVariant).Length == 0
-                        ? _data.Items.FirstOrDefault(i => i.Id != "I16"
+                        ? _data.Items.FirstOrDefault(i => i.Id != BillingService.ExchangeItemId
                                                        && MastersService.Flatten(i.Name) == MastersService.Flatten(name))
                         : null);
 
@@ -1952,10 +1952,10 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
 
         if (typed.Length > 0)
         {
-            // Item I16 is always excluded from suggestions, as it is in AddLine, CanMakeItem and
-            // SaveNewItem.
+            // The part-exchange item is always excluded from suggestions, as it is in AddLine,
+            // CanMakeItem and SaveNewItem.
             var found = _data.Items
-                .Where(i => i.Id != "I16" && i.Active)
+                .Where(i => i.Id != BillingService.ExchangeItemId && i.Active)
                 .Where(i => $"{i.Name} {i.Brand} {i.Variant} {i.Hsn}"
                                 .Contains(typed, StringComparison.OrdinalIgnoreCase))
                 .Take(8);

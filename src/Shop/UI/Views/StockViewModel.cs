@@ -606,7 +606,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
             var onShelf = _data.StockUnits.Where(u => u.Status == "in_stock").Select(u => u.ItemId)
                 .Concat(_data.StockQty.Where(q => q.Value.Qty != 0).Select(q => q.Key))
                 .Concat(_data.StockQtyAll.Where(q => q.Qty != 0).Select(q => q.ItemId)).ToHashSet();
-            return _data.Items.Where(i => i.Id != "I16" && (i.Active || onShelf.Contains(i.Id))).ToList();
+            return _data.Items.Where(i => i.Id != BillingService.ExchangeItemId && (i.Active || onShelf.Contains(i.Id))).ToList();
         }
     }
 
