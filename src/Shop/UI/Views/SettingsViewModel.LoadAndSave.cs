@@ -12,8 +12,8 @@ using Shop.Models;
 using Shop.UI.Print;
 
 /// <summary>
-/// Settings — the shop's own details and how it behaves. <b>All</b> of it is server-held <i>(UI Rule
-/// 38)</i>: this page lends a copy for the duration of a visit and writes it back on Save, which sends
+/// Settings — the shop's own details and how it behaves. <b>All</b> of it is server-held:
+/// this page lends a copy for the duration of a visit and writes it back on Save, which sends
 /// the whole record in one push to every counter. There is no "edit for yourself" — the company is the
 /// owner's, and a few fields (the bill-number series, the users) are the owner's alone.
 /// </summary>
