@@ -17,12 +17,12 @@ public sealed class ReturnBillRow
 
 public sealed partial class ReturnLineRow : ObservableObject
 {
-    private SaleReturnViewModel act;
+    private SaleReturnViewModel _screen;
     /// <summary>
     /// Text fields start empty so bindings never see null; the screen is kept to call back into on
     /// each tick.
     /// </summary>
-    public ReturnLineRow(SaleReturnViewModel screen){ act = screen; Name=""; Detail=""; Amount=""; }
+    public ReturnLineRow(SaleReturnViewModel screen){ _screen = screen; Name=""; Detail=""; Amount=""; }
     public int Index { get; init; }
     public string Name { get; init; }
     public string Detail { get; init; }
@@ -33,7 +33,7 @@ public sealed partial class ReturnLineRow : ObservableObject
     /// Ticking or unticking a line makes the owning screen recount the refund, so every change to
     /// Coming must go through the generated property, not the field.
     /// </summary>
-    partial void OnComingChanged(bool value) => act.Recount();
+    partial void OnComingChanged(bool value) => _screen.Recount();
 }
 
 public sealed class CreditNoteRow
