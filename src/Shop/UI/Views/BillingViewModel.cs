@@ -1221,15 +1221,15 @@ namespace TellaLor.Shop.UI.Views
             Invoice invoice;
             try
             {
-                var agreement = _rules.ToInvoice(Cart, buyer, _totals, InterState);
+                var draft = _rules.ToInvoice(Cart, buyer, _totals, InterState);
                 // The place of supply is the buyer's on screen, the one the tax was worked out for.
-                agreement.PlaceOfSupply = Buyer.State + " (" + Buyer.StateCode + ")";
+                draft.PlaceOfSupply = Buyer.State + " (" + Buyer.StateCode + ")";
                 // A bill being corrected goes through Correct with its own number, so it keeps
                 // that number and its date. A new bill goes through Save. Both get the same
-                // agreement, built from the totals worked out by the last Recalc.
+                // draft, built from the totals worked out by the last Recalc.
                 invoice = _correcting != null
-                    ? _billing.Correct(_data, _correcting, agreement, _user?.Name ?? "Cashier", _user, reason)
-                    : _billing.Save(_data, agreement, _user?.Name ?? "Cashier", reason);
+                    ? _billing.Correct(_data, _correcting, draft, _user?.Name ?? "Cashier", _user, reason)
+                    : _billing.Save(_data, draft, _user?.Name ?? "Cashier", reason);
             }
             catch (NotSavedException blocked)
             {
