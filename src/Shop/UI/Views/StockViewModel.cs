@@ -1304,7 +1304,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
     public void AddTransferNumber()
     {
         var from = TransferFromId;
-        var keptFrom = PlaceName(from);
+        var fromName = PlaceName(from);
         var problems = new List<string>();
         var keep = new List<string>();
         // The scan box can hold several numbers at once, split on spaces, commas, semicolons, tabs
@@ -1323,7 +1323,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
             else
             {
                 var at = unit.GodownId.Length > 0 ? unit.GodownId : "MAIN";
-                if (at != from) problem = $"{raw} is at {PlaceName(at)}, not at {keptFrom}.";
+                if (at != from) problem = $"{raw} is at {PlaceName(at)}, not at {fromName}.";
                 else if (TransferLines.Any(l => l.UnitId == unit!.Id)) problem = raw + " is already on this transfer.";
             }
             // A number that fails stays in the box and its reason is collected. Numbers that
