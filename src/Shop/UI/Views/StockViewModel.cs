@@ -498,7 +498,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
             .Where(s => s.Length > 0));
 
     // The picker and the slip are rebuilt off the lines in hand.
-    void CloudTransferChanged()
+    void PickAndSlipChanged()
     {
         BuildPick();
         foreach (var name in new[] { nameof(SlipLines), nameof(SlipModels), nameof(SlipPieces), nameof(SlipValue), nameof(SlipWarnings), nameof(SendLabel) })
@@ -1257,7 +1257,7 @@ public sealed partial class StockViewModel : ObservableObject, IHandleShortcuts
 
     void TransferChanged()
     {
-        CloudTransferChanged();
+        PickAndSlipChanged();
         foreach (var name in new[] { nameof(TransferModels), nameof(TransferPieces), nameof(TransferEmpty),
             nameof(TransferHeading), nameof(TransferCount), nameof(TransferButton), nameof(TransferRoute) })
             OnPropertyChanged(name);
