@@ -484,7 +484,7 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
 
         // Percentage of the sale rate. For example, sale 12000 and purchase 10000 give 16.7%. A
         // zero sale rate shows 0 rather than dividing by zero.
-        var cost = item.SaleRate > 0
+        var margin = item.SaleRate > 0
             ? (item.SaleRate - item.PurchaseRate) / item.SaleRate * 100
             : 0;
 
@@ -502,7 +502,7 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
         ItemSale = Engine.Rs(item.SaleRate);
         ItemSaleNote = $"MRP {Engine.Rs(item.Mrp)}" +
             (item.MinRate > 0 ? $" · never below {Engine.Rs(item.MinRate)}" : "");
-        ItemMargin = cost.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%";
+        ItemMargin = margin.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%";
         ItemMarginNote = $"{Engine.Rs(Engine.R2(item.SaleRate - item.PurchaseRate))} on each piece";
         ItemModel = item.Model.Length > 0 ? item.Model : "—";
         ItemWarranty = $"{item.Warranty} months";
@@ -812,10 +812,10 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
         var code = FormHsn.Trim();
         // The item's existing code. A short code it already had is let through, so old items can
         // still be saved unchanged.
-        var typed = editing?.Hsn.Trim() ?? "";
+        var existingCode = editing?.Hsn.Trim() ?? "";
         // A digit setting of 0, or no settings at all, turns the length check off. An empty code
         // is not checked either.
-        if (digits > 0 && code.Length > 0 && code.Length < digits && code != typed)
+        if (digits > 0 && code.Length > 0 && code.Length < digits && code != existingCode)
         {
             _say($"This shop files {digits}-digit HSN codes, and {code} is {code.Length}. " +
                  $"Enter the full code, or change the length under Settings, Tax & GST.",
