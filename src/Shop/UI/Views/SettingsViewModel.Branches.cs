@@ -287,12 +287,12 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         if (!_data.Godowns.Any(g => g.Id == _editingBranchId)) MakeBranchesReal();
 
         // A GSTIN of its own has to be whole, and needs the branch's state, since that decides the tax.
-        string newState = BranchGstin.Trim().ToUpperInvariant();
-        if (newState.Length > 0 && newState.Length != 15)
+        string gstin = BranchGstin.Trim().ToUpperInvariant();
+        if (gstin.Length > 0 && gstin.Length != 15)
         { _say("A GSTIN is 15 characters. Leave it blank to bill under the shop's own.", ToastKind.Bad); return; }
         // A branch on its own GSTIN needs a state code, because that code decides whether a sale
         // is local. A blank GSTIN needs none.
-        if (newState.Length > 0 && BranchStateCode.Trim().Length == 0)
+        if (gstin.Length > 0 && BranchStateCode.Trim().Length == 0)
         { _say("A branch on its own GSTIN needs its own state - that is what decides the tax", ToastKind.Bad); return; }
 
         // A new branch has to fit in the plan.
@@ -311,7 +311,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         g.Code = code;
         g.Address = BranchAddress.Trim(); g.City = BranchCity.Trim(); g.District = BranchDistrict.Trim();
         g.Pin = BranchPin.Trim(); g.State = BranchState.Trim(); g.StateCode = BranchStateCode.Trim();
-        g.Gstin = newState;
+        g.Gstin = gstin;
         g.Mobile = BranchMobile.Trim(); g.Email = BranchEmail.Trim();
         // MAIN is stored as active whatever the toggle says.
         g.Active = g.Id == "MAIN" ? true : BranchActive;
