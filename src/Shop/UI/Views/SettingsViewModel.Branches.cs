@@ -252,12 +252,12 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
             BranchCodeError = "Letters and digits only";
         // The branch being edited is left out, so it can keep its own code. Godowns with no code
         // never count as a clash.
-        var wrongCode = _data.Godowns.FirstOrDefault(g => g.Id != _editingBranchId && g.Code.Length > 0 && string.Equals(g.Code, code, StringComparison.OrdinalIgnoreCase));
+        var clashing = _data.Godowns.FirstOrDefault(g => g.Id != _editingBranchId && g.Code.Length > 0 && string.Equals(g.Code, code, StringComparison.OrdinalIgnoreCase));
         // The clash message replaces nothing, so an empty or non-alphanumeric code keeps its own
         // message.
-        if (BranchCodeError.Length == 0 && wrongCode is not null)
+        if (BranchCodeError.Length == 0 && clashing is not null)
         {
-            BranchCodeError = $"{wrongCode.Name} already bills as {wrongCode.Code}";
+            BranchCodeError = $"{clashing.Name} already bills as {clashing.Code}";
         }
 
         // The manager, if this branch needs a sign-in of its own.
