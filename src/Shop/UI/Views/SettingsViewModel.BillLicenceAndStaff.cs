@@ -233,9 +233,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
         // everything unchanged.
         if (!MayEdit) { _say("Only an owner may change the brand logos on the bill", ToastKind.Bad); return; }
         if (string.IsNullOrWhiteSpace(brand)) return;
-        string? path = PickPicture("Choose the logo for " + brand);
-        if (path is null) return;
-        SetBrandLogo(brand.Trim(), path);
+        string? picked = PickPicture("Choose the logo for " + brand);
+        if (picked is null) return;
+        SetBrandLogo(brand.Trim(), picked);
         _say(brand.Trim() + " logo saved - it prints at the foot of the bill.", ToastKind.Good);
     }
 
