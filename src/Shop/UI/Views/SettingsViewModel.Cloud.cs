@@ -86,9 +86,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
             // is raised by hand after the list is rebuilt.
             OnPropertyChanged(nameof(NoCloudCopies));
         }
-        catch (ElecCloudException fell)
+        catch (ElecCloudException e)
         {
-            _say(fell.Message, ToastKind.Bad);
+            _say(e.Message, ToastKind.Bad);
         }
         finally
         {
