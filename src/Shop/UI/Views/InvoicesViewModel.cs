@@ -431,16 +431,16 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
 
             // The number is captured before CancelNo is cleared, because clearing it closes the
             // dialog and the messages below still need it.
-            var invoice = CancelNo;
-            var ok = _billing.Cancel(_data, invoice, CancelReason.Trim(), _user?.Name ?? "Owner");
+            var no = CancelNo;
+            var ok = _billing.Cancel(_data, no, CancelReason.Trim(), _user?.Name ?? "Owner");
             CancelNo = null;
 
             // Refresh runs only on success; on failure the register is left exactly as it was.
-            if (ok) { _say(invoice + " cancelled — stock and balances put back", ToastKind.Good); Refresh(); return; }
+            if (ok) { _say(no + " cancelled — stock and balances put back", ToastKind.Good); Refresh(); return; }
 
             // The model may have refused it between confirm and click — say why.
-            if (BillingService.WhyItCannotBeCancelled(_data, invoice) is { } why) { _say(why, ToastKind.Bad); return; }
-            _say(invoice + " could not be cancelled. It may already have been withdrawn — reopen the register and check.", ToastKind.Bad);
+            if (BillingService.WhyItCannotBeCancelled(_data, no) is { } why) { _say(why, ToastKind.Bad); return; }
+            _say(no + " could not be cancelled. It may already have been withdrawn — reopen the register and check.", ToastKind.Bad);
         }
 
         // ── Print ───────────────────────────────────────────────────────────
