@@ -225,13 +225,13 @@ public sealed partial class PartiesViewModel : ObservableObject, IHandleShortcut
         foreach (var t in Tabs) t.IsOn = t.Id == Tab;
         Tabs[0].Label = $"Customers ({Customers.Count})";
         Tabs[1].Label = $"Suppliers ({Suppliers.Count})";
-        foreach (var n2 in new[]
+        foreach (var name in new[]
         {
             nameof(CustomerCount), nameof(CustomerDues), nameof(AnyDues), nameof(SupplierCount),
             nameof(SupplierPayables), nameof(CreditAllowed), nameof(TotalPages), nameof(PageLabel),
             nameof(CanGoBack), nameof(CanGoOn), nameof(ShownLabel), nameof(NothingFound),
             nameof(EmptyLine), nameof(FilterOn), nameof(NameColumn), nameof(AddLabel)
-        }) OnPropertyChanged(n2);
+        }) OnPropertyChanged(name);
     }
 
     // ----- the open work: a party's account, a saved change ------------------
