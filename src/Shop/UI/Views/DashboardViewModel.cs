@@ -12,7 +12,7 @@ namespace TellaLor.Shop.UI.Views;
 /// </summary>
 public sealed partial class DashboardViewModel : ObservableObject
 {
-    private readonly Analytics _a;
+    private readonly Analytics _figures;
     private readonly ShopData _data;
 
     // Chart geometry, in the same 700×140 space the XAML path is drawn in.
@@ -54,7 +54,7 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         // Every point is scaled against the largest day, so the tallest day always reaches the
         // same height whatever the shop's turnover.
-        var s = _a.Series(30);
+        var s = _figures.Series(30);
         // One point cannot make a line, and the x spacing below divides by Count - 1. With fewer
         // than two points, HasChart stays false and the chart collections stay empty.
         if (s.Count < 2) return;
@@ -81,7 +81,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         AxisTenth = Engine.Dmy(s[9].Date);
         AxisTwentieth = Engine.Dmy(s[19].Date);
         AxisBest = "Best " + Engine.Dmy(s[bestIdx].Date) + " · " + Engine.Rs(s[bestIdx].Value);
-        AxisToday = Engine.Dmy(_a.Today);
+        AxisToday = Engine.Dmy(_figures.Today);
     }
 
     public string Receivable { get; }
@@ -97,36 +97,36 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     public DashboardViewModel(ShopData data, Analytics analytics, System.Action<string> open)
     {
-        _data = data; _a = analytics; _open = open;
+        _data = data; _figures = analytics; _open = open;
         var today = analytics.Today;
 
-        TodaySale = _a.SalesOn(today);
-        Bills = _a.BillsOn(today);
+        TodaySale = _figures.SalesOn(today);
+        Bills = _figures.BillsOn(today);
         // Today against the same weekday last week, which strips out the
         // weekday effect and leaves only "are we up or down".
-        var lastWeek = _a.SalesOn(Engine.AddDays(today, -7));
+        var lastWeek = _figures.SalesOn(Engine.AddDays(today, -7));
         // When last week's figure is zero there is nothing to compare against, and the delta shows
         // as 0 rather than dividing by zero. For example, 12,000 today against 10,000 gives +20.
         Delta = lastWeek != 0 ? (int)Math.Round((TodaySale - lastWeek) / lastWeek * 100) : 0;
         var lw = Engine.Parse(Engine.AddDays(today, -7));
         DeltaText = $"{(Delta >= 0 ? "+" : "")}{Delta}% vs last {Engine.Mon[lw.Month - 1]} {lw.Day}";
         AverageText = Plural(Bills, "bill") + " · average " + Engine.Rs(Bills > 0 ? TodaySale / Bills : 0);
-        MonthToDateText = Engine.Rs(_a.MonthToDate());
+        MonthToDateText = Engine.Rs(_figures.MonthToDate());
 
         BuildChart();
 
-        var overdue = _a.Overdue();
-        Receivable = Engine.Rs(_a.Receivable());
+        var overdue = _figures.Overdue();
+        Receivable = Engine.Rs(_figures.Receivable());
         OverdueCount = overdue.Count;
         OverdueTotal = Engine.R2(overdue.Sum(i => i.Due));
         ReceivableNote = Engine.Rs(OverdueTotal) + " past 30 days";
 
-        StockValue = Engine.Rs(_a.StockValue());
-        StockNote = Plural(_a.UnitsInStock(), "unit") + " across "
-            + Plural(data.Items.Count(i => _a.StockCount(i.Id) > 0), "model");
+        StockValue = Engine.Rs(_figures.StockValue());
+        StockNote = Plural(_figures.UnitsInStock(), "unit") + " across "
+            + Plural(data.Items.Count(i => _figures.StockCount(i.Id) > 0), "model");
 
-        var month = _a.MonthToDate();
-        var monthMargin = _a.MarginMonthToDate();
+        var month = _figures.MonthToDate();
+        var monthMargin = _figures.MarginMonthToDate();
         Margin = Engine.Rs(monthMargin);
         MarginPct = month != 0 ? (monthMargin / month * 100).ToString("0.0") + "%" : "0%";
         MarginNote = Engine.MonFull[Engine.Parse(today).Month - 1] + " to date";
@@ -155,7 +155,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void BuildDonut()
     {
-        var mix = _a.PayMixOn(_a.Today);
+        var mix = _figures.PayMixOn(_figures.Today);
         var total = mix.Values.Sum();
         // Forcing the total to 1 avoids dividing by zero on a day with no payments. In that case
         // no slice passes the filter and the donut stays empty.
@@ -210,7 +210,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void BuildHours()
     {
-        var byHour = _a.Hourly(_a.Today);
+        var byHour = _figures.Hourly(_figures.Today);
         // The floor of 1 keeps a day with no bills from dividing by zero. DefaultIfEmpty gives Max
         // a value when the dictionary is empty.
         var max = Math.Max(byHour.Values.DefaultIfEmpty().Max(), 1);
@@ -268,8 +268,8 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void BuildTopSellers()
     {
-        var since = Engine.AddDays(_a.Today, -30);
-        var rows = _a.TopSellers(since, _a.Today, 4);
+        var since = Engine.AddDays(_figures.Today, -30);
+        var rows = _figures.TopSellers(since, _figures.Today, 4);
         if (rows.Count == 0) return;
         // Bars are scaled against the first row, so a first row of zero falls back to 1 to avoid
         // dividing by zero.
@@ -295,7 +295,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void BuildLowStock()
     {
-        var shortList = _a.LowStock();
+        var shortList = _figures.LowStock();
         // The count covers the whole list, while only the first four rows are shown.
         LowCount = Plural(shortList.Count, "item");
         foreach (var (item, have, reorder) in shortList.Take(4))
@@ -325,9 +325,9 @@ public sealed partial class DashboardViewModel : ObservableObject
     private void BuildGst()
     {
         // The month before today, since nothing being reported yet
-        var month = Engine.AddMonths(_a.Today, -1);
+        var month = Engine.AddMonths(_figures.Today, -1);
         // The first seven characters of the date string are used as the month key.
-        var g = _a.Gst(month.Substring(0, 7));
+        var g = _figures.Gst(month.Substring(0, 7));
 
         GstMonthName = Engine.MonFull[Engine.Parse(month).Month - 1];
         // The set-off share is capped at 100%, so excess input tax never pushes the used arc past
@@ -369,14 +369,14 @@ public sealed partial class DashboardViewModel : ObservableObject
         AttentionOverdue = Engine.Rs(OverdueTotal);
         AttentionOverdueNote = Plural(OverdueCount, "bill") + " past 30 days";
 
-        var aging = _a.AgeingUnits(60);
+        var aging = _figures.AgeingUnits(60);
         AttentionAgeing = Engine.Rs(Engine.R2(aging.Sum(u => u.Cost)));
         AttentionAgeingNote = Plural(aging.Count, "unit") + " · price drop risk";
 
         // Units sold more than 330 days ago: their warranty year is nearly up
         var soon = _data.StockUnits.Count(u => u.Status == "sold"
             && !string.IsNullOrEmpty(u.SoldDate)
-            && Engine.DaysBetween(u.SoldDate!, _a.Today) > 330);
+            && Engine.DaysBetween(u.SoldDate!, _figures.Today) > 330);
         AttentionWarranty = soon.ToString();
         AttentionWarrantyNote = soon > 0 ? "Good time to call them" : "Nobody to call this month";
     }
