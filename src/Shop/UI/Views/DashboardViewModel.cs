@@ -125,10 +125,10 @@ public sealed partial class DashboardViewModel : ObservableObject
         StockNote = Plural(_figures.UnitsInStock(), "unit") + " across "
             + Plural(data.Items.Count(i => _figures.StockCount(i.Id) > 0), "model");
 
-        var month = _figures.MonthToDate();
+        var monthSales = _figures.MonthToDate();
         var monthMargin = _figures.MarginMonthToDate();
         Margin = Engine.Rs(monthMargin);
-        MarginPct = month != 0 ? (monthMargin / month * 100).ToString("0.0") + "%" : "0%";
+        MarginPct = monthSales != 0 ? (monthMargin / monthSales * 100).ToString("0.0") + "%" : "0%";
         MarginNote = Engine.MonFull[Engine.Parse(today).Month - 1] + " to date";
 
         BuildDonut();
