@@ -184,9 +184,9 @@ public sealed partial class SaleReturnViewModel : ObservableObject
         double cash = ReturnsService.RefundOf(_data, credit);
         // The non-cash remainder is rounded so a float difference does not show as a stray paisa.
         // For example, a total of 1500 with a refund of 1000 leaves 500 on account.
-        double own  = Engine.R2(credit.Total - cash);
-        _say(cash > 0 && own > 0
-            ? $"Credit note {credit.No} · {Engine.Rs(cash)} refunded, {Engine.Rs(own)} off the customer's account — units back in stock"
+        double onAccount = Engine.R2(credit.Total - cash);
+        _say(cash > 0 && onAccount > 0
+            ? $"Credit note {credit.No} · {Engine.Rs(cash)} refunded, {Engine.Rs(onAccount)} off the customer's account — units back in stock"
             : cash > 0
                 ? $"Credit note {credit.No} · {Engine.Rs(cash)} refunded — units back in stock"
                 : $"Credit note {credit.No} · {Engine.Rs(credit.Total)} off the customer's account — units back in stock",
