@@ -862,13 +862,13 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
             if (!CommitSupplier(choice))
                 return;
 
-            var banked = Engine.R2(PaidNow);
+            var paid = Engine.R2(PaidNow);
 
             // The supplier's own books carry the whole bill regardless; the till only lets go of
             // what this desk paid, capped at the bill so an over-typed figure cannot reverse a debt
             // that was never recorded.
-            if (PayMode != "credit" && banked > 0)
-                _money.PaySupplier(_data, party.Id, Math.Min(banked, _total), PayAccount,
+            if (PayMode != "credit" && paid > 0)
+                _money.PaySupplier(_data, party.Id, Math.Min(paid, _total), PayAccount,
                                    _user?.Name ?? "Store", BillNo.Trim());
 
             _say($"Purchase {saved.BillNo} recorded · {Engine.Rs(saved.Total)}",
