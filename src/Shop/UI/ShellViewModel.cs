@@ -178,7 +178,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Shut the books, copy them as they now stand, and open them again. The one screen for it (-zh9), since a backup
+    /// Shut the books, copy them as they now stand, and open them again. The one screen for it, since a backup
     /// nobody knows how to get at is one that is never going to be there when it is needed.
     /// </summary>
     public bool TakeBackup(bool quietly = false)
@@ -194,7 +194,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             // The sweep runs after the new file is written, so the backup just taken is never
             // among those cleared for age.
             BackupService.Sweep(backup.Path, backup.KeepDays, now);
-            // -zh8: a copy off the machine, where a fire will not take the shop's books and the backup with them.
+            // A copy off the machine, where a fire will not take the shop's books and the backup with them.
             var copied = BackupService.CopyToCloud(path, backup.CloudFolder);
             // LastAt is stamped and saved only after the copy and sweep succeed. A failure leaves
             // the last good time showing.
@@ -212,7 +212,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Put the books back to the state they were in at the time of the backup. What is there now is kept beside it, so an
-    /// ill-judged restore is not the end of the working day. -zh9.
+    /// ill-judged restore is not the end of the working day.
     /// </summary>
     public bool RestoreBackup(string file)
     {
@@ -232,7 +232,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// Open an invoice in Billing with it loaded for correction, at its own money and its own number. The next save makes
-    /// another row with the same number, so the money is corrected, not added to. -zh9.
+    /// another row with the same number, so the money is corrected, not added to.
     /// </summary>
     public void EditBill(string invoiceNo)
     {
