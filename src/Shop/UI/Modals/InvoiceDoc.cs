@@ -73,9 +73,9 @@ public sealed partial class InvoiceDoc : ObservableObject
         var units = data.StockUnits.GroupBy(u => u.Id).ToDictionary(g => g.Key, g => g.First());
         // The paid figure comes from the bill totals, not from adding up the payment legs. For
         // example, NetPayable 1000 and Due 250 give 750.
-        var legged = Engine.R2(invoice.NetPayable - invoice.Due);
+        var paid = Engine.R2(invoice.NetPayable - invoice.Due);
         // Total tax is the sum of all three heads, whichever of them are set.
-        var stateTax = Engine.R2(invoice.Cgst + invoice.Sgst + invoice.Igst);
+        var totalTax = Engine.R2(invoice.Cgst + invoice.Sgst + invoice.Igst);
 
         // The sheet prints the stored lines as they are: each one, how many of what, what
         // each number went out at, and what the customer paid for it.
@@ -132,12 +132,12 @@ public sealed partial class InvoiceDoc : ObservableObject
             var p = invoice.Payments[k];
             // A null bank or reference counts as empty. Empty parts are dropped so the separator
             // only appears between two real values.
-            var care = string.Join(" · ", new[] { p.Bank ?? "", p.Ref ?? "" }.Where(s => s.Length > 0));
+            var reference = string.Join(" · ", new[] { p.Bank ?? "", p.Ref ?? "" }.Where(s => s.Length > 0));
             legs.Add(new DocLeg
             {
                 Index = (k + 1).ToString(),
                 Mode = (p.Mode.Length > 0 ? p.Mode : "other").ToUpperInvariant(),
-                Reference = care.Length > 0 ? care : "—",
+                Reference = reference.Length > 0 ? reference : "—",
                 Amount = Engine.Rs(p.Amount),
             });
         }
@@ -168,11 +168,11 @@ public sealed partial class InvoiceDoc : ObservableObject
                 : "",
             Goods = Engine.Rs(invoice.Taxable),
             GoodsNote = $"{docLines.Count} item{(docLines.Count == 1 ? "" : "s")} on this bill",
-            Tax = Engine.Rs(stateTax),
+            Tax = Engine.Rs(totalTax),
             TaxNote = invoice.Igst > 0
                 ? "IGST " + Engine.Rs(invoice.Igst)
                 : "CGST " + Engine.Rs(invoice.Cgst) + " + SGST " + Engine.Rs(invoice.Sgst),
-            Paid = Engine.Rs(legged),
+            Paid = Engine.Rs(paid),
             PaidNote = legs.Count > 0 ? string.Join(" + ", legs.Select(l => l.Mode)) : "Nothing yet",
             OutstandingLabel = invoice.Due > 0 ? "Still to collect" : "Bill total",
             Outstanding = Engine.Rs(invoice.Due > 0 ? invoice.Due : invoice.NetPayable),
@@ -183,7 +183,7 @@ public sealed partial class InvoiceDoc : ObservableObject
             Lines = docLines,
             Legs = legs,
             LegsNote = invoice.Due > 0 ? Engine.Rs(invoice.Due) + " still to collect" : "Nothing outstanding",
-            LegsTotal = Engine.Rs(legged),
+            LegsTotal = Engine.Rs(paid),
         };
     }
 }
