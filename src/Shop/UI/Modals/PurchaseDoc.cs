@@ -84,12 +84,12 @@ public sealed partial class PurchaseDoc : ObservableObject
         {
             // Sub looks the supplier up in all parties, so it still shows a name when the id is
             // not among Suppliers.
-            var s = _data.Parties.FirstOrDefault(p => p.Id == SupplierId);
+            var supplier = _data.Parties.FirstOrDefault(p => p.Id == SupplierId);
             return string.Join("   ", new[]
             {
                 Engine.Dmy(Date),
-                s?.Name ?? SupplierId,
-                s?.Gstin ?? "",
+                supplier?.Name ?? SupplierId,
+                supplier?.Gstin ?? "",
                 _purchase.By.Length > 0 ? "Entered by " + _purchase.By : "",
                 "Internal id " + _purchase.Id,
             }.Where(s => s.Length > 0));
@@ -196,7 +196,7 @@ public sealed partial class PurchaseDoc : ObservableObject
         var why = Corrections.WhyNot(_purchase.Date, "purchase", _user, null);
         if (why != null) { _say(why, ToastKind.Bad); return; }
 
-        var p = new PurchasingService.Correction
+        var correction = new PurchasingService.Correction
         {
             BillNo = BillNo,
             Date = Date,
@@ -211,21 +211,21 @@ public sealed partial class PurchaseDoc : ObservableObject
             var row = Rows[i];
             // Only a rate changed from the recorded one as shown is sent, so a rate kept with more
             // than two decimals is not moved by an unchanged save.
-            if (row.RateText != Engine.Fmt(_purchase.Items[i].Rate, true)) p.Rates[i] = row.RateValue;
+            if (row.RateText != Engine.Fmt(_purchase.Items[i].Rate, true)) correction.Rates[i] = row.RateValue;
             // Tracked rows send no quantity; their count is the units received, so only
             // quantity-tracked items get a typed quantity.
-            if (!row.Tracked) p.Qtys[i] = row.QtyValue;
+            if (!row.Tracked) correction.Qtys[i] = row.QtyValue;
             // Only units still in stock are sent for correction; sold, damaged or written-off
             // units keep their numbers.
             foreach (var u in row.Units.Where(u => u.Open))
-                p.Units[u.UnitId] = row.Serialised
+                correction.Units[u.UnitId] = row.Serialised
                     ? new() { Serial = u.Number, Imei2 = u.Imei2 }
                     : new() { Imei1 = u.Number, Imei2 = u.Imei2 };
         }
 
         // The page stays in edit mode on a failed save, so the user keeps their typed values and
         // sees the service's message.
-        var o = _purchasing.Update(_data, _purchase.Id, p, _by);
+        var o = _purchasing.Update(_data, _purchase.Id, correction, _by);
         _say(o.Message, o.Ok ? ToastKind.Good : ToastKind.Bad);
         if (!o.Ok) return;
 
@@ -266,7 +266,7 @@ public sealed partial class PurchaseDoc : ObservableObject
             // not serialised, so its units show as IMEI numbers.
             var serialised = it?.Tracking == "serial";
             var tracked = it?.Tracking != "qty";
-            var fits = string.Join(" · ", new[]
+            var meta = string.Join(" · ", new[]
             {
                 it?.Brand ?? "", it?.Variant ?? "",
                 it != null && it.Hsn.Length > 0 ? "HSN " + it.Hsn : "",
@@ -277,7 +277,7 @@ public sealed partial class PurchaseDoc : ObservableObject
             {
                 Index = (i + 1).ToString(),
                 Name = it?.Name ?? pl.ItemId,
-                Meta = fits,
+                Meta = meta,
                 TaxRate = pl.TaxRate,
                 Tracked = tracked,
                 Serialised = serialised,
