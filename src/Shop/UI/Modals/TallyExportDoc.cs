@@ -198,10 +198,9 @@ public sealed partial class TallyExportDoc : ObservableObject
 
         var map = Mapping();
         var xml = IsSales ? TallyExport.Xml(_data, _sales, map) : TallyExport.Xml(_data, _purchases, map);
-        var dir = Folder;
         // Minutes in the name mean two exports in the same minute write to the same path, and the
         // later replaces the earlier.
-        var path = Path.Combine(dir, $"tally-{(IsSales ? "sales" : "purchases")}-{DateTime.Now:yyyy-MM-dd-HHmm}.xml");
+        var path = Path.Combine(Folder, $"tally-{(IsSales ? "sales" : "purchases")}-{DateTime.Now:yyyy-MM-dd-HHmm}.xml");
         try
         {
             Directory.CreateDirectory(Folder);

@@ -154,8 +154,7 @@ public sealed class PdfImageDocument
         var headerBuf = new byte[6 + header.Length];
         header.AsSpan().CopyTo(headerBuf.AsSpan(pos, header.Length)); pos += header.Length; headerBuf[pos++] = (byte)'%';
         headerBuf[pos++] = 0xE2; headerBuf[pos++] = 0xE3; headerBuf[pos++] = 0xCF; headerBuf[pos++] = 0xD3; headerBuf[pos++] = (byte)'\n';
-        var headerBytes = headerBuf;
-        body.Write(headerBytes);
+        body.Write(headerBuf);
 
         // Object numbers are laid out up front: three per page.
         var kids = new StringBuilder();
