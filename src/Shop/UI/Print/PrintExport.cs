@@ -68,12 +68,12 @@ public static class PrintExport
 
         // A value below 1 is the shrink factor that puts the whole sheet on one page; at 1 or
         // above the sheet is sliced.
-        var one = PageFit.OnePage(height, contentAtFit);
-        if (one < 1)
+        var shrink = PageFit.OnePage(height, contentAtFit);
+        if (shrink < 1)
         {
             // The page bitmap is one slice tall, so the shrunk sheet and the sliced pages share
             // the same page size.
-            document.AddPage(OnOnePage(bitmap, pixelWidth, sliceHeight, one), pageWidthPt, pageHeightPt);
+            document.AddPage(OnOnePage(bitmap, pixelWidth, sliceHeight, shrink), pageWidthPt, pageHeightPt);
             document.Save(path);
             return true;
         }

@@ -40,16 +40,16 @@ public static class PrintService
         double slack = 1;                                     // one dip the measure and the paginator may disagree over
 
         contentAtFit = pageH / fit;
-        double one = PageFit.OnePage(contentH, contentAtFit);
-        if (one < 1)
+        double shrink = PageFit.OnePage(contentH, contentAtFit);
+        if (shrink < 1)
         {
             // The fit is multiplied by the shrink so width and height shrink together and the
             // sheet keeps its proportions.
-            fit *= one;
+            fit *= shrink;
             contentAtFit = pageH / fit;
         }
 
-        double leftOffset = one < 1 ? (pageW - w * fit) / 2 : 0;   // centre a shrunk sheet, otherwise flush
+        double leftOffset = shrink < 1 ? (pageW - w * fit) / 2 : 0;   // centre a shrunk sheet, otherwise flush
 
         // With contentH 2000 and contentAtFit 1000, (2000 − 1) / 1000 gives 2 pages, not 3.
         int pages = Math.Max(1, (int)Math.Ceiling((contentH - slack) / contentAtFit));
