@@ -148,8 +148,8 @@ public sealed class PrintDoc
                   ?? new Party();
         // Grouping by id before building the dictionary keeps duplicate ids from throwing; the
         // first record for an id wins.
-        var unit = data.StockUnits.GroupBy(u => u.Id).ToDictionary(g => g.Key, g => g.First());
-        var item = data.Items.GroupBy(i => i.Id).ToDictionary(g => g.Key, g => g.First());
+        var unitById = data.StockUnits.GroupBy(u => u.Id).ToDictionary(g => g.Key, g => g.First());
+        var itemById = data.Items.GroupBy(i => i.Id).ToDictionary(g => g.Key, g => g.First());
 
         bool igst = invoice.InterState;
 
@@ -163,7 +163,7 @@ public sealed class PrintDoc
             InvoiceLine line = invoice.Lines[n];
             // Only the first unit on a line is printed, so a line with several units shows one
             // IMEI or serial.
-            StockUnit ut = line.UnitIds.Count > 0 && unit.TryGetValue(line.UnitIds[0], out StockUnit u0) ? u0 : null;
+            StockUnit ut = line.UnitIds.Count > 0 && unitById.TryGetValue(line.UnitIds[0], out StockUnit u0) ? u0 : null;
             // IMEI takes precedence over the serial; the second IMEI is appended only when the
             // first is present, e.g. "IMEI: 111 / 222".
             string numbers = ut == null ? "" : ut.Imei1.Length > 0
@@ -173,7 +173,7 @@ public sealed class PrintDoc
             string shortNumbers = ut == null ? "" : ut.Imei1.Length > 0 ? "IMEI:" + ut.Imei1 : "SN:" + ut.Serial;
 
             // A line whose item no longer exists still prints, with empty make, model and variant.
-            item.TryGetValue(line.ItemId, out Item cat);   // make, model, variant — its own columns
+            itemById.TryGetValue(line.ItemId, out Item cat);   // make, model, variant — its own columns
 
             lines.Add(new PrintLine
             {
