@@ -295,16 +295,16 @@ public sealed class ShopRepository
             // MovesIn and MoneyMovesIn compare the payload with the rows held now. They must run
             // before the transaction below upserts anything, or every difference would read as
             // zero.
-            string? key = CloudChanges.ForServer(payload, MovesIn(payload), MoneyMovesIn(payload));
-            if (key != null)
+            string? change = CloudChanges.ForServer(payload, MovesIn(payload), MoneyMovesIn(payload));
+            if (change != null)
             {
                 // The server gives this change its bill numbers.
-                IReadOnlyDictionary<string, string>? server;
-                try { server = online(key); }
+                IReadOnlyDictionary<string, string>? numbers;
+                try { numbers = online(change); }
                 catch (NotSavedException) { NotSaved?.Invoke(); throw; }
                 // The server's numbers are written into the payload before it is stored, so the
                 // rows saved here carry them.
-                BillNumbers.Give(payload, server);
+                BillNumbers.Give(payload, numbers);
             }
         }
         else if (!CloudChanges.Applying_ && RequireOnline)
