@@ -272,17 +272,6 @@ public sealed class StockOpsService
         // rows of the others as they were.
         foreach (var (itemId, qty) in countedTotals)
         {
-            Item checkedItem = data.Items.FirstOrDefault(i => i.Id == itemId)
-                               ?? throw new InvalidOperationException("One of the items is not in the books.");
-            StockQtyRow? available = data.StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == from);
-            if (available is null || available.Qty < qty)
-            {
-                throw new InvalidOperationException($"{fromName} has {available?.Qty ?? 0} of {checkedItem.Name}, not {qty}.");
-            }
-        }
-
-        foreach (var (itemId, qty) in countedTotals)
-        {
             Item item = data.Items.FirstOrDefault(i => i.Id == itemId)
                         ?? throw new InvalidOperationException("One of the items is not in the books.");
             StockQtyRow? sent = data.StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == from);
@@ -290,6 +279,12 @@ public sealed class StockOpsService
             {
                 throw new InvalidOperationException($"{fromName} has {sent?.Qty ?? 0} of {item.Name}, not {qty}.");
             }
+        }
+
+        foreach (var (itemId, qty) in countedTotals)
+        {
+            // The item and its sending row passed the check above.
+            StockQtyRow sent = data.StockQtyAll.First(r => r.ItemId == itemId && r.GodownId == from);
 
             StockQtyRow? received = data.StockQtyAll.FirstOrDefault(r => r.ItemId == itemId && r.GodownId == to.Id);
             if (received is null)
