@@ -380,7 +380,7 @@ public static class ItemSheet
                       string what, List<ParseIssue> issues, Action<int> set) =>
         Number(cells, map, column, line, what, issues, v => set((int)Math.Round(v)));
 
-    static double? ReadNumber(string raw)
+    internal static double? ReadNumber(string raw)
     {
         // Everything but digits, dots and minus signs is dropped, so "₹1,299.00" reads as 1299 and
         // "18%" as 18. A comma used as a decimal mark is dropped as well, so "12,5" reads as 125.

@@ -1443,17 +1443,8 @@ public static class ShopBook
         /// A number with its punctuation on it: only the digits, the point and the minus are kept, so
         /// "12,500" and "₹4500" read as numbers. A lone dash is 0; anything else unreadable is null.
         /// </summary>
-        private static double? Read(string raw)
-        {
-            // Every minus sign is kept wherever it stands. "10-12" becomes "10-12", which fails to
-            // parse and so reads as null, with a warning. A dot straight after a letter ends an
-            // abbreviation such as "Rs." and is dropped too.
-            var cleaned = new string(raw.Where((c, i) => char.IsDigit(c) || c == '-' ||
-                (c == '.' && (i == 0 || !char.IsLetter(raw[i - 1])))).ToArray());
-            if (cleaned is "" or "-")
-                return raw is "-" or "—" or "–" ? 0 : null;
-            return double.TryParse(cleaned, NumberStyles.Float, Inv, out var n) ? n : null;
-        }
+        /// <remarks>The item sheet's rule, so a rate reads the same in either import.</remarks>
+        private static double? Read(string raw) => ItemSheet.ReadNumber(raw);
     }
 
     /// <summary>
