@@ -220,14 +220,15 @@ internal static partial class CloudBooks
         var data = shop.Bootstrap();
         var held = data.Seq;
         // Math.Max keeps any held counter that is already higher, so a counter is never lowered.
-        // For example, held Inv 50 with highest invoice 42 stays 50.
+        // For example, held Inv 50 with highest invoice 42 stays 50. Credit notes, debit notes and payments are
+        // numbered 100 + their counter (sequence 1 gives CN-101), so their next counter is the highest number less 99.
         var floor = new SeqCounters
         {
             Inv = Math.Max(held.Inv, Highest(data.Invoices.Select(i => i.No)) + 1),
             Pur = Math.Max(held.Pur, Highest(data.Purchases.Select(p => p.Id)) + 1),
-            Cn = Math.Max(held.Cn, Highest(data.SaleReturns.Select(r => r.No)) + 1),
-            Dn = Math.Max(held.Dn, Highest(data.PurchaseReturns.Select(r => r.No)) + 1),
-            Pay = Math.Max(held.Pay, Highest(data.Payments.Select(p => p.Id)) + 1),
+            Cn = Math.Max(held.Cn, Highest(data.SaleReturns.Select(r => r.No)) - 99),
+            Dn = Math.Max(held.Dn, Highest(data.PurchaseReturns.Select(r => r.No)) - 99),
+            Pay = Math.Max(held.Pay, Highest(data.Payments.Select(p => p.Id)) - 99),
             Unit = Math.Max(held.Unit, Highest(data.StockUnits.Select(u => u.Id)) + 1),
         };
         using (CloudChanges.Applying())

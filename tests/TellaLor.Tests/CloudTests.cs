@@ -36,6 +36,21 @@ public class CloudTests : IDisposable
     }
 
     [Fact]
+    public void A_counter_that_brings_the_books_down_numbers_its_next_receipt_one_past_the_books()
+    {
+        using var server = Counter.Server();
+        using var first = new Counter(server, "counter-1").Open();
+        string Receive(Counter at)
+        {
+            var data = at.Data;
+            return new MoneyService(at.Shop).Receive(data, data.Parties.Single(p => p.WalkIn).Id, 100, "A1", "cash", "Ravi").Id;
+        }
+        Assert.StartsWith("RCP-101-", Receive(first));
+        using var second = new Counter(server, "counter-2").Open();
+        Assert.StartsWith("RCP-102-", Receive(second));
+    }
+
+    [Fact]
     public void A_save_while_the_server_is_down_is_refused_and_leaves_the_books_as_they_were()
     {
         var server = Counter.Server();
