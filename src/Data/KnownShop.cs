@@ -47,9 +47,9 @@ public static class KnownShops
         !string.IsNullOrWhiteSpace(folder) && File.Exists(Path.Combine(folder, PortablePaths.DatabaseName));
 
     /// <summary>Why a folder cannot hold a shop's books, or null when it can.
-    /// A folder that already holds books, an empty folder, or one that does
-    /// not exist yet are all fine; a folder with other files in it is
-    /// refused rather than adopted.
+    /// A folder that already holds books or that a remembered shop uses, an
+    /// empty folder, or one that does not exist yet are all fine; a folder
+    /// with other files in it is refused rather than adopted.
     /// </summary>
     public static string? WhyNot(string folder)
     {
@@ -61,8 +61,9 @@ public static class KnownShops
             return "That is not a folder this computer can use.";
         }
 
-        // Checked first, so a folder with books and other files beside them is still accepted.
-        if (HoldsBooks(full)) return null;
+        // Checked first, so a folder with books and other files beside them is still accepted. A remembered
+        // shop's folder holds its own files (shops.json, the sync key) while its books are kept in memory.
+        if (HoldsBooks(full) || All.Any(s => SameFolder(s.Folder, full))) return null;
 
         // A folder that does not exist yet is created later, so it is accepted.
         if (!Directory.Exists(full)) return null;

@@ -21,7 +21,7 @@ public class ShopFolderTests : IDisposable
     }
 
     [Fact]
-    public void An_opened_folder_is_remembered_as_the_current_shop_and_a_folder_of_other_files_is_refused()
+    public void An_opened_folder_is_remembered_as_the_current_shop_and_a_folder_of_other_files_no_shop_uses_is_refused()
     {
         var first = Directory.CreateDirectory(Path.Combine(_program, "Shops", "Main road")).FullName;
         var second = Path.Combine(_program, "Shops", "Bus stand");
@@ -37,7 +37,11 @@ public class ShopFolderTests : IDisposable
 
         Assert.Null(KnownShops.WhyNot(second));
         Assert.Null(KnownShops.WhyNot(Path.Combine(_program, "Shops", "New")));
+        // A remembered shop's folder holds its own files; a folder of other files that no shop uses is refused.
         File.WriteAllText(Path.Combine(second, "notes.txt"), "");
-        Assert.StartsWith("That folder already has other files in it.", KnownShops.WhyNot(second));
+        Assert.Null(KnownShops.WhyNot(second));
+        var other = Directory.CreateDirectory(Path.Combine(_program, "Other")).FullName;
+        File.WriteAllText(Path.Combine(other, "notes.txt"), "");
+        Assert.StartsWith("That folder already has other files in it.", KnownShops.WhyNot(other));
     }
 }
