@@ -81,7 +81,7 @@ public class AuthTests : IDisposable
     }
 
     [Fact]
-    public void A_wrong_password_and_an_unknown_name_get_the_same_answer_and_a_disabled_login_is_refused()
+    public void A_wrong_password_and_an_unknown_name_get_the_same_answer_an_email_signs_in_in_any_case_and_a_disabled_login_is_refused()
     {
         OwnerHasSignedIn();
         var id = Cashier();
@@ -94,6 +94,11 @@ public class AuthTests : IDisposable
 
         Assert.True(_auth.SignIn("ravi", "Ravi2026a").Ok);
         Assert.Equal(id, _auth.CurrentUser!.Id);
+        _auth.SignOut();
+
+        // A member synced from the account is stored lowercased and signs in however the address is typed.
+        _users.SyncMemberFromValvidor("Ravi.K@Shop.example", "Ravi2026k", "Ravi K", [], null);
+        Assert.True(_auth.SignIn("Ravi.K@Shop.example", "Ravi2026k").Ok);
         _auth.SignOut();
 
         _users.UpdateUser(id, active: false);

@@ -123,8 +123,8 @@ public sealed class AuthService
         }
 
         // An empty or unknown identifier never reaches the password check, so no hashing happens
-        // for it.
-        var account = FindForSignIn(typed);
+        // for it. An email is stored lowercased, so text that finds nobody is looked up again lowercased.
+        var account = FindForSignIn(typed) ?? FindForSignIn(typed.ToLowerInvariant());
         if (account is null)
         {
             Record(typed, userId: null, success: false, reason: "unknown_user");
