@@ -1048,7 +1048,7 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
         {
             FormCategory = model.Category;
         }
-        if (model.Hsn.Length > 0)
+        if (model.Hsn is { Length: > 0 })
         {
             FormHsn = model.Hsn;
         }

@@ -597,7 +597,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
 
         if (model.Brand.Length    > 0) NewItemBrand    = model.Brand;
         if (model.Category.Length > 0) NewItemCategory = model.Category;
-        if (model.Hsn.Length      > 0) NewItemHsn      = model.Hsn;
+        if (model.Hsn is { Length: > 0 }) NewItemHsn      = model.Hsn;
         if (model.TaxRate is { } tax)  NewItemTaxRate  = tax;
 
         // Only the three tracking values the form knows are taken from the model. Anything else
