@@ -857,7 +857,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
         try
         {
             var saved = _buying.Save(_data, bill, incoming, _user?.Name ?? "Store",
-                                     MultiGodownOn ? GodownId : "MAIN");
+                                     MultiGodownOn ? GodownId : _data.Branch);
 
             if (!CommitSupplier(choice))
                 return;
