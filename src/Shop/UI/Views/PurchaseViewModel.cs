@@ -1215,14 +1215,11 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
         {
             if (!byItem.TryGetValue(l.ItemId, out var item)) continue;
 
-            Lines.Add(new PurchaseLineRow(this)
-            {
-                ItemId = item.Id, Name = item.Name, Variant = item.Variant,
-                Hsn = item.Hsn, TaxRate = item.TaxRate,
-                Tracked = item.Tracking != "qty",
-                NumberLabel = item.Tracking == "serial" ? "Serial numbers" : "IMEI numbers",
-                Qty = l.Qty, Rate = l.Rate, Numbers = l.Numbers, NumbersLater = l.NumbersLater
-            });
+            var row = NewLine(item, l.Qty, l.Rate);
+            row.Numbers      = l.Numbers;
+            row.NumbersLater = l.NumbersLater;
+
+            Lines.Add(row);
         }
 
         _openDraftId = draft.Id;
