@@ -180,9 +180,11 @@ public sealed class PurchasingService
 
         Dictionary<string, Item> items = data.Items.GroupBy(i => i.Id).ToDictionary(g => g.Key, g => g.First());
         Party? supplier = data.Parties.FirstOrDefault(p => p.Id == changes.SupplierId);
-        // IGST applies only when a known supplier's state code differs from the company's; an
-        // unknown supplier is treated as in-state.
-        bool igstApplies = supplier != null && supplier.StateCode != (data.Company?.StateCode ?? "");
+        // IGST applies only when a known supplier's state code and the company's are both set and
+        // differ, as on the purchase screen; an unknown supplier or a blank code is treated as in-state.
+        string mine = data.Company?.StateCode ?? "";
+        bool igstApplies = supplier != null && !string.IsNullOrWhiteSpace(supplier.StateCode)
+            && !string.IsNullOrWhiteSpace(mine) && supplier.StateCode != mine;
 
         // Rebuild the lines from the numbers entered, arithmetic and all, so a
         // correction can never store a total its own rows do not add to.

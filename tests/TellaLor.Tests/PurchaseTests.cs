@@ -132,6 +132,10 @@ public class PurchaseTests
         Assert.Equal(("356789012345697", 9500.0), (onShelf.Imei1, onShelf.Cost));
         Assert.Equal(10000, data.StockUnits.Single(u => u.Id == second).Cost);
         Assert.Equal((12, 12), (data.StockQty["I2"].Qty, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty));
+        // With the shop's own state not set every supplier's bill is local, as on the purchase screen.
+        data.Company!.StateCode = "";
+        Assert.True(new PurchasingService(counter.Shop).Update(data, saved.Id, new() { BillNo = "MD/771", Date = saved.Date, SupplierId = "P01" }, "Owner").Ok);
+        Assert.Equal((1818.0, 1818.0, 0.0), (saved.Cgst, saved.Sgst, saved.Igst));
 
         // This counter after a refresh, and a second counter, read the same from the server.
         Assert.True(counter.Sync.RunAsync().GetAwaiter().GetResult().Ok);
