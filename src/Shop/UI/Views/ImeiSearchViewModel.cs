@@ -92,7 +92,7 @@ public sealed partial class ImeiSearchViewModel : ObservableObject, IHandleShort
             {
                 Id          = u.Id,
                 Name        = it?.Name ?? "Item",
-                Number      = u.Imei1.Length > 0 ? "IMEI " + u.Imei1 : "SN " + u.Serial,
+                Number      = u.Imei1.Length > 0 ? "IMEI " + u.Imei1 : u.Serial.Length > 0 ? "SN " + u.Serial : u.NumberOrPending,
                 Sub         = it?.Variant + " · " + WhenLine(u),
                 StatusLabel = Label(u.Status),
                 InStock     = u.Status == "in_stock",
