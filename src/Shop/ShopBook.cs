@@ -140,9 +140,9 @@ public static class ShopBook
     private static Sheet PartiesSheet(ShopData data)
     {
         var s = new Sheet { Name = "Parties",
-            Columns = ["Id", "Type", "Name", "Mobile", "Address", "City", "PIN", "State", "State code", "GSTIN", "Opening", "Balance", "Credit limit", "Walk-in", "Draft"] };
+            Columns = ["Id", "Type", "Name", "Mobile", "Email", "Address", "City", "PIN", "State", "State code", "GSTIN", "Opening", "Balance", "Credit limit", "Walk-in", "Draft"] };
         foreach (var p in data.Parties)
-            s.Add(p.Id, p.Type, p.Name, p.Mobile, p.Address, p.City, p.Pin, p.State, p.StateCode,
+            s.Add(p.Id, p.Type, p.Name, p.Mobile, p.Email, p.Address, p.City, p.Pin, p.State, p.StateCode,
                   p.Gstin, Num(p.Opening), Num(p.Balance), Num(p.CreditLimit), YesNo(p.WalkIn), YesNo(p.Draft));
         return s;
     }
@@ -750,6 +750,7 @@ public static class ShopBook
                 Type = type,
                 Name = name,
                 Mobile = row.Text("Mobile"),
+                Email = row.Text("Email"),
                 Address = row.Text("Address"),
                 City = row.Text("City"),
                 Pin = row.Text("PIN"),

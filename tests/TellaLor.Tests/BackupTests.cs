@@ -97,8 +97,11 @@ public class BackupTests
         using var counter = new Counter(server).Open();
         DemoData.LoadInto(counter.Shop);
         var placeholder = BillingService.ServerNumberFor(counter.Data);
+        var asha = counter.Data.Parties.Single(p => p.Id == "P2");
+        asha.Email = "asha@example.in";
         counter.Shop.Sync(new SyncPayload
         {
+            Parties = Delta<Party>.Of(asha),
             Invoices = Delta<Invoice>.Of(new Invoice
             {
                 Id = placeholder, No = placeholder, Date = "2026-12-13", PartyId = "P2", GrandTotal = 1299, NetPayable = 1299,
