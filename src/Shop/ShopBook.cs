@@ -175,11 +175,11 @@ public static class ShopBook
         var s = new Sheet
         {
             Name = "Purchases",
-            Columns = ["Id", "Bill no", "Date", "Supplier", "Taxable", "CGST", "SGST", "IGST", "Freight", "Total", "GST bill", "Notes", "By"],
+            Columns = ["Id", "Bill no", "Date", "Supplier", "Taxable", "CGST", "SGST", "IGST", "Freight", "Total", "GST bill", "Notes", "By", "Godown"],
         };
         foreach (var p in data.Purchases)
             s.Add(p.Id, p.BillNo, p.Date, p.SupplierId, Num(p.Taxable), Num(p.Cgst), Num(p.Sgst),
-                  Num(p.Igst), Num(p.Freight), Num(p.Total), Maybe(p.Gst), p.Notes, p.By);
+                  Num(p.Igst), Num(p.Freight), Num(p.Total), Maybe(p.Gst), p.Notes, p.By, p.GodownId);
         return s;
     }
 
@@ -210,14 +210,14 @@ public static class ShopBook
             Columns = ["Id", "No", "Date", "Party", "GSTIN", "B2B", "Place of supply", "Inter-state",
                        "Salesperson", "Type", "Status", "Cancel reason", "Cancelled by", "Cancelled at", "Settle", "Taxable",
                        "Discount", "CGST", "SGST", "IGST", "Other charges", "Round off", "Grand total", "Exchange",
-                       "Net payable", "Due", "Due date", "Reprints", "By", "Time", "Note"],
+                       "Net payable", "Due", "Due date", "Reprints", "By", "Time", "Note", "Godown"],
         };
         foreach (var i in data.Invoices)
             s.Add(i.Id, i.No, i.Date, i.PartyId, i.Gstin, YesNo(i.B2b), i.PlaceOfSupply, YesNo(i.InterState),
                   i.Salesperson, i.Type, i.Status, i.CancelReason, i.CancelledBy ?? "", i.CancelledAt ?? "", i.Settle ?? "",
                   Num(i.Taxable), Num(i.Discount), Num(i.Cgst), Num(i.Sgst), Num(i.Igst), Num(i.OtherCharges),
                   Num(i.RoundOff), Num(i.GrandTotal), Num(i.Exchange), Num(i.NetPayable), Num(i.Due), i.DueDate ?? "",
-                  i.Reprints.ToString(Inv), i.By, i.Time, i.Note ?? "");
+                  i.Reprints.ToString(Inv), i.By, i.Time, i.Note ?? "", i.GodownId);
         return s;
     }
 
@@ -281,11 +281,11 @@ public static class ShopBook
         var s = new Sheet
         {
             Name = "Payments",
-            Columns = ["Id", "Type", "Date", "Party", "Account", "Amount", "Ref", "Mode", "Status", "Bank", "Cheque date", "Note"],
+            Columns = ["Id", "Type", "Date", "Party", "Account", "Amount", "Ref", "Mode", "Status", "Bank", "Cheque date", "Note", "Godown"],
         };
         foreach (var t in data.Payments)
             s.Add(t.Id, t.Type, t.Date, t.PartyId, t.AccountId, Num(t.Amount), t.Ref, t.Mode ?? "", t.Status ?? "",
-                  t.Bank ?? "", t.ChequeDate ?? "", t.Note);
+                  t.Bank ?? "", t.ChequeDate ?? "", t.Note, t.GodownId);
         return s;
     }
 
@@ -304,11 +304,11 @@ public static class ShopBook
         var s = new Sheet
         {
             Name = "Sale Returns",
-            Columns = ["No", "Date", "Invoice no", "Party", "Taxable", "CGST", "SGST", "IGST", "Total", "Refund mode", "Reason", "By"],
+            Columns = ["No", "Date", "Invoice no", "Party", "Taxable", "CGST", "SGST", "IGST", "Total", "Refund mode", "Reason", "By", "Godown"],
         };
         foreach (var r in data.SaleReturns)
             s.Add(r.No, r.Date, r.InvoiceNo, r.PartyId, Num(r.Taxable), Num(r.Cgst), Num(r.Sgst), Num(r.Igst),
-                  Num(r.Total), r.RefundMode, r.Reason, r.By);
+                  Num(r.Total), r.RefundMode, r.Reason, r.By, r.GodownId);
         return s;
     }
 
@@ -323,17 +323,17 @@ public static class ShopBook
 
     private static Sheet PurchaseReturnsSheet(ShopData data)
     {
-        var s = new Sheet { Name = "Purchase Returns", Columns = ["No", "Date", "Purchase", "Supplier", "Units", "Taxable", "Reason", "By"] };
+        var s = new Sheet { Name = "Purchase Returns", Columns = ["No", "Date", "Purchase", "Supplier", "Units", "Taxable", "Reason", "By", "Godown"] };
         foreach (var d in data.PurchaseReturns)
-            s.Add(d.No, d.Date, d.PurchaseId, d.SupplierId, string.Join(Joiner, d.Units), Num(d.Taxable), d.Reason, d.By);
+            s.Add(d.No, d.Date, d.PurchaseId, d.SupplierId, string.Join(Joiner, d.Units), Num(d.Taxable), d.Reason, d.By, d.GodownId);
         return s;
     }
 
     private static Sheet AdjustmentsSheet(ShopData data)
     {
-        var s = new Sheet { Name = "Adjustments", Columns = ["Date", "Item", "Unit", "Type", "Qty", "Reason", "Note", "By"] };
+        var s = new Sheet { Name = "Adjustments", Columns = ["Date", "Item", "Unit", "Type", "Qty", "Reason", "Note", "By", "Godown"] };
         foreach (var a in data.Adjustments)
-            s.Add(a.Date, a.ItemId, a.UnitId, a.Type, a.Qty.ToString(Inv), a.Reason, a.Note, a.By);
+            s.Add(a.Date, a.ItemId, a.UnitId, a.Type, a.Qty.ToString(Inv), a.Reason, a.Note, a.By, a.GodownId);
         return s;
     }
 
@@ -873,6 +873,7 @@ public static class ShopBook
                 Items = lines.Taken(id),
                 Taxable = row.Num("Taxable"), Cgst = row.Num("CGST"), Sgst = row.Num("SGST"), Igst = row.Num("IGST"),
                 Freight = row.Num("Freight"), Total = row.Num("Total"), Notes = row.Text("Notes"), By = row.Text("By"),
+                GodownId = row.Text("Godown"),
                 // A blank cell leaves this unset; Yes or No says whether the supplier gave a GST bill.
                 Gst = row.Tri("GST bill"),
             });
@@ -897,6 +898,7 @@ public static class ShopBook
             {
                 No = no, Date = row.Date("Date"), PurchaseId = row.Text("Purchase"), SupplierId = row.Text("Supplier"),
                 Units = row.Many("Units"), Taxable = row.Num("Taxable"), Reason = row.Text("Reason"), By = row.Text("By"),
+                GodownId = row.Text("Godown"),
             });
         }
         if (rows.Count > 0) payload.PurchaseReturns = new Delta<PurchaseReturn> { Upsert = rows };
@@ -965,7 +967,7 @@ public static class ShopBook
                 RoundOff = row.Num("Round off"), GrandTotal = row.Num("Grand total"), Exchange = row.Num("Exchange"), NetPayable = row.Num("Net payable"),
                 TaxSummary = tax.Taken(id), Payments = payments.Taken(id),
                 Due = row.Num("Due"), DueDate = Blank(row.Date("Due date")), Reprints = row.Int("Reprints"),
-                By = row.Text("By"), Time = row.Text("Time"), Note = Blank(row.Text("Note")),
+                By = row.Text("By"), Time = row.Text("Time"), Note = Blank(row.Text("Note")), GodownId = row.Text("Godown"),
             });
         }
         if (rows.Count > 0) payload.Invoices = new Delta<Invoice> { Upsert = rows };
@@ -997,6 +999,7 @@ public static class ShopBook
                 Lines = lines.Taken(no),
                 Taxable = row.Num("Taxable"), Cgst = row.Num("CGST"), Sgst = row.Num("SGST"), Igst = row.Num("IGST"),
                 Total = row.Num("Total"), RefundMode = row.Text("Refund mode"), Reason = row.Text("Reason"), By = row.Text("By"),
+                GodownId = row.Text("Godown"),
             });
         }
         if (rows.Count > 0) payload.SaleReturns = new Delta<SaleReturn> { Upsert = rows };
@@ -1025,7 +1028,7 @@ public static class ShopBook
                 Date = row.Date("Date"), PartyId = row.Text("Party"), AccountId = row.Text("Account"),
                 Amount = row.Num("Amount"), Ref = row.Text("Ref"), Mode = Blank(row.Text("Mode")), Status = Blank(row.Text("Status")),
                 Bank = Blank(row.Text("Bank")), ChequeDate = Blank(row.Date("Cheque date")), Note = row.Text("Note"),
-                Allocations = allocations.Taken(id),
+                GodownId = row.Text("Godown"), Allocations = allocations.Taken(id),
             });
         }
         if (rows.Count > 0) payload.Payments = new Delta<PaymentTransaction> { Upsert = rows };
@@ -1051,6 +1054,7 @@ public static class ShopBook
                 Date = row.Date("Date"), ItemId = row.Text("Item"), UnitId = row.Text("Unit"),
                 Type = Key(row.Text("Type")) == "less" ? "less" : "add",
                 Qty = row.Int("Qty"), Reason = row.Text("Reason"), Note = row.Text("Note"), By = row.Text("By"),
+                GodownId = row.Text("Godown"),
             };
             // The fingerprint is checked against both this computer and the rows already read. An
             // identical second row in the same file is dropped as a duplicate too, although it may
