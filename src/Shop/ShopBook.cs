@@ -258,7 +258,7 @@ public static class ShopBook
             Name = "Invoice Payments",
             Columns = ["Invoice", "Leg", "Mode", "Amount", "Account", "Ref", "Bank", "Cheque date", "Status",
                        "Cleared on", "Bounced on", "Bounce reason", "Bounce charges", "Finance", "Finance id",
-                       "EMI months", "Settle status", "Settled on", "Settle by", "Settled amount", "Due date",
+                       "EMI months", "EMI amount", "Extra amount", "Settle status", "Settled on", "Settle by", "Settled amount", "Due date",
                        "Card type", "Auth", "Bank mode"],
         };
         foreach (var i in data.Invoices)
@@ -269,7 +269,7 @@ public static class ShopBook
                 // rows appear on the sheet.
                 s.Add(i.Id, (n + 1).ToString(Inv), p.Mode, Num(p.Amount), p.AccountId, p.Ref ?? "", p.Bank ?? "",
                       p.ChequeDate ?? "", p.Status ?? "", p.ClearedOn ?? "", p.BouncedOn ?? "", p.BounceReason ?? "",
-                      Maybe(p.BounceCharges), p.Finance ?? "", p.FinanceId ?? "", Maybe(p.EmiMonths), p.SettleStatus ?? "",
+                      Maybe(p.BounceCharges), p.Finance ?? "", p.FinanceId ?? "", Maybe(p.EmiMonths), Maybe(p.EmiAmount), Maybe(p.ExtraAmount), p.SettleStatus ?? "",
                       p.SettledOn ?? "", p.SettleBy ?? "", Maybe(p.SettledAmount), p.DueDate ?? "", p.CardType ?? "",
                       p.Auth ?? "", p.BankMode ?? "");
             }
@@ -929,6 +929,7 @@ public static class ShopBook
             Status = Blank(row.Text("Status")), ClearedOn = Blank(row.Date("Cleared on")), BouncedOn = Blank(row.Date("Bounced on")),
             BounceReason = Blank(row.Text("Bounce reason")), BounceCharges = row.Amount("Bounce charges"),
             Finance = Blank(row.Text("Finance")), FinanceId = Blank(row.Text("Finance id")), EmiMonths = row.Count("EMI months"),
+            EmiAmount = row.Amount("EMI amount"), ExtraAmount = row.Amount("Extra amount"),
             SettleStatus = Blank(row.Text("Settle status")), SettledOn = Blank(row.Date("Settled on")),
             SettleBy = Blank(row.Text("Settle by")), SettledAmount = row.Amount("Settled amount"), DueDate = Blank(row.Date("Due date")),
             CardType = Blank(row.Text("Card type")), Auth = Blank(row.Text("Auth")), BankMode = Blank(row.Text("Bank mode")),

@@ -102,12 +102,12 @@ public class BackupTests
         counter.Shop.Sync(new SyncPayload
         {
             Parties = Delta<Party>.Of(asha),
-            // A bill of another branch.
+            // A bill of another branch, paid by finance with its instalment and fee.
             Invoices = Delta<Invoice>.Of(new Invoice
             {
                 Id = placeholder, No = placeholder, GodownId = "B2", Date = "2026-12-13", PartyId = "P2", GrandTotal = 1299, NetPayable = 1299,
                 Lines = [new InvoiceLine { ItemId = "I3", Name = "boAt Airdopes 141", Hsn = "8518", TaxRate = 18, Qty = 1, Rate = 1299, Total = 1299 }],
-                Payments = [new InvoicePayment { Mode = "upi", Amount = 1299, AccountId = "A3" }],
+                Payments = [new InvoicePayment { Mode = "finance", Amount = 1299, FinanceId = "F1", EmiMonths = 6, EmiAmount = 2950, ExtraAmount = 499 }],
             }),
         });
         var before = counter.Data;
