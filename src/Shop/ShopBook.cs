@@ -706,21 +706,22 @@ public static class ShopBook
 
     /// <summary>
     /// Which id comes after this one. The number after the leading letters is what moves, keeping its
-    /// width; an id with no number gets "1" added.
+    /// width, and whatever follows it stays; an id with no number gets "1" added.
     /// </summary>
     private static string Step(string id)
     {
-        // Digits are taken from the first digit to the end. An id such as "A1B2" gives "1B2",
-        // which fails to parse, so the result becomes "A1B21".
-        var digits = new string(id.SkipWhile(c => !char.IsDigit(c)).ToArray());
-        // An id with no digits has an empty digits part, so the prefix is the whole id, and the
+        // An id with no digits has the whole id as its prefix and an empty digits part, and the
         // failed parse below appends "1".
-        var prefix = id[..^digits.Length];
+        var prefix = new string(id.TakeWhile(c => !char.IsDigit(c)).ToArray());
+        // Only the first run of digits is the number; the rest, such as the counter's mark in
+        // "I01-D1", stays as it is, so "I01-D1" steps to "I02-D1" as MastersService.NextItemId
+        // numbers them, and "A1B2" to "A2B2".
+        var digits = new string(id[prefix.Length..].TakeWhile(char.IsDigit).ToArray());
         // The number is padded back to the width it had: "I0099" steps to "I0100". Once the number
         // outgrows that width, the id simply lengthens, as "I99" steps to "I100". If the digits do
         // not fit an int, "1" is appended instead.
         return int.TryParse(digits, NumberStyles.Integer, Inv, out var n)
-            ? prefix + (n + 1).ToString(new string('0', digits.Length), Inv)
+            ? prefix + (n + 1).ToString(new string('0', digits.Length), Inv) + id[(prefix.Length + digits.Length)..]
             : id + "1";
     }
 

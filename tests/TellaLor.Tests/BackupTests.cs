@@ -118,6 +118,11 @@ public class BackupTests
         using var otherServer = Counter.Server();
         using var empty = new Counter(otherServer).Open();
         var read = ShopBook.Read(Workbook.Read(path), empty.Data, true);
+        // Item rows without a Code are numbered as the counter numbers its own items.
+        var sheets = Workbook.Read(path);
+        foreach (var row in sheets.Single(s => s.Name == "Items").Rows) row[0] = "";
+        Assert.Equal(new[] { "I01", "I02", "I03" }.Select(id => DeviceIds.Mark(empty.Data, id)),
+            ShopBook.Read(sheets, empty.Data).Payload.Items!.Upsert.Select(i => i.Id));
         Assert.True(read.Anything);
         Assert.DoesNotContain(read.Issues, i => i.Fatal);
         empty.Shop.Sync(read.Payload);
