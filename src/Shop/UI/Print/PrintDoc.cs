@@ -250,9 +250,9 @@ public sealed class PrintDoc
             PartyAddress = pAddress,
             PartyMobile = $"Mobile: {p.Mobile}",
             PartyMobileOnly = p.Mobile,
-            PartyGstin = p.Gstin,
-            PartyGstinLine = $"GSTIN: {(p.Gstin.Length > 0 ? p.Gstin : "Unregistered Consumer")}",
-            PartyRegistered = p.Gstin.Length > 0,
+            PartyGstin = invoice.Gstin,
+            PartyGstinLine = $"GSTIN: {(invoice.Gstin.Length > 0 ? invoice.Gstin : "Unregistered Consumer")}",
+            PartyRegistered = invoice.Gstin.Length > 0,
 
             Lines = lines,
             TaxRows = taxRows,
