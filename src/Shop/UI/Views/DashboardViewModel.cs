@@ -125,10 +125,11 @@ public sealed partial class DashboardViewModel : ObservableObject
         StockNote = Plural(_figures.UnitsInStock(), "unit") + " across "
             + Plural(data.Items.Count(i => _figures.StockCount(i.Id) > 0), "model");
 
-        var monthSales = _figures.MonthToDate();
+        // The margin is profit before GST, so it is a share of the month's taxable, not of its sales with GST.
+        var monthTaxable = Engine.R2(_figures.Range(today[..8] + "01", today).Sum(i => i.Taxable));
         var monthMargin = _figures.MarginMonthToDate();
         Margin = Engine.Rs(monthMargin);
-        MarginPct = monthSales != 0 ? (monthMargin / monthSales * 100).ToString("0.0") + "%" : "0%";
+        MarginPct = monthTaxable != 0 ? (monthMargin / monthTaxable * 100).ToString("0.0") + "%" : "0%";
         MarginNote = Engine.MonFull[Engine.Parse(today).Month - 1] + " to date";
 
         BuildDonut();
