@@ -713,6 +713,12 @@ public sealed partial class ItemsViewModel : ObservableObject, IHandleShortcuts
         // Counted from the parsed rows before saving, for the toast below.
         var added = ImportRows.Count(r => r.IsNew);
         var changed = ImportRows.Count - added;
+        // A brand or category the shop already files keeps the list's own spelling, as on the form.
+        foreach (var row in ImportRows)
+        {
+            row.Item.Brand = Named(_data.Brands, row.Item.Brand);
+            row.Item.Category = Named(_data.Categories, row.Item.Category);
+        }
         // Brand and category filters are updated from the items SaveItems returns, the same way
         // SaveItem does for one item.
         foreach (var item in _masters.SaveItems(_data,
