@@ -405,6 +405,9 @@ public sealed class BillingService
         // Goods counted by quantity leave the shelf again as the corrected bill says.
         foreach (var l in d.Lines.Where(l => l.UnitIds.Count == 0)) QtyChanged(l.ItemId, -l.Qty);
         PartyChanged(d.PartyId, d.Due);
+        // The bill's party is always sent, as Save sends it, so a customer first typed on the
+        // correction reaches the server even with nothing left due.
+        if (data.Parties.FirstOrDefault(p => p.Id == d.PartyId) is { } billed) changedParties[billed.Id] = billed;
         foreach (var p in d.Payments.Where(p => p.AccountId.Length > 0)) AccountChanged(p.AccountId, p.Amount);
 
         // The same number again, in the same place.

@@ -224,12 +224,16 @@ public class BillingTests
 
         billing.Save(data, Bill(data, walkIn, "full", 0, Charger, Charger), "Meena");
         Assert.Equal(1180, data.Accounts.Single(a => a.Id == "A1").Balance);
-        billing.Save(data, Bill(data, walkIn, "full", 0, Charger), "Meena");
+        var no = billing.Save(data, Bill(data, walkIn, "full", 0, Charger), "Meena").No;
+        // Corrected to a customer first typed on it, added as the till adds one, and still paid in full.
+        var ravi = new Party { Id = MastersService.NextPartyId(data, "customer"), Type = "customer", Name = "Ravi Kumar", Mobile = "9900011122" };
+        data.Parties.Add(ravi);
+        billing.Correct(data, no, Bill(data, ravi.Id, "full", 0, Charger), "Ravi", Owner);
 
         using var other = new Counter(server, "counter-2").Open();
         var books = other.Data;
         Assert.Equal(1770, books.Accounts.Single(a => a.Id == "A1").Balance);
-        Assert.Equal([walkIn], books.Parties.Select(p => p.Id));
+        Assert.Equal([ravi.Id, walkIn], books.Parties.Select(p => p.Id));
     }
 
     [Fact]
