@@ -486,10 +486,13 @@ public sealed class BillingService
         }
         var changedParties = new List<Party>();
         var party = data.Parties.FirstOrDefault(p => p.Id == invoice.PartyId);
-        // A zero due leaves the party's row unchanged and unsent.
-        if (party is not null && invoice.Due != 0)
+        // The balance falls by all the bill put on it: what is still due and what was received
+        // against it since, so it agrees with the ledger, which drops the bill but keeps the
+        // receipts. A zero amount leaves the party's row unchanged and unsent.
+        var owed = Engine.R2(invoice.Due + data.Payments.SelectMany(p => p.Allocations).Where(a => a.InvoiceNo == invoiceNo).Sum(a => a.Amount));
+        if (party is not null && owed != 0)
         {
-            party.Balance = Engine.R2(party.Balance - invoice.Due);
+            party.Balance = Engine.R2(party.Balance - owed);
             changedParties.Add(party);
         }
         var changedAccounts = new List<PaymentAccount>();

@@ -288,10 +288,14 @@ public class BillingTests
         var data = counter.Data;
         var billing = new BillingService(counter.Shop);
         var no = billing.Save(data, Bill(data, "P1", "partial", 5000, Imei1, Charger), "Meena").No;
+        new MoneyService(counter.Shop).Receive(data, "P1", 390, "A1", "cash", "Ravi", againstInvoiceNo: no);
 
         Assert.True(billing.Cancel(data, no, "Customer changed her mind", "Ravi"));
         Assert.False(billing.Cancel(data, no, "again", "Ravi"));
         Assert.Equal(5, data.StockQtyAll.Single(r => r.ItemId == "I2").Qty);
+        // The 390 received against the bill is now owed back to her, on her balance as on her statement.
+        var asha = data.Parties.Single(p => p.Id == "P1");
+        Assert.Equal((-390.0, -390.0), (asha.Balance, Ledger.Balance(data, asha)));
         Assert.Equal(no + " is cancelled, so there is nothing to change.", BillingService.WhyItCannotBeCorrected(data, no, Owner));
 
         using var other = new Counter(server, "counter-2").Open();
@@ -300,8 +304,8 @@ public class BillingTests
         Assert.Equal(("cancelled", "Customer changed her mind", "Ravi"), (bill.Status, bill.CancelReason, bill.CancelledBy));
         Assert.Equal("in_stock", books.StockUnits.Single(u => u.Id == "U1").Status);
         Assert.Equal(5, books.StockQty["I2"].Qty);
-        Assert.Equal(0, books.Parties.Single(p => p.Id == "P1").Balance);
-        Assert.Equal(0, books.Accounts.Single(a => a.Id == "A1").Balance);
+        Assert.Equal(-390, books.Parties.Single(p => p.Id == "P1").Balance);
+        Assert.Equal(390, books.Accounts.Single(a => a.Id == "A1").Balance);
     }
 
     [Fact]
