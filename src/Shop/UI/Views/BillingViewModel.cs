@@ -773,6 +773,10 @@ namespace TellaLor.Shop.UI.Views
             if (unit.Status == "sold")
                 return new(false, "That number was already sold on " + unit.InvoiceNo,
                     CartRules.ToastLevel.Bad);
+            // Any other piece not on the shelf (damaged, written off, back with the supplier) is
+            // refused as CartRules.Scan refuses it.
+            if (unit.Status != "in_stock")
+                return new(false, "That number is not in stock (" + unit.Status + ")", CartRules.ToastLevel.Bad);
             return _rules.AddUnit(Cart, unit);
         }
 
