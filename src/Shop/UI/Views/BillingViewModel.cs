@@ -1300,6 +1300,12 @@ namespace TellaLor.Shop.UI.Views
                 _say("Nothing on the bill to hold", ToastKind.Warn);
                 return;
             }
+            // A correction is not held, so the fresh cart after it is not saved as that correction.
+            if (_correcting != null)
+            {
+                _say("Finish or leave the correction before holding a bill", ToastKind.Warn);
+                return;
+            }
             _held.Hold(Cart, Buyer);
             Cart = FreshCart();
             Recalc();
