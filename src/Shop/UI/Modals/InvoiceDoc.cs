@@ -153,6 +153,9 @@ public sealed partial class InvoiceDoc : ObservableObject
         // Only the exact lowercase status "cancelled" marks the bill. Any other spelling prints as
         // a live bill.
         var cancelled = invoice.Status == "cancelled";
+        // A cancelled bill has nothing left to collect, so its owing figures take 0, as the
+        // register's Due cell reads Nil for it.
+        var due = cancelled ? 0 : invoice.Due;
         // Each cancel detail is appended only when present. The note always ends with a full stop.
         return new InvoiceDoc(close, print)
         {
@@ -174,15 +177,15 @@ public sealed partial class InvoiceDoc : ObservableObject
                 : "CGST " + Engine.Rs(invoice.Cgst) + " + SGST " + Engine.Rs(invoice.Sgst),
             Paid = Engine.Rs(paid),
             PaidNote = legs.Count > 0 ? string.Join(" + ", legs.Select(l => l.Mode)) : "Nothing yet",
-            OutstandingLabel = invoice.Due > 0 ? "Still to collect" : "Bill total",
-            Outstanding = Engine.Rs(invoice.Due > 0 ? invoice.Due : invoice.NetPayable),
-            OutstandingNote = invoice.Due > 0
+            OutstandingLabel = due > 0 ? "Still to collect" : "Bill total",
+            Outstanding = Engine.Rs(due > 0 ? due : invoice.NetPayable),
+            OutstandingNote = due > 0
                 ? "Bill total " + Engine.Rs(invoice.NetPayable)
                 : "Fully settled",
-            Owing = invoice.Due > 0,
+            Owing = due > 0,
             Lines = docLines,
             Legs = legs,
-            LegsNote = invoice.Due > 0 ? Engine.Rs(invoice.Due) + " still to collect" : "Nothing outstanding",
+            LegsNote = due > 0 ? Engine.Rs(due) + " still to collect" : "Nothing outstanding",
             LegsTotal = Engine.Rs(paid),
         };
     }

@@ -158,8 +158,8 @@ public sealed partial class InvoicesViewModel : ObservableObject, IHandleShortcu
 
         public string FooterCaption => $"Total of all {_matched.Count} bills shown";
         public string FooterNet => Engine.Rs(Engine.R2(_matched.Sum(i => i.NetPayable)));
-        // Blank when nothing is due, rather than a 0.
-        public string FooterDue => Engine.R2(_matched.Sum(i => i.Due)) is var due && due != 0 ? Engine.Fmt(due) : "";
+        // Blank when nothing is due, rather than a 0. Only active bills count, as in TotalDue.
+        public string FooterDue => Engine.R2(MatchedActive.Sum(i => i.Due)) is var due && due != 0 ? Engine.Fmt(due) : "";
         public bool HasRows => _matched.Count > 0;
 
         private List<Invoice> Active => _data.Invoices.Where(i => i.Status == "active").ToList();
