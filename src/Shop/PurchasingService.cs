@@ -28,6 +28,13 @@ public sealed class PurchasingService
         => Engine.R2(purchase.Gst is false ? rate : rate / (1 + (item?.TaxRate ?? 18) / 100));
 
     /// <summary>
+    /// Whether a supplier's bill is inter-state, so IGST: both state codes must be present and
+    /// different. If either is blank, the bill counts as local.
+    /// </summary>
+    public static bool InterState(string? mine, string? theirs) =>
+        !string.IsNullOrWhiteSpace(mine) && !string.IsNullOrWhiteSpace(theirs) && theirs != mine;
+
+    /// <summary>
     /// Saves a draft purchase: expands its unit lines into real stock, books the
     /// bill against the supplier and iterates the stock by quantity.
     /// </summary>
@@ -180,11 +187,8 @@ public sealed class PurchasingService
 
         Dictionary<string, Item> items = data.Items.GroupBy(i => i.Id).ToDictionary(g => g.Key, g => g.First());
         Party? supplier = data.Parties.FirstOrDefault(p => p.Id == changes.SupplierId);
-        // IGST applies only when a known supplier's state code and the company's are both set and
-        // differ, as on the purchase screen; an unknown supplier or a blank code is treated as in-state.
-        string mine = data.Company?.StateCode ?? "";
-        bool igstApplies = supplier != null && !string.IsNullOrWhiteSpace(supplier.StateCode)
-            && !string.IsNullOrWhiteSpace(mine) && supplier.StateCode != mine;
+        // The purchase screen's rule, through InterState; an unknown supplier is treated as in-state.
+        bool igstApplies = supplier != null && InterState(data.Company?.StateCode, supplier.StateCode);
 
         // Rebuild the lines from the numbers entered, arithmetic and all, so a
         // correction can never store a total its own rows do not add to.

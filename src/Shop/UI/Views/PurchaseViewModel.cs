@@ -219,20 +219,7 @@ public sealed partial class PurchaseViewModel : ObservableObject, IHandleShortcu
     /// A supplier on the company's own state is billed CGST+SGST; any other state is IGST. With
     /// no state set either way the bill is treated as local.
     /// </summary>
-    public bool InterState
-    {
-        get
-        {
-            var mine  = _data.Company?.StateCode;
-            var their = SupplierState?.Code;
-
-            // Both codes must be present and different for IGST. If either is blank, the bill
-            // counts as local.
-            return !string.IsNullOrWhiteSpace(mine)
-                && !string.IsNullOrWhiteSpace(their)
-                && their != mine;
-        }
-    }
+    public bool InterState => PurchasingService.InterState(_data.Company?.StateCode, SupplierState?.Code);
 
     public bool ShopStateMissing
         => string.IsNullOrWhiteSpace(_data.Company?.StateCode);
