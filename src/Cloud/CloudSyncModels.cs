@@ -77,6 +77,8 @@ internal sealed partial class CloudSync : IStaffLogins, IModelMaster
 	{
 		var held = _key();
 		if (held is null) return new Outcome(false, "This computer is not connected to the server.");
+		if (KeyIsForAnotherShop(held))
+			return Failed(AnotherShops) with { WrongShop = true };
 		// Set before the first await, so a second call during the restore is turned away.
 		if (_running) return new Outcome(false, "The books are being brought up to date. Try again in a moment.");
 		_running = true;

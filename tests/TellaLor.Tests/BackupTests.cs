@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using TellaLor.Cloud;
 using TellaLor.Shop;
 using TellaLor.Shop.Auth;
 using TellaLor.Shop.Models;
@@ -177,5 +178,10 @@ public class BackupTests
         Assert.False(refused.Ok);
         Assert.Equal(["I1"], counter.Data.Items.Select(i => i.Id));
         Assert.False(counter.Sync.Now().RestoreUnfinished);
+
+        // A key for another shop puts nothing back over these books.
+        var otherShops = new CloudSync(counter.Shop, new HttpClient(), ElecCloudClient.RootOf(server.Root), "counter-1",
+            () => new CloudKeyStore.Held(server.ShopKey, Guid.NewGuid().ToString()));
+        Assert.True((await otherShops.RestoreCopyAsync(Guid.NewGuid())).WrongShop);
     }
 }
