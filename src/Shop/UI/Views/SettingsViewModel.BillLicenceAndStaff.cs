@@ -166,6 +166,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IHandleShortcu
     {
         if (StaffName.Trim().Length == 0 || StaffUsername.Trim().Length == 0)
         { _say("Name and username are required", ToastKind.Bad); return; }
+        // No branch ticked would be stored as an empty list, which reads as every branch.
+        if (ShowStaffBranches && !StaffBranches.Any(t => t.On))
+        { _say("Tick at least one branch", ToastKind.Bad); return; }
 
         // With no role chosen, the user is saved as Cashier.
         string role = StaffRole?.Id ?? "Cashier";
