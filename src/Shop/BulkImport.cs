@@ -16,8 +16,9 @@ public static partial class BulkImport
 
     // A header row is any of these words, and it is dropped before validating so
     // it does not read as a bad IMEI. Deliberately specific: a row of reference
-    // numbers must not be mistaken for a header, or its first unit disappears.
-    [GeneratedRegex(@"(imei|serial|s\.?no|sr\.?no|item|model|qty|rate|barcode)")]
+    // numbers must not be mistaken for a header, or its first unit disappears. A word counts only
+    // where it starts a word, so a serial or name holding one inside it ("Corporate") is data.
+    [GeneratedRegex(@"(?<![a-z\d])(imei|serial|s\.?no|sr\.?no|item|model|qty|rate|barcode)")]
     private static partial Regex ColumnName();
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -225,8 +225,9 @@ public class PurchaseTests
         Assert.Equal("SN-77", imeis.Units[2].Serial);
         Assert.Equal([(4, false), (5, true), (6, true)], imeis.Issues.Select(i => (i.Line, i.Fatal)));
 
-        var serials = BulkImport.ParseUnitList("BP-001\nbp-001\nBP-002", "serial");
-        Assert.Equal(["BP-001", "BP-002"], serials.Units.Select(u => u.Serial));
+        // "SQTY" holds the column word "qty" inside it, and is still the first unit.
+        var serials = BulkImport.ParseUnitList("SQTY-001\nsqty-001\nBP-002", "serial");
+        Assert.Equal(["SQTY-001", "BP-002"], serials.Units.Select(u => u.Serial));
         Assert.Equal("Repeated in this list (already on line 1)", serials.Issues.Single().Problem);
 
         var clashes = BulkImport.FindExistingClashes(imeis.Units, [new StockUnit { Imei1 = "356789012345689", Status = "in_stock" }]);
