@@ -374,10 +374,10 @@ public sealed partial class DashboardViewModel : ObservableObject
         AttentionAgeing = Engine.Rs(Engine.R2(aging.Sum(u => u.Cost)));
         AttentionAgeingNote = Plural(aging.Count, "unit") + " · price drop risk";
 
-        // Units sold more than 330 days ago: their warranty year is nearly up
+        // Units sold 331 to 365 days ago: their warranty year is nearly up
         var soon = _data.StockUnits.Count(u => u.Status == "sold"
             && !string.IsNullOrEmpty(u.SoldDate)
-            && Engine.DaysBetween(u.SoldDate!, _figures.Today) > 330);
+            && Engine.DaysBetween(u.SoldDate!, _figures.Today) is > 330 and <= 365);
         AttentionWarranty = soon.ToString();
         AttentionWarrantyNote = soon > 0 ? "Good time to call them" : "Nobody to call this month";
     }
