@@ -245,14 +245,14 @@ internal static partial class CloudBooks
 
     /// <summary>
     /// Reads the digits at the end of each number, ahead of any "-XXXX" suffix: "INV-0042" gives 42
-    /// and "S/17-B2" gives 17. Where a number reads both ways, a run that starts a word is taken
-    /// before one that follows a letter, so branch B2's "B2-0042" gives 42 and not the 2 of its code.
+    /// and "S/17-B2" gives 17. A run that ends the number and starts a word is the count whatever
+    /// digits its lead holds, so "B2-0042" and "INV-26-0042" both give 42.
     /// A run over nine digits is skipped so int.Parse cannot overflow. A null number counts as "".
     /// With no match the result is 0, so the counter floor becomes 1.
     /// </summary>
     private static int Highest(IEnumerable<string> numbers) =>
         numbers
-            .Select(n => TrailingNumber().Matches(n ?? "").OrderBy(m => m.Index > 0 && char.IsLetter(n[m.Index - 1])).FirstOrDefault())
+            .Select(n => TrailingNumber().Matches(n ?? "").OrderBy(m => m.Index + m.Length < n.Length || m.Index > 0 && char.IsLetter(n[m.Index - 1])).FirstOrDefault())
             .Where(m => m is { Success: true } && m.Value.Length <= 9)
             .Select(m => int.Parse(m.Value))
             .DefaultIfEmpty(0)

@@ -46,8 +46,8 @@ public class CloudTests : IDisposable
             return new MoneyService(at.Shop).Receive(data, data.Parties.Single(p => p.WalkIn).Id, 100, "A1", "cash", "Ravi").Id;
         }
         Assert.StartsWith("RCP-101-", Receive(first));
-        // A bill of branch B2's series: the 2 of its code is not the count.
-        first.Shop.Sync(new SyncPayload { Invoices = Delta<Invoice>.Of(new Invoice { Id = "B2-0042", No = "B2-0042", Date = "2026-12-13", PartyId = first.Data.Parties.Single(p => p.WalkIn).Id }) });
+        // A bill whose prefix holds the year: the 26 is not the count.
+        first.Shop.Sync(new SyncPayload { Invoices = Delta<Invoice>.Of(new Invoice { Id = "INV-26-0042", No = "INV-26-0042", Date = "2026-12-13", PartyId = first.Data.Parties.Single(p => p.WalkIn).Id }) });
         using var second = new Counter(server, "counter-2").Open();
         Assert.StartsWith("RCP-102-", Receive(second));
         Assert.Equal(43, second.Data.Seq.Inv);
